@@ -1,0 +1,7 @@
+namespace GatewayAgent.Processors
+{
+   internal class FXRightFax
+    {
+   
+    }
+}
