@@ -11,6 +11,14 @@ namespace GatewayAgent
     /// </summary>
     public class GatewayObject
     {
+        /// <summary>
+        /// The login type that a gateway passes to the dispatcher's AuthenticateGateway.
+        /// </summary>
+        public enum GatewaySource
+        {
+            Oracle = 2
+        }
+
         #region "Private Members"
 
         public string Subject

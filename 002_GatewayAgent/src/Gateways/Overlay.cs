@@ -8,7 +8,6 @@ using System.Timers;
 using System.Configuration;
 using System.Diagnostics;
 using GatewayAgent.Processors;
-using GatewayAgent.Common;
 
 namespace GatewayAgent.Gateways
 {

@@ -8,7 +8,6 @@ using System.Security.Cryptography.X509Certificates;
 
 using log4net;
 
-using BRIRONIX.Licensing;
 
 namespace GatewayAgent.Processors {
     public static class FXControlFile {

@@ -9,7 +9,6 @@ using System.Security.Authentication;
 using System.Security.Cryptography.X509Certificates;
 using System.Net.Security;
 using System.ServiceModel.Channels;
-using GatewayAgent.Logging;
 using System.Xml.Serialization;
 using GatewayAgent.Gateways;
 

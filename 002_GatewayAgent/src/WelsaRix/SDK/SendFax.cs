@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using GatewayAgent.FXDIS;
+using BRIRONIX.Entity.Msg;
 using System.Diagnostics;
 using System.Runtime.InteropServices;
 using System.IO;
