@@ -22,6 +22,9 @@ namespace Tests
                 ConfigurationFile = BaseDirectory + exeName + ".config"
             };
             domain = AppDomain.CreateDomain(exeName, null, setup);
+            // Its Main without /console asks for a service host, which Mono lacks, and returns at
+            // once: the exe is then the domain's entry assembly, whose config System.Web reads.
+            domain.ExecuteAssembly(BaseDirectory + exeName);
         }
 
         /// <summary>

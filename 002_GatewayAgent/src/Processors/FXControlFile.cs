@@ -505,7 +505,7 @@ namespace GatewayAgent.Processors {
                         objCtl.FileName.Add(fullpath.Trim());
                     }
                     else {
-                        objCtl.FileName.Add(ctlVal[1].ToString());
+                        objCtl.FileName.Add(ctlVal[1].ToString().Trim());
                         fullpath = ctlVal[1].ToString().Trim();
                     }
 

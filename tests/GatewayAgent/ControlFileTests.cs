@@ -1,0 +1,145 @@
+using System;
+using System.Collections.Specialized;
+using System.IO;
+using System.Text;
+using System.Text.RegularExpressions;
+using Xunit;
+
+namespace Tests.GatewayAgent
+{
+    /// <summary>
+    /// The control-file job: FileGateway hands each control file in its inbox to FXControlFile,
+    /// which sends it with its attachments to the dispatcher.
+    /// </summary>
+    public class ControlFileTests : IClassFixture<Dispatcher>
+    {
+        private static readonly string work = ProgramDomain.BaseDirectory + "work/ControlFile/";
+        private readonly Dispatcher dispatcher;
+
+        public ControlFileTests(Dispatcher dispatcher)
+        {
+            this.dispatcher = dispatcher;
+        }
+
+        /// <summary>
+        /// Starts FileGateway on configs, drops the attachments (each holding its own name) and
+        /// then the control file in its inbox, and gives the path of the note that it leaves.
+        /// </summary>
+        private static string Send(NameValueCollection configs, string controlFile, params string[] attachments)
+        {
+            using (ProgramDomain program = new ProgramDomain("GatewayAgent.exe"))
+            {
+                Gateway gateway = program.Create<Gateway>();
+                gateway.Start("FileGateway", configs);
+                foreach (string attachment in attachments)
+                {
+                    File.WriteAllText(work + "inbox/" + attachment, attachment);
+                }
+                File.WriteAllText(work + "inbox/job.ctl", controlFile);
+                string note = Wait.ForFile(work, "*.xml");
+                gateway.Stop();
+                return note;
+            }
+        }
+
+        private static string Note(string path)
+        {
+            return Regex.Match(File.ReadAllText(path), "<ErrorInfo>(.*)</ErrorInfo>").Groups[1].Value;
+        }
+
+        private static string Today(string folder)
+        {
+            return work + folder + "/" + DateTime.Now.ToString("yyyyMMdd") + "/";
+        }
+
+        [Fact]
+        public void SendsBothRecipientsAndBothAttachments()
+        {
+            NameValueCollection configs = Settings.For("ControlFile", "*.ctl");
+
+            string note = Send(configs, "userName: alice\nsubject: Quarterly\nrecipientName: Ann\nrecipientAddress: 5551234\n" +
+                "recipientName: Ben\nrecipientAddress: ben@example.com\nfilename: a.pdf\nfilename: b.txt\n", "a.pdf", "b.txt");
+
+            Assert.StartsWith("Message create success: ", Note(note));
+            string message = dispatcher.Message(Note(note));
+            Assert.Contains("userId: 5", message);
+            Assert.Contains("subject: Quarterly", message);
+            Assert.Contains("recipient 1: Ann |  | 5551234 | raw=False | email=False", message);
+            Assert.Contains("recipient 2: Ben |  | ben@example.com | raw=False | email=True", message);
+            Assert.Equal("a.pdf", Encoding.ASCII.GetString(dispatcher.Document(Note(note), "1-a.pdf")));
+            Assert.Equal("b.txt", Encoding.ASCII.GetString(dispatcher.Document(Note(note), "2-b.txt")));
+            foreach (string file in new[] { "a.pdf", "b.txt" })
+            {
+                Assert.True(File.Exists(Today("complete") + file), file);
+                Assert.False(File.Exists(work + "inbox/" + file), file);
+            }
+        }
+
+        [Theory]
+        [InlineData("userName: alice", "0", "complete", "userId: 5")]
+        [InlineData("", "1", "complete", "userId: 7")]
+        [InlineData("userName: mallory", "1", "complete", "userId: 7")]
+        [InlineData("", "0", "unauthorized", null)]
+        [InlineData("userName: mallory", "0", "unauthorized", null)]
+        public void AnUnknownOrMissingUserIsSentAsTheDefaultUserOnlyWhenAnonymousUsersAreAllowed(string user, string allowAnonymous, string folder, string sentAs)
+        {
+            NameValueCollection configs = Settings.For("ControlFile", "*.ctl");
+            configs["allowAnonymousUsers"] = allowAnonymous;
+            configs["defaultUsername"] = "bob";
+
+            string note = Send(configs, user + "\nrecipientAddress: 5551234\nfilename: a.pdf\n", "a.pdf");
+
+            Assert.StartsWith(Today(folder), note);
+            if (sentAs != null)
+            {
+                Assert.Contains(sentAs, dispatcher.Message(Note(note)));
+            }
+        }
+
+        [Fact]
+        public void TheUserNamePrefixIsRemovedBeforeAuthentication()
+        {
+            NameValueCollection configs = Settings.For("ControlFile", "*.ctl");
+            configs["userNamePrefix"] = "GW_";
+
+            string note = Send(configs, "userName: GW_alice\nrecipientAddress: 5551234\nfilename: a.pdf\n", "a.pdf");
+
+            Assert.Contains("userId: 5", dispatcher.Message(Note(note)));
+        }
+
+        [Theory]
+        [InlineData("a.pdf", "complete", "Message create success")]
+        [InlineData("a.txt", "exception", "File attachment not permitted.")]
+        public void OnlyAttachmentsOfTheInputFileTypeAreSent(string attachment, string folder, string outcome)
+        {
+            NameValueCollection configs = Settings.For("ControlFile", "*.ctl");
+            configs["inputFileType"] = "PDF";
+
+            string note = Send(configs, "userName: alice\nrecipientAddress: 5551234\nfilename: " + attachment + "\n", attachment);
+
+            Assert.StartsWith(work + folder, note);
+            Assert.StartsWith(outcome, Note(note));
+        }
+
+        [Fact]
+        public void AMissingAttachmentSendsTheControlFileToException()
+        {
+            string note = Send(Settings.For("ControlFile", "*.ctl"), "userName: alice\nrecipientAddress: 5551234\nfilename: missing.pdf\n");
+
+            Assert.StartsWith(work + "exception/", note);
+            Assert.StartsWith("Invalid file. Does not exist: ", Note(note));
+        }
+
+        [Fact]
+        public void ValuesThatContainColonsAreKeptWhole()
+        {
+            string note = Send(Settings.For("ControlFile", "*.ctl"), "userName: alice\nsubject: Re: order: 42\nsenderName: Sales: North\n" +
+                "recipientName: Desk: 3\nrecipientAddress: 5551234\nfilename: a.pdf\n", "a.pdf");
+
+            string message = dispatcher.Message(Note(note));
+            Assert.Contains("Re: order: 42", message);
+            Assert.Contains("Sales: North", message);
+            Assert.Contains("recipient 1:  Desk: 3 |", message);
+        }
+    }
+}

@@ -1,0 +1,118 @@
+using System;
+using System.Collections.Specialized;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using WebServices;
+
+namespace Tests.GatewayAgent
+{
+    /// <summary>
+    /// The dispatcher stand-in on port 2374, where GatewayAgent.exe.config points, with the users
+    /// alice (5) and bob (7).
+    /// </summary>
+    public sealed class Dispatcher : IDisposable
+    {
+        public readonly string Data = ProgramDomain.BaseDirectory + "dispatcher/";
+        private readonly StandIn standIn;
+
+        public Dispatcher()
+        {
+            if (Directory.Exists(Data))
+            {
+                Directory.Delete(Data, true);
+            }
+            Directory.CreateDirectory(Data);
+            File.WriteAllText(Data + "users.txt", "alice 5\nbob 7\n");
+            standIn = new StandIn(Data, 2374);
+        }
+
+        /// <summary>
+        /// The record of the message whose number the gateway's note gives.
+        /// </summary>
+        public string Message(string note)
+        {
+            string number = note.Split(':').Last().Trim();
+            return File.ReadAllText(Data + "messages/" + number + "/message.txt");
+        }
+
+        public byte[] Document(string note, string file)
+        {
+            string number = note.Split(':').Last().Trim();
+            return File.ReadAllBytes(Data + "messages/" + number + "/" + file);
+        }
+
+        public void Dispose()
+        {
+            standIn.Dispose();
+        }
+    }
+
+    /// <summary>
+    /// One of GatewayAgent's gateways, made and started in the program's domain as FXGateway does.
+    /// </summary>
+    public class Gateway : MarshalByRefObject
+    {
+        private dynamic gateway;
+
+        public void Start(string name, NameValueCollection configs)
+        {
+            gateway = Activator.CreateInstance(typeof(global::GatewayAgent.FXGateway).Assembly.GetType("GatewayAgent.Gateways." + name));
+            gateway.GatewayConfigs = configs;
+            gateway.StartWatcher();
+        }
+
+        public void Stop()
+        {
+            gateway.StopWatcher();
+        }
+    }
+
+    public static class Settings
+    {
+        /// <summary>
+        /// The keys that every gateway's AssignConfiguration reads, for work folders under the
+        /// output folder's work\name and an inbox that takes the files that match mask.
+        /// </summary>
+        public static NameValueCollection For(string name, string mask)
+        {
+            string work = ProgramDomain.BaseDirectory + "work/" + name;
+            if (Directory.Exists(work))
+            {
+                Directory.Delete(work, true);
+            }
+            return new NameValueCollection
+            {
+                { "allowAnonymousUsers", "0" }, { "defaultUsername", "" }, { "includeSenderCoverPage", "0" },
+                { "includeSenderNotification", "0" }, { "inputFileType", "" }, { "faxAsRaw", "0" },
+                { "processFileMask", mask }, { "maxAttempts", "3" }, { "attemptIntervalSec", "1" },
+                { "userNamePrefix", "" }, { "baseDirectory", "work\\" + name }, { "inboxDirectory", "work/" + name + "/inbox" },
+                { "bufferSize", "8192" }, { "backupProcessorIntervalMin", "30" }
+            };
+        }
+    }
+
+    public static class Wait
+    {
+        /// <summary>
+        /// The first file under folder that matches pattern, waiting up to 30 seconds for it.
+        /// </summary>
+        public static string ForFile(string folder, string pattern)
+        {
+            for (int i = 0; i < 300; i++)
+            {
+                if (Directory.Exists(folder))
+                {
+                    string file = Directory.GetFiles(folder, pattern, SearchOption.AllDirectories).FirstOrDefault();
+                    if (file != null)
+                    {
+                        Thread.Sleep(300);
+                        return file;
+                    }
+                }
+                Thread.Sleep(100);
+            }
+            throw new TimeoutException(pattern + " not in " + folder);
+        }
+    }
+}
