@@ -1481,9 +1481,9 @@ namespace RenderAgent
                 docServer.PDFRenderEngine = this._pdfRenderEngine;
                 docServer.DOCRenderEngine = this._docRenderEngine;
                 docServer.XLSRenderEngine = this._xlsRenderEngine;
-                docServer.TIFEncodingMode = outputFileType;
-                docServer.OutputResolution = outputResolution;
-                docServer.PageType = pageType;
+                docServer.TIFEncodingMode = (TIFEncodingModes)outputFileType;
+                docServer.OutputResolution = (OutputResolutions)outputResolution;
+                docServer.PageType = (PageTypes)pageType;
                 docServer.JobTimeout = this._timeout;
 
                 //for safety purpose, kill previous actmask, that might cause rendering error...
@@ -1506,9 +1506,9 @@ namespace RenderAgent
             try
             {
                 docServer.PDFRenderEngine = this._pdfRenderEngine;
-                docServer.TIFEncodingMode = outputFileType;
-                docServer.OutputResolution = outputResolution;
-                docServer.PageType = pageType;
+                docServer.TIFEncodingMode = (TIFEncodingModes)outputFileType;
+                docServer.OutputResolution = (OutputResolutions)outputResolution;
+                docServer.PageType = (PageTypes)pageType;
                 docServer.JobTimeout = this._timeout;
 
                 //for safety purpose, kill previous actmask, that might cause rendering error...

@@ -1,5 +1,48 @@
 #pragma warning disable 1591
 
+/// <summary>
+/// The server's rendering WCF service (/webservices/wfrendering.svc). Each operation has its
+/// Task-returning twin under the same action.
+/// </summary>
+[System.CodeDom.Compiler.GeneratedCodeAttribute("System.ServiceModel", "4.0.0.0")]
+[System.ServiceModel.ServiceContractAttribute(ConfigurationName="wfRendering")]
+public interface wfRendering {
+    
+    [System.ServiceModel.OperationContractAttribute(Action="http://tempuri.org/wfRendering/RetrieveRenderJobQ", ReplyAction="http://tempuri.org/wfRendering/RetrieveRenderJobQResponse")]
+    BRIRONIX.Entity.Job.PickAndDropJob RetrieveRenderJobQ();
+    
+    [System.ServiceModel.OperationContractAttribute(Action="http://tempuri.org/wfRendering/RetrieveRenderJobQ", ReplyAction="http://tempuri.org/wfRendering/RetrieveRenderJobQResponse")]
+    System.Threading.Tasks.Task<BRIRONIX.Entity.Job.PickAndDropJob> RetrieveRenderJobQAsync();
+    
+    [System.ServiceModel.OperationContractAttribute(Action="http://tempuri.org/wfRendering/UpdateRenderJobStatus", ReplyAction="http://tempuri.org/wfRendering/UpdateRenderJobStatusResponse")]
+    void UpdateRenderJobStatus(string jobID, string error, int status);
+    
+    [System.ServiceModel.OperationContractAttribute(Action="http://tempuri.org/wfRendering/UpdateRenderJobStatus", ReplyAction="http://tempuri.org/wfRendering/UpdateRenderJobStatusResponse")]
+    System.Threading.Tasks.Task UpdateRenderJobStatusAsync(string jobID, string error, int status);
+    
+    [System.ServiceModel.OperationContractAttribute(Action="http://tempuri.org/wfRendering/UpdateWFRendering", ReplyAction="http://tempuri.org/wfRendering/UpdateWFRenderingResponse")]
+    void UpdateWFRendering(string jobID, bool renderDoc, string[] xsacts, int pageCount, int size, string path, string storageID, int renderStatus, string errorInfo, string sourceID, string renderingID, bool isReRender);
+    
+    [System.ServiceModel.OperationContractAttribute(Action="http://tempuri.org/wfRendering/UpdateWFRendering", ReplyAction="http://tempuri.org/wfRendering/UpdateWFRenderingResponse")]
+    System.Threading.Tasks.Task UpdateWFRenderingAsync(string jobID, bool renderDoc, string[] xsacts, int pageCount, int size, string path, string storageID, int renderStatus, string errorInfo, string sourceID, string renderingID, bool isReRender);
+    
+    [System.ServiceModel.OperationContractAttribute(Action="http://tempuri.org/wfRendering/GetFailedRender", ReplyAction="http://tempuri.org/wfRendering/GetFailedRenderResponse")]
+    string GetFailedRender(string jobID);
+    
+    [System.ServiceModel.OperationContractAttribute(Action="http://tempuri.org/wfRendering/GetFailedRender", ReplyAction="http://tempuri.org/wfRendering/GetFailedRenderResponse")]
+    System.Threading.Tasks.Task<string> GetFailedRenderAsync(string jobID);
+    
+    [System.ServiceModel.OperationContractAttribute(Action="http://tempuri.org/wfRendering/ServerStatus", ReplyAction="http://tempuri.org/wfRendering/ServerStatusResponse")]
+    string ServerStatus();
+    
+    [System.ServiceModel.OperationContractAttribute(Action="http://tempuri.org/wfRendering/ServerStatus", ReplyAction="http://tempuri.org/wfRendering/ServerStatusResponse")]
+    System.Threading.Tasks.Task<string> ServerStatusAsync();
+}
+
+[System.CodeDom.Compiler.GeneratedCodeAttribute("System.ServiceModel", "4.0.0.0")]
+public interface wfRenderingChannel : wfRendering, System.ServiceModel.IClientChannel {
+}
+
 /// <remarks/>
 [System.Diagnostics.DebuggerStepThroughAttribute()]
 [System.CodeDom.Compiler.GeneratedCodeAttribute("System.ServiceModel", "4.0.0.0")]
@@ -77,7 +120,7 @@ namespace BRIRONIX.Entity.Job {
         
         private System.Runtime.Serialization.ExtensionDataObject extensionDataField;
         
-        private Resolution faxResoField;
+        private RenderResolution faxResoField;
         
         private bool isErrorField;
         
@@ -85,13 +128,13 @@ namespace BRIRONIX.Entity.Job {
         
         private long messageIDField;
         
-        private PaperSize pageTypeField;
+        private RenderPaperSize pageTypeField;
         
         private bool renderDocField;
         
         private string renderJobIDField;
         
-        private OutputType renderTypeField;
+        private RenderOutputType renderTypeField;
         
         private bool skipBlankField;
         
@@ -110,7 +153,7 @@ namespace BRIRONIX.Entity.Job {
         
         /// <remarks/>
         [System.Runtime.Serialization.DataMemberAttribute()]
-        public Resolution FaxReso {
+        public RenderResolution FaxReso {
             get {
                 return this.faxResoField;
             }
@@ -154,7 +197,7 @@ namespace BRIRONIX.Entity.Job {
         
         /// <remarks/>
         [System.Runtime.Serialization.DataMemberAttribute()]
-        public PaperSize PageType {
+        public RenderPaperSize PageType {
             get {
                 return this.pageTypeField;
             }
@@ -187,7 +230,7 @@ namespace BRIRONIX.Entity.Job {
         
         /// <remarks/>
         [System.Runtime.Serialization.DataMemberAttribute()]
-        public OutputType RenderType {
+        public RenderOutputType RenderType {
             get {
                 return this.renderTypeField;
             }
@@ -228,6 +271,59 @@ namespace BRIRONIX.Entity.Job {
                 this.xmlJobFilePathField = value;
             }
         }
+    }
+    
+    /// <summary>
+    /// A job's fax resolution (PickAndDropJob.FaxReso), in the order of the renderer's
+    /// OutputResolutions, so that a cast maps one to the other.
+    /// </summary>
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("System.Runtime.Serialization", "4.0.0.0")]
+    [System.Runtime.Serialization.DataContractAttribute(Name="RenderResolution", Namespace="http://schemas.datacontract.org/2004/07/BRIRONIX.Entity.Job")]
+    public enum RenderResolution : int {
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        Fax200dpi = 0,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        Fax400dpi = 1,
+    }
+    
+    /// <summary>
+    /// A job's TIFF encoding (PickAndDropJob.RenderType), in the order of the renderer's
+    /// TIFEncodingModes (G4 to Tif_G4, MR to Tif_MR).
+    /// </summary>
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("System.Runtime.Serialization", "4.0.0.0")]
+    [System.Runtime.Serialization.DataContractAttribute(Name="RenderOutputType", Namespace="http://schemas.datacontract.org/2004/07/BRIRONIX.Entity.Job")]
+    public enum RenderOutputType : int {
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        G4 = 0,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        MR = 1,
+    }
+    
+    /// <summary>
+    /// A job's paper size (PickAndDropJob.PageType), in the order of the renderer's PageTypes.
+    /// </summary>
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("System.Runtime.Serialization", "4.0.0.0")]
+    [System.Runtime.Serialization.DataContractAttribute(Name="RenderPaperSize", Namespace="http://schemas.datacontract.org/2004/07/BRIRONIX.Entity.Job")]
+    public enum RenderPaperSize : int {
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        PaperTypeLetter = 0,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        PaperTypeLegal = 1,
+        
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        PaperTypeA4 = 2,
+    }
+    
+    /// <summary>
+    /// The dither mode that RenderAgent's public RenderDoc overloads take; no value is read from it.
+    /// </summary>
+    public enum RenderDitherMode {
     }
 }
 
