@@ -216,6 +216,8 @@ namespace BRIRONIX.DocumentFactory
 
         /// <summary>
         /// The PDF's pages as Ghostscript renders them to G4 at the set resolution and paper size.
+        /// gs is handed the path with the separators of this system: Mono (MONO_IOMAP) takes
+        /// backslashes as separators only in its own file calls.
         /// </summary>
         private List<BilevelPage> PdfPages(string input)
         {
@@ -224,7 +226,7 @@ namespace BRIRONIX.DocumentFactory
             {
                 ProcessStartInfo start = new ProcessStartInfo("gs", string.Format(
                     "-q -dNOPAUSE -dBATCH -dSAFER -sDEVICE=tiffg4 -dAdjustWidth=0 -r{0} -sPAPERSIZE={1} -dFIXEDMEDIA -dPDFFitPage -sOutputFile=\"{2}\" \"{3}\"",
-                    Dpi, gsPapers[(int)this.PageType], tiff, input));
+                    Dpi, gsPapers[(int)this.PageType], tiff, input.Replace('\\', Path.DirectorySeparatorChar)));
                 start.UseShellExecute = false;
                 using (Process gs = Process.Start(start))
                 {
