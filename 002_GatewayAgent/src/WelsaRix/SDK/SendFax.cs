@@ -633,10 +633,10 @@ namespace WelsaRix.SDK
          
             try
             {
-                List<string> Hname = new List<string>();
-                List<string> Hpath = new List<string>();
-                List<object> Hbyte = new List<object>();
-                List<bool> Hmerge = new List<bool>();
+                List<string> Hname = new List<string>(_HostDocName);
+                List<string> Hpath = new List<string>(_HostDocPath);
+                List<object> Hbyte = new List<object>(_UserDocBytes);
+                List<bool> Hmerge = new List<bool>(_HostDocMerge);
 
                 foreach (OBDocument docu in _Documents)
                 {
