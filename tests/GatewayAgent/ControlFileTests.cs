@@ -2,7 +2,6 @@ using System;
 using System.Collections.Specialized;
 using System.IO;
 using System.Text;
-using System.Text.RegularExpressions;
 using Xunit;
 
 namespace Tests.GatewayAgent
@@ -27,24 +26,14 @@ namespace Tests.GatewayAgent
         /// </summary>
         private static string Send(NameValueCollection configs, string controlFile, params string[] attachments)
         {
-            using (ProgramDomain program = new ProgramDomain("GatewayAgent.exe"))
+            return Gateway.Run("FileGateway", configs, work =>
             {
-                Gateway gateway = program.Create<Gateway>();
-                gateway.Start("FileGateway", configs);
                 foreach (string attachment in attachments)
                 {
                     File.WriteAllText(work + "inbox/" + attachment, attachment);
                 }
                 File.WriteAllText(work + "inbox/job.ctl", controlFile);
-                string note = Wait.ForFile(work, "*.xml");
-                gateway.Stop();
-                return note;
-            }
-        }
-
-        private static string Note(string path)
-        {
-            return Regex.Match(File.ReadAllText(path), "<ErrorInfo>(.*)</ErrorInfo>").Groups[1].Value;
+            });
         }
 
         private static string Today(string folder)
@@ -60,14 +49,14 @@ namespace Tests.GatewayAgent
             string note = Send(configs, "userName: alice\nsubject: Quarterly\nrecipientName: Ann\nrecipientAddress: 5551234\n" +
                 "recipientName: Ben\nrecipientAddress: ben@example.com\nfilename: a.pdf\nfilename: b.txt\n", "a.pdf", "b.txt");
 
-            Assert.StartsWith("Message create success: ", Note(note));
-            string message = dispatcher.Message(Note(note));
+            Assert.StartsWith("Message create success: ", Gateway.Note(note));
+            string message = dispatcher.Message(Gateway.Note(note));
             Assert.Contains("userId: 5", message);
             Assert.Contains("subject: Quarterly", message);
             Assert.Contains("recipient 1: Ann |  | 5551234 | raw=False | email=False", message);
             Assert.Contains("recipient 2: Ben |  | ben@example.com | raw=False | email=True", message);
-            Assert.Equal("a.pdf", Encoding.ASCII.GetString(dispatcher.Document(Note(note), "1-a.pdf")));
-            Assert.Equal("b.txt", Encoding.ASCII.GetString(dispatcher.Document(Note(note), "2-b.txt")));
+            Assert.Equal("a.pdf", Encoding.ASCII.GetString(dispatcher.Document(Gateway.Note(note), "1-a.pdf")));
+            Assert.Equal("b.txt", Encoding.ASCII.GetString(dispatcher.Document(Gateway.Note(note), "2-b.txt")));
             foreach (string file in new[] { "a.pdf", "b.txt" })
             {
                 Assert.True(File.Exists(Today("complete") + file), file);
@@ -92,7 +81,7 @@ namespace Tests.GatewayAgent
             Assert.StartsWith(Today(folder), note);
             if (sentAs != null)
             {
-                Assert.Contains(sentAs, dispatcher.Message(Note(note)));
+                Assert.Contains(sentAs, dispatcher.Message(Gateway.Note(note)));
             }
         }
 
@@ -104,7 +93,7 @@ namespace Tests.GatewayAgent
 
             string note = Send(configs, "userName: GW_alice\nrecipientAddress: 5551234\nfilename: a.pdf\n", "a.pdf");
 
-            Assert.Contains("userId: 5", dispatcher.Message(Note(note)));
+            Assert.Contains("userId: 5", dispatcher.Message(Gateway.Note(note)));
         }
 
         [Theory]
@@ -118,7 +107,7 @@ namespace Tests.GatewayAgent
             string note = Send(configs, "userName: alice\nrecipientAddress: 5551234\nfilename: " + attachment + "\n", attachment);
 
             Assert.StartsWith(work + folder, note);
-            Assert.StartsWith(outcome, Note(note));
+            Assert.StartsWith(outcome, Gateway.Note(note));
         }
 
         [Fact]
@@ -127,7 +116,7 @@ namespace Tests.GatewayAgent
             string note = Send(Settings.For("ControlFile", "*.ctl"), "userName: alice\nrecipientAddress: 5551234\nfilename: missing.pdf\n");
 
             Assert.StartsWith(work + "exception/", note);
-            Assert.StartsWith("Invalid file. Does not exist: ", Note(note));
+            Assert.StartsWith("Invalid file. Does not exist: ", Gateway.Note(note));
         }
 
         [Fact]
@@ -136,7 +125,7 @@ namespace Tests.GatewayAgent
             string note = Send(Settings.For("ControlFile", "*.ctl"), "userName: alice\nsubject: Re: order: 42\nsenderName: Sales: North\n" +
                 "recipientName: Desk: 3\nrecipientAddress: 5551234\nfilename: a.pdf\n", "a.pdf");
 
-            string message = dispatcher.Message(Note(note));
+            string message = dispatcher.Message(Gateway.Note(note));
             Assert.Contains("Re: order: 42", message);
             Assert.Contains("Sales: North", message);
             Assert.Contains("recipient 1:  Desk: 3 |", message);

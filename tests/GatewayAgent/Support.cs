@@ -2,6 +2,7 @@ using System;
 using System.Collections.Specialized;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Threading;
 using WebServices;
 
@@ -65,6 +66,32 @@ namespace Tests.GatewayAgent
         public void Stop()
         {
             gateway.StopWatcher();
+        }
+
+        /// <summary>
+        /// What the note at path says.
+        /// </summary>
+        public static string Note(string path)
+        {
+            return Regex.Match(File.ReadAllText(path), "<ErrorInfo>(.*)</ErrorInfo>").Groups[1].Value;
+        }
+
+        /// <summary>
+        /// Starts the gateway on configs, lets drop put the input in its work folder, and gives
+        /// the path of the first note that the job leaves there.
+        /// </summary>
+        public static string Run(string name, NameValueCollection configs, Action<string> drop)
+        {
+            string work = ProgramDomain.BaseDirectory + configs["baseDirectory"].Replace('\\', '/') + "/";
+            using (ProgramDomain program = new ProgramDomain("GatewayAgent.exe"))
+            {
+                Gateway gateway = program.Create<Gateway>();
+                gateway.Start(name, configs);
+                drop(work);
+                string note = Wait.ForFile(work, "*.xml");
+                gateway.Stop();
+                return note;
+            }
         }
     }
 

@@ -217,7 +217,7 @@ namespace GatewayAgent.Processors
             {
                 String strFile = sr.ReadToEnd();
                 log.Debug(strFile);
-                Regex rx = new Regex("##(?<ParamHeader>(\\w*))\\s(?<ParamValue>(\\d*\\w*\\p{S}*\\.*\\w*\\d*.*))",
+                Regex rx = new Regex("##(?<ParamHeader>([\\w-]*))\\s(?<ParamValue>(\\d*\\w*\\p{S}*\\.*\\w*\\d*.*))",
                     RegexOptions.IgnoreCase | RegexOptions.Multiline);
                 mcol = rx.Matches(strFile);
             }

@@ -232,14 +232,14 @@ namespace GatewayAgent.Processors
                         objCtl.FileName.Add(file);
                     }
                     else{
-                        file = StripFileMask(sapVal[1].Trim().ToString());
+                        file = System.IO.Path.GetFileName(StripFileMask(sapVal[1].Trim().ToString()));
                         if (!IsFileAllowed(System.IO.Path.GetExtension(file)))
                             break;
 
                         if (IgnoreFile(System.IO.Path.GetExtension(file)))
                             break;
                         
-                        objCtl.FileName.Add(configuration.ImageDirectory + "\\" + file);
+                        objCtl.FileName.Add(file);
                     }
                     
                     objCtl.IsDocMerge.Add(false);

@@ -186,7 +186,7 @@ namespace GatewayAgent.Processors
             {
                 // Only single-digit entry keys such as entry_0 to entry_9 match, and within each
                 // entry only the first MetaDataValue made of digits, '-', '(' or ')' is taken.
-                Regex rgxKey = new Regex("entry_[0-9]\\{[\\x20-\\x5A\\x5C\\x5E-\\x7E\\n\\r\\t]+\\}");
+                Regex rgxKey = new Regex("entry_[0-9]\\{[\\x20-\\x5A\\x5C\\x5E-\\x7E\\n\\r\\t]+?\\}");
                 foreach (Match matchKey in rgxKey.Matches(_Temp))
                 {
                     Regex rgx = new Regex("string MetaDataValue = \"[\\d-\\(\\)]+\";", RegexOptions.Singleline);
@@ -225,7 +225,7 @@ namespace GatewayAgent.Processors
             string[] _Attachments = new string[0];
             try
             {
-                Regex rgxKey = new Regex("doc_[0-9]\\{[\\x20-\\x5A\\x5C\\x5E-\\x7E\\n\\r\\t]+\\}");
+                Regex rgxKey = new Regex("doc_[0-9]\\{[\\x20-\\x5A\\x5C\\x5E-\\x7E\\n\\r\\t]+?\\}");
                 foreach (Match matchKey in rgxKey.Matches(_Temp))
                 {
                     Regex rgx = new Regex("string DocumentObjectName = \"[\\w]+\";", RegexOptions.Singleline);
