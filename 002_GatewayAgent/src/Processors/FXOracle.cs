@@ -570,9 +570,9 @@ namespace GatewayAgent.Processors
         private static bool IsInInbox(string path)
         {
             string baseDir = Path.GetFullPath(_configuration.InboxDirectory + "\\");
-            if (!baseDir.EndsWith("\\"))
+            if (!baseDir.EndsWith(Path.DirectorySeparatorChar.ToString()))
             {
-                baseDir += "\\";
+                baseDir += Path.DirectorySeparatorChar;
             }
             return Path.GetFullPath(path).StartsWith(baseDir, StringComparison.OrdinalIgnoreCase);
         }

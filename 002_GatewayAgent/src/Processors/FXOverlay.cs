@@ -552,7 +552,7 @@ namespace GatewayAgent.Processors
         private static string ResolveTemplatePath(string templateDirectory, string templateName)
         {
             string templatePath = templateDirectory + "\\" + templateName;
-            string baseFull = Path.GetFullPath(templateDirectory + "\\").TrimEnd('\\') + "\\";
+            string baseFull = Path.GetFullPath(templateDirectory + "\\").TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             string fullPath = Path.GetFullPath(templatePath);
 
             if (!fullPath.StartsWith(baseFull, StringComparison.OrdinalIgnoreCase))
