@@ -116,7 +116,9 @@ namespace GatewayAgent.Gateways
 			try
 			{
                 // Changed can fire several times for one file and again after it has been moved.
-                // Events for a path that no longer exists are ignored.
+                // Events for a path that no longer exists are ignored: they wait here one at a time,
+                // so a later event finds the file already moved.
+                lock (watcher)
                 if (File.Exists(e.FullPath))
                 {
                     // Blocks this event's thread until the file can be opened, waiting

@@ -560,6 +560,7 @@ namespace GatewayAgent.Processors
 
 			try
 			{
+                OpenWCFConnection();
                 // With no O code, authentication is possible only when anonymous users are
                 // allowed, and then the default user is used over the WCF channel.
                 if (string.IsNullOrEmpty(user))
