@@ -1,0 +1,138 @@
+using System;
+using System.Collections.Specialized;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Text.RegularExpressions;
+using Xunit;
+
+namespace Tests.GatewayAgent
+{
+    /// <summary>
+    /// The SolbeRex job: SolbeRex hands each text file in its inbox to FXSolbeRex, which reads the
+    /// ^[...^] codes that lead it and sends the rest of the text as the document through SendFax.
+    /// </summary>
+    public class SolbeRexTests : IClassFixture<Dispatcher>
+    {
+        private static readonly string work = ProgramDomain.BaseDirectory + "work/SolbeRex/";
+        private readonly Dispatcher dispatcher;
+
+        public SolbeRexTests(Dispatcher dispatcher)
+        {
+            this.dispatcher = dispatcher;
+        }
+
+        private static NameValueCollection Configs()
+        {
+            NameValueCollection configs = Settings.For("SolbeRex", "*.txt");
+            configs["isInputFileBinary"] = "0";
+            configs["binaryDataStartIndex"] = "";
+            configs["preserveCodesInOutput"] = "0";
+            return configs;
+        }
+
+        /// <summary>
+        /// Starts SolbeRex on configs, drops text in its inbox and gives the path of the note that it
+        /// leaves.
+        /// </summary>
+        private static string Send(NameValueCollection configs, string text)
+        {
+            using (ProgramDomain program = new ProgramDomain("GatewayAgent.exe"))
+            {
+                Gateway gateway = program.Create<Gateway>();
+                gateway.Start("SolbeRex", configs);
+                File.WriteAllText(work + "inbox/letter.txt", text);
+                string note = Wait.ForFile(work, "*.xml");
+                gateway.Stop();
+                return note;
+            }
+        }
+
+        private static string Note(string path)
+        {
+            return Regex.Match(File.ReadAllText(path), "<ErrorInfo>(.*)</ErrorInfo>").Groups[1].Value;
+        }
+
+        /// <summary>
+        /// The text of the message's document, without the byte order mark that Mono's default
+        /// encoding writes.
+        /// </summary>
+        private string Body(string note)
+        {
+            string file = Directory.GetFiles(dispatcher.Data + "messages/" + Note(note).Split(':').Last().Trim(), "1-*").Single();
+            return Encoding.UTF8.GetString(File.ReadAllBytes(file)).TrimStart('\uFEFF');
+        }
+
+        [Fact]
+        public void SendsTheTextAfterTheCodesToBothRecipients()
+        {
+            string note = Send(Configs(), "^[Oalice^]^[D5551234^]^[NAnn^]^[Dben@example.com^]^[NBen^]^[SSales^]^[MQuarterly report^]" +
+                "^[CCall me^]^[BACC-1^]^[K42^]\nDear customer,\nthe report follows.\n");
+
+            Assert.StartsWith("Message create success: ", Note(note));
+            string message = dispatcher.Message(Note(note));
+            Assert.Contains("userId: 5", message);
+            Assert.Contains("senderName: Sales", message);
+            Assert.Contains("subject: Quarterly report", message);
+            Assert.Contains("notes: Call me", message);
+            Assert.Contains("billingCode: ACC-1", message);
+            Assert.Contains("tracking 1: Track Key 1 = 42", message);
+            Assert.Contains("recipient 1: Ann |  | 5551234 | raw=False | email=False", message);
+            Assert.Contains("recipient 2: Ben |  | ben@example.com | raw=False | email=True", message);
+            Assert.Equal("Dear customer,\r\nthe report follows.\r\n", Body(note));
+            Assert.StartsWith(work + "complete/" + DateTime.Now.ToString("yyyyMMdd") + "/", note);
+        }
+
+        [Theory]
+        [InlineData("^[Oalice^]", "0", "complete", "userId: 5")]
+        [InlineData("", "1", "complete", "userId: 7")]
+        [InlineData("^[Omallory^]", "1", "complete", "userId: 7")]
+        [InlineData("", "0", "unauthorized", null)]
+        [InlineData("^[Omallory^]", "0", "unauthorized", null)]
+        public void AnUnknownOrMissingUserIsSentAsTheDefaultUserOnlyWhenAnonymousUsersAreAllowed(string user, string allowAnonymous, string folder, string sentAs)
+        {
+            NameValueCollection configs = Configs();
+            configs["allowAnonymousUsers"] = allowAnonymous;
+            configs["defaultUsername"] = "bob";
+
+            string note = Send(configs, user + "^[D5551234^]\nHello\n");
+
+            Assert.StartsWith(work + folder + "/", note);
+            if (sentAs != null)
+            {
+                Assert.Contains(sentAs, dispatcher.Message(Note(note)));
+            }
+        }
+
+        [Fact]
+        public void TheUserNamePrefixIsRemovedBeforeAuthentication()
+        {
+            NameValueCollection configs = Configs();
+            configs["userNamePrefix"] = "GW_";
+
+            string note = Send(configs, "^[OGW_alice^]^[D5551234^]\nHello\n");
+
+            Assert.Contains("userId: 5", dispatcher.Message(Note(note)));
+        }
+
+        [Fact]
+        public void CodesMayBeWrittenBetweenEscapes()
+        {
+            string note = Send(Configs(), "\x1B[Oalice\x1B]\x1B[D5551234\x1B]\nHello\n");
+
+            Assert.Contains("recipient 1:  |  | 5551234 |", dispatcher.Message(Note(note)));
+            Assert.Equal("Hello\r\n", Body(note));
+        }
+
+        [Theory]
+        [InlineData("Hello\n", "No embedded codes found.")]
+        [InlineData("^[Oalice^]\nHello\n", "No fax address found.")]
+        public void TextWithoutCodesOrAddressesIsSentToException(string text, string outcome)
+        {
+            string note = Send(Configs(), text);
+
+            Assert.StartsWith(work + "exception/", note);
+            Assert.Equal(outcome, Note(note));
+        }
+    }
+}
