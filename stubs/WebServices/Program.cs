@@ -1,6 +1,6 @@
 // Stand-in for the fax server's web services, which are another program and can't be had here.
 // It serves what GatewayAgent and RenderAgent call, on this machine, and does the work on a data
-// folder: see Dispatcher.cs.
+// folder: see Dispatcher.cs and Rendering.cs.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -15,6 +15,7 @@ namespace WebServices
     public sealed class StandIn : IDisposable
     {
         private readonly List<ServiceHost> hosts = new List<ServiceHost>();
+        private readonly OnlinePage onlinePage;
 
         public StandIn(string dataFolder, int port)
         {
@@ -26,14 +27,22 @@ namespace WebServices
             dispatcher.AddServiceEndpoint(typeof(wfDispatcherSoap), new BasicHttpBinding { MaxReceivedMessageSize = 51200000 }, "wfdispatcher.asmx");
             hosts.Add(dispatcher);
 
+            // No base address: the dispatcher's help page holds the root.
+            ServiceHost rendering = new ServiceHost(new Rendering(dataFolder));
+            rendering.AddServiceEndpoint(typeof(wfRendering), new WSHttpBinding(SecurityMode.None, true) { MaxReceivedMessageSize = 25600000 }, new Uri(root, "wfrendering.svc"));
+            rendering.AddServiceEndpoint(typeof(wfRenderingSoap), new BasicHttpBinding(), new Uri(root, "wfrendering.asmx"));
+            hosts.Add(rendering);
+
             foreach (ServiceHost host in hosts)
             {
                 host.Open();
             }
+            onlinePage = new OnlinePage(port);
         }
 
         public void Dispose()
         {
+            onlinePage.Dispose();
             foreach (ServiceHost host in hosts)
             {
                 host.Close();
