@@ -1,10 +1,15 @@
 using System;
+using System.Drawing;
+using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Xml.Serialization;
+using BRIRONIX.Entity.Job;
+using BRIRONIX.Img.Util;
 using log4net.Appender;
 using log4net.Repository.Hierarchy;
+using WebServices;
 using Xunit;
 
 namespace Tests.RenderAgent
@@ -34,10 +39,28 @@ namespace Tests.RenderAgent
         }
 
         [Fact]
-        public void StartWritesAnEmptyJobInProcAndPollsTheOfflineServer()
+        public void StartsOfflineThenRendersTheQueuedMessageJob()
         {
             string jobInProc = ProgramDomain.BaseDirectory + "JobInProc.xml";
             File.Delete(jobInProc);
+            string data = ProgramDomain.BaseDirectory + "rendering/";
+            if (Directory.Exists(data))
+            {
+                Directory.Delete(data, true);
+            }
+            Directory.CreateDirectory(data + "out");
+            // A cover page merged for recipient 17 and a three-page document whose first page goes.
+            File.WriteAllText(data + "17_cp.txt", "Pages: ##PC##");
+            using (Bitmap page = new Bitmap(850, 1100))
+            {
+                page.SetResolution(100, 100);
+                new TiffMgr().JoinTiff(new Image[] { page, page, page }, data + "doc.tif", false);
+            }
+            RenderJob job = new RenderJob { OutputFile = data + "out/", SID = "s1", Properties = "1||##PC##" };
+            job.InputFiles.Add(new RenderDoc { Path = data, Properties = "cp||txt||1" });
+            job.InputFiles.Add(new RenderDoc { Path = data + "doc.tif", AdditionalProperties = "1" });
+            job.Recipients.Add(new RenderRecp { ID = "17", OutputFileName = "m1-17" });
+            Write(data + "job.xml", job);
 
             using (ProgramDomain program = new ProgramDomain("RenderAgent.exe"))
             {
@@ -45,8 +68,8 @@ namespace Tests.RenderAgent
                 service.Start();
                 using (FileStream stream = File.OpenRead(jobInProc))
                 {
-                    global::RenderAgent.CurrentJob job = (global::RenderAgent.CurrentJob)new XmlSerializer(typeof(global::RenderAgent.CurrentJob)).Deserialize(stream);
-                    Assert.Equal(string.Empty, job.JobID);
+                    global::RenderAgent.CurrentJob current = (global::RenderAgent.CurrentJob)new XmlSerializer(typeof(global::RenderAgent.CurrentJob)).Deserialize(stream);
+                    Assert.Equal(string.Empty, current.JobID);
                 }
 
                 // The agent polls every Timer (3) seconds.
@@ -54,8 +77,34 @@ namespace Tests.RenderAgent
                 {
                     Thread.Sleep(100);
                 }
-                service.Stop();
                 Assert.True(service.Logged("Server isn't online"));
+
+                Write(data + "renderjobs/1.xml", new PickAndDropJob { RenderJobID = "9", MessageID = 1, XmlJobFilePath = data + "job.xml" });
+                using (new StandIn(data, 2374))
+                {
+                    for (int i = 0; i < 300 && !File.Exists(data + "renderreports/9/2-status.txt"); i++)
+                    {
+                        Thread.Sleep(100);
+                    }
+                    service.Stop();
+                }
+            }
+
+            Assert.Contains("status: 0", File.ReadAllText(data + "renderreports/9/2-status.txt"));
+            Assert.Contains("pageCount: 3", File.ReadAllText(data + "renderreports/9/1-rendering.txt"));
+            Assert.Equal("Pages: 3", File.ReadAllText(data + "17_cp.txt"));
+            using (Image tiff = Image.FromFile(data + "out/m1-17.tif"))
+            {
+                Assert.Equal(3, tiff.GetFrameCount(FrameDimension.Page));
+            }
+        }
+
+        private static void Write<T>(string path, T value)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            using (FileStream stream = File.Create(path))
+            {
+                new XmlSerializer(typeof(T)).Serialize(stream, value);
             }
         }
     }

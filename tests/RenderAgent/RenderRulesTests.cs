@@ -5,6 +5,8 @@ using System.Drawing.Imaging;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Reflection;
+using System.Runtime.Serialization;
 using System.Security.Cryptography;
 using System.Text;
 using BRIRONIX.BL.UT.Parser;
@@ -90,6 +92,28 @@ namespace Tests.RenderAgent
                 Assert.Equal("<w:t>Pages: 3</w:t>", part.ReadToEnd());
             }
             Assert.True(success);
+        }
+
+        [Fact]
+        public void DocumentPropertiesMarkTheMergedCoverPageAndTheFirstPageToRemove()
+        {
+            object agent = FormatterServices.GetUninitializedObject(typeof(global::RenderAgent.RenderAgent));
+            MethodInfo getInputList = agent.GetType().GetMethod("GetInputList", BindingFlags.NonPublic | BindingFlags.Instance);
+            List<RenderDoc> docs = new List<RenderDoc>
+            {
+                new RenderDoc { Path = "/srv/docs/", Properties = "cp||html||1" },
+                new RenderDoc { Path = "/srv/docs/report.pdf", AdditionalProperties = "1" },
+                new RenderDoc { Path = "/srv/docs/terms.pdf", Properties = "tc||txt||0", AdditionalProperties = "0" },
+            };
+            List<RenderInputFile> files = (List<RenderInputFile>)getInputList.Invoke(agent, new object[] { docs, 5L });
+
+            Assert.Equal(new[] { "/srv/docs/", "/srv/docs/report.pdf", "/srv/docs/terms.pdf" }, files.Select(f => f.InputPath));
+            Assert.Equal(new[] { true, false, true }, files.Select(f => f.IsMerge));
+            Assert.Equal(new[] { "_cp|html", "|", "_tc|txt" }, files.Select(f => f.MergeFileName + "|" + f.MergeFileExt));
+            Assert.Equal(new[] { true, false, false }, files.Select(f => f.HasPCToken));
+            Assert.Equal(new[] { false, true, false }, files.Select(f => f.Remove1stPage));
+            docs[0].Properties = "cp||html";
+            Assert.Throws<TargetInvocationException>(() => getInputList.Invoke(agent, new object[] { docs, 5L }));
         }
 
         private static Bitmap Page(bool marked)
