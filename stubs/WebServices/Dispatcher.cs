@@ -31,7 +31,8 @@ namespace WebServices
     /// <summary>
     /// Both dispatcher services do the same work here. Attachments streamed with UploadAttBegin,
     /// UploadAtt and UploadAttEnd wait until the next SendMessage, whose documents that are not
-    /// merged take them in turn in place of their placeholders.
+    /// merged take them in turn in place of their one-byte placeholders. Mono's WCF has no
+    /// sessions, so uploads are not kept apart per client.
     /// </summary>
     [ServiceBehavior(InstanceContextMode = InstanceContextMode.Single, ConcurrencyMode = ConcurrencyMode.Single, UseSynchronizationContext = false)]
     public class Dispatcher : wfDispatcher, wfDispatcherSoap
@@ -125,7 +126,7 @@ namespace WebServices
             for (int i = 0; i < Count(docNames); i++)
             {
                 byte[] bytes = Item(docBytes, i) as byte[];
-                if (!Item(isMerge, i) && uploaded.Count > 0)
+                if (!Item(isMerge, i) && bytes != null && bytes.Length == 1 && uploaded.Count > 0)
                 {
                     bytes = uploaded.Dequeue();
                 }
@@ -138,7 +139,6 @@ namespace WebServices
                 record.AppendLine(string.Format("document {0}: {1} | path={2} | merge={3} | bytes={4} | file={5}",
                     i + 1, docNames[i], Item(docPaths, i), Item(isMerge, i), bytes == null ? 0 : bytes.Length, file));
             }
-            uploaded.Clear();
 
             File.WriteAllText(Path.Combine(folder, "message.txt"), record.ToString());
             Console.WriteLine("message {0}: user {1}, \"{2}\", {3} recipient(s), {4} document(s)", number, userId, subject, Count(addresses), Count(docNames));

@@ -142,7 +142,8 @@ namespace GatewayAgent.Gateways
 
     /// <summary>
     /// Runs on a thread-pool thread for each event, so several calls can be active at once. This
-    /// includes calls for the same file when one write raises more than one Changed event.
+    /// includes calls for the same file when one write raises more than one Changed event; they
+    /// take the file one at a time.
     /// </summary>
     private void watcher_Changed(object sender, FileSystemEventArgs e)
     {
@@ -159,6 +160,7 @@ namespace GatewayAgent.Gateways
       try
       {
         // A later event for a file that was already moved finds nothing here and returns.
+        lock (watcher)
         if (File.Exists(e.FullPath))
         {
           // Blocks this handler until the writer releases the file, pausing RetryIntervalSec
