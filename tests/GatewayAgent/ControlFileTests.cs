@@ -26,14 +26,7 @@ namespace Tests.GatewayAgent
         /// </summary>
         private static string Send(NameValueCollection configs, string controlFile, params string[] attachments)
         {
-            return Gateway.Run("FileGateway", configs, work =>
-            {
-                foreach (string attachment in attachments)
-                {
-                    File.WriteAllText(work + "inbox/" + attachment, attachment);
-                }
-                File.WriteAllText(work + "inbox/job.ctl", controlFile);
-            });
+            return Gateway.Send("FileGateway", configs, "job.ctl", controlFile, attachments);
         }
 
         private static string Today(string folder)

@@ -23,14 +23,7 @@ namespace Tests.GatewayAgent
         {
             NameValueCollection configs = Settings.For("HPDS", "*.hpds");
             configs["inputFileType"] = "tif";
-            return Gateway.Run("HPDS", configs, work =>
-            {
-                foreach (string image in images)
-                {
-                    File.WriteAllText(work + "inbox/" + image, image);
-                }
-                File.WriteAllText(work + "inbox/job.hpds", header);
-            });
+            return Gateway.Send("HPDS", configs, "job.hpds", header, images);
         }
 
         [Fact]

@@ -27,15 +27,7 @@ namespace Tests.GatewayAgent
         /// </summary>
         private static string Send(NameValueCollection configs, string report, params string[] attachments)
         {
-            return Gateway.Run("Oracle", configs, folder =>
-            {
-                foreach (string attachment in attachments)
-                {
-                    File.WriteAllText(folder + "inbox/" + attachment, attachment);
-                }
-                File.WriteAllText(folder + "inbox/report.txt", report);
-                File.SetLastWriteTime(folder + "inbox/report.txt", DateTime.Now.AddMinutes(-1));
-            });
+            return Gateway.Send("Oracle", configs, "report.txt", report, attachments);
         }
 
         [Fact]

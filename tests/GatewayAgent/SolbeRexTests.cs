@@ -36,7 +36,7 @@ namespace Tests.GatewayAgent
         /// </summary>
         private static string Send(NameValueCollection configs, string text)
         {
-            return Gateway.Run("SolbeRex", configs, folder => File.WriteAllText(folder + "inbox/letter.txt", text));
+            return Gateway.Send("SolbeRex", configs, "letter.txt", text);
         }
 
         /// <summary>

@@ -77,6 +77,24 @@ namespace Tests.GatewayAgent
         }
 
         /// <summary>
+        /// Runs the gateway on configs with the attachments (each holding its own name) and then
+        /// the input dropped in its inbox. The input's write time is set back a minute, which
+        /// raises the attribute change that some watchers wait for.
+        /// </summary>
+        public static string Send(string name, NameValueCollection configs, string input, string text, params string[] attachments)
+        {
+            return Run(name, configs, work =>
+            {
+                foreach (string attachment in attachments)
+                {
+                    File.WriteAllText(work + "inbox/" + attachment, attachment);
+                }
+                File.WriteAllText(work + "inbox/" + input, text);
+                File.SetLastWriteTime(work + "inbox/" + input, DateTime.Now.AddMinutes(-1));
+            });
+        }
+
+        /// <summary>
         /// Starts the gateway on configs, lets drop put the input in its work folder, and gives
         /// the path of the first note that the job leaves there.
         /// </summary>

@@ -8,7 +8,6 @@ using System.Security.Cryptography.X509Certificates;
 
 using log4net;
 
-
 namespace GatewayAgent.Processors {
     public static class FXControlFile {
 
