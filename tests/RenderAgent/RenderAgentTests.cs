@@ -99,6 +99,25 @@ namespace Tests.RenderAgent
             }
         }
 
+        [Fact]
+        public void LogsAChangeOfItsConfigFile()
+        {
+            string config = ProgramDomain.BaseDirectory + "RenderAgent.exe.config";
+            using (ProgramDomain program = new ProgramDomain("RenderAgent.exe"))
+            {
+                Service service = program.Create<Service>();
+                service.Start();
+                // Written in place, as the README says: a replacement through a rename raises no event.
+                File.WriteAllText(config, File.ReadAllText(config));
+                for (int i = 0; i < 100 && !service.Logged("config file change detected"); i++)
+                {
+                    Thread.Sleep(100);
+                }
+                service.Stop();
+                Assert.True(service.Logged("config file change detected"));
+            }
+        }
+
         private static void Write<T>(string path, T value)
         {
             Directory.CreateDirectory(Path.GetDirectoryName(path));

@@ -90,7 +90,7 @@ namespace RenderAgent
                 // Only LastWrite on the application config file triggers a reload. One save can
                 // raise several events, so LoadRenderConfig may run more than once.
                 this.watcher.NotifyFilter = NotifyFilters.LastWrite;
-                this.watcher.Filter = "*renderagent.exe.config";
+                this.watcher.Filter = "*RenderAgent.exe.config";
                 this.watcher.Changed += new FileSystemEventHandler(watcher_Changed);
 
                 this.qTimer = new System.Timers.Timer();
@@ -126,6 +126,7 @@ namespace RenderAgent
         {
             log.Info("config file change detected");
             Console.WriteLine("config file change detected");
+            ConfigurationManager.RefreshSection("appSettings");
             LoadRenderConfig();
         }
 
