@@ -32,8 +32,15 @@ namespace Tests.RenderAgent
                 agent.Stop();
             }
 
+            /// <summary>
+            /// Whether message is logged, waiting up to 10 seconds for it.
+            /// </summary>
             public bool Logged(string message)
             {
+                for (int i = 0; i < 100 && !log.GetEvents().Any(e => e.RenderedMessage == message); i++)
+                {
+                    Thread.Sleep(100);
+                }
                 return log.GetEvents().Any(e => e.RenderedMessage == message);
             }
         }
@@ -73,10 +80,6 @@ namespace Tests.RenderAgent
                 }
 
                 // The agent polls every Timer (3) seconds.
-                for (int i = 0; i < 100 && !service.Logged("Server isn't online"); i++)
-                {
-                    Thread.Sleep(100);
-                }
                 Assert.True(service.Logged("Server isn't online"));
 
                 Write(data + "renderjobs/1.xml", new PickAndDropJob { RenderJobID = "9", MessageID = 1, XmlJobFilePath = data + "job.xml" });
@@ -109,12 +112,8 @@ namespace Tests.RenderAgent
                 service.Start();
                 // Written in place, as the README says: a replacement through a rename raises no event.
                 File.WriteAllText(config, File.ReadAllText(config));
-                for (int i = 0; i < 100 && !service.Logged("config file change detected"); i++)
-                {
-                    Thread.Sleep(100);
-                }
-                service.Stop();
                 Assert.True(service.Logged("config file change detected"));
+                service.Stop();
             }
         }
 
