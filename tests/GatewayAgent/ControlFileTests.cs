@@ -123,5 +123,22 @@ namespace Tests.GatewayAgent
             Assert.Contains("Sales: North", message);
             Assert.Contains("recipient 1:  Desk: 3 |", message);
         }
+
+        /// <summary>
+        /// Neither a file that is deleted while the watcher waits for it nor an older file of the
+        /// same name in temp is taken for the control file dropped after it.
+        /// </summary>
+        [Fact]
+        public void OnlyTheControlFileDroppedIsSent()
+        {
+            string note = Gateway.Run("FileGateway", Settings.For("ControlFile", "*.ctl"), work =>
+            {
+                Gateway.LeaveInTemp(work, "job.ctl", "userName: bob\nrecipientAddress: 5551234\nfilename: a.pdf\n");
+                Gateway.DropAndDelete(work, "gone.ctl");
+                Gateway.Drop(work, "job.ctl", "userName: alice\nrecipientAddress: 5551234\nfilename: a.pdf\n", "a.pdf");
+            });
+
+            Assert.Contains("userId: 5", dispatcher.Message(Gateway.Note(note)));
+        }
     }
 }

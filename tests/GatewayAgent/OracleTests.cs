@@ -100,5 +100,22 @@ namespace Tests.GatewayAgent
             Assert.Contains("document 1: MEMO | path= | merge=True | bytes=0", message);
             Assert.Contains("document 2: A.PDF | path= | merge=False | bytes=5", message);
         }
+
+        /// <summary>
+        /// Neither a file that is deleted while the watcher waits for it nor an older file of the
+        /// same name in temp is taken for the report dropped after it.
+        /// </summary>
+        [Fact]
+        public void OnlyTheReportDroppedIsSent()
+        {
+            string note = Gateway.Run("Oracle", Settings.For("Oracle", "*.txt"), work =>
+            {
+                Gateway.LeaveInTemp(work, "report.txt", "{{USERID bob}}\n{{FAX 5551234}}\n{{ATTACH a.pdf}}\n");
+                Gateway.DropAndDelete(work, "gone.txt");
+                Gateway.Drop(work, "report.txt", "{{USERID alice}}\n{{FAX 5551234}}\n{{ATTACH a.pdf}}\n", "A.PDF");
+            });
+
+            Assert.Contains("userId: 5", dispatcher.Message(Gateway.Note(note)));
+        }
     }
 }

@@ -49,5 +49,25 @@ namespace Tests.GatewayAgent
             Assert.Equal("b.dat", Encoding.ASCII.GetString(dispatcher.Document(Gateway.Note(note), "2-b.dat.PCL")));
             Assert.True(File.Exists(Path.GetDirectoryName(note) + "/a.dat.TXT"));
         }
+
+        [Fact]
+        public void AnOlderFileOfTheSameNameInTempIsNotSentInPlaceOfTheNew()
+        {
+            NameValueCollection configs = Settings.For("SAP", "*.sap");
+            configs["inputFileType"] = "TXT";
+            configs["inboxImagesDirectory"] = "work\\SAP\\images";
+            configs["ignoreFileType"] = "PDF";
+            string drop = ProgramDomain.BaseDirectory + "sapdrop/";
+            Directory.CreateDirectory(drop);
+            File.WriteAllText(drop + "e.dat", "e.dat");
+
+            string note = Gateway.Run("SAP", configs, work =>
+            {
+                Gateway.LeaveInTemp(work, "job.sap", "USERINFO:bob\nADDRESS:5551234\nFILELIST:" + drop + "e.dat,ASCII,0\n");
+                File.WriteAllText(work + "inbox/job.sap", "USERINFO:alice\nADDRESS:5551234\nFILELIST:" + drop + "e.dat,ASCII,0\n");
+            });
+
+            Assert.Contains("userId: 5", dispatcher.Message(Gateway.Note(note)));
+        }
     }
 }

@@ -120,5 +120,22 @@ namespace Tests.GatewayAgent
             Assert.StartsWith(work + "exception/", note);
             Assert.Equal(outcome, Gateway.Note(note));
         }
+
+        /// <summary>
+        /// Neither a file that is deleted while the watcher waits for it nor an older file of the
+        /// same name in temp is taken for the text dropped after it.
+        /// </summary>
+        [Fact]
+        public void OnlyTheTextDroppedIsSent()
+        {
+            string note = Gateway.Run("SolbeRex", Configs(), work =>
+            {
+                Gateway.LeaveInTemp(work, "letter.txt", "^[Obob^]^[D5551234^]\nHello\n");
+                Gateway.DropAndDelete(work, "gone.txt");
+                Gateway.Drop(work, "letter.txt", "^[Oalice^]^[D5551234^]\nHello\n");
+            });
+
+            Assert.Contains("userId: 5", dispatcher.Message(Gateway.Note(note)));
+        }
     }
 }

@@ -83,15 +83,54 @@ namespace Tests.GatewayAgent
         /// </summary>
         public static string Send(string name, NameValueCollection configs, string input, string text, params string[] attachments)
         {
-            return Run(name, configs, work =>
+            return Run(name, configs, work => Drop(work, input, text, attachments));
+        }
+
+        /// <summary>
+        /// Drops the attachments (each holding its own name) and then the input in the inbox of
+        /// the work folder, as Send does.
+        /// </summary>
+        public static void Drop(string work, string input, string text, params string[] attachments)
+        {
+            foreach (string attachment in attachments)
             {
-                foreach (string attachment in attachments)
-                {
-                    File.WriteAllText(work + "inbox/" + attachment, attachment);
-                }
-                File.WriteAllText(work + "inbox/" + input, text);
-                File.SetLastWriteTime(work + "inbox/" + input, DateTime.Now.AddMinutes(-1));
-            });
+                File.WriteAllText(work + "inbox/" + attachment, attachment);
+            }
+            File.WriteAllText(work + "inbox/" + input, text);
+            File.SetLastWriteTime(work + "inbox/" + input, DateTime.Now.AddMinutes(-1));
+        }
+
+        /// <summary>
+        /// Leaves in the temp folder, under each name that a file called name moved there within
+        /// the next minute can take, an older file that holds text.
+        /// </summary>
+        public static void LeaveInTemp(string work, string name, string text)
+        {
+            Directory.CreateDirectory(work + "temp");
+            File.WriteAllText(work + "temp/" + name, text);
+            for (int second = 0; second < 60; second++)
+            {
+                string stamp = DateTime.Now.AddSeconds(second).ToString("yyyyMMdd.HHmmsszz");
+                File.WriteAllText(work + "temp/" + stamp + name, text);
+                File.WriteAllText(work + "temp/" + stamp + "_" + name, text);
+            }
+        }
+
+        /// <summary>
+        /// Writes a file called name in the inbox and holds it open for two seconds, so that the
+        /// watcher waits for it, then deletes it as soon as it is closed.
+        /// </summary>
+        public static void DropAndDelete(string work, string name)
+        {
+            string path = work + "inbox/" + name;
+            using (FileStream held = new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.None))
+            {
+                held.WriteByte(32);
+                held.Flush();
+                File.SetLastWriteTime(path, DateTime.Now.AddMinutes(-1));
+                Thread.Sleep(2000);
+            }
+            File.Delete(path);
         }
 
         /// <summary>

@@ -23,7 +23,7 @@ namespace Tests.GatewayAgent
             this.dispatcher = dispatcher;
         }
 
-        private static string Relay(string xst, string replacements)
+        private static NameValueCollection XeroxFileConfigs(string replacements)
         {
             NameValueCollection configs = Settings.For("XeroxFile", "*.ctl");
             configs["defaultUsername"] = "bob";
@@ -31,7 +31,12 @@ namespace Tests.GatewayAgent
             configs["processDirectory"] = "work\\XeroxFile\\processing";
             configs["processedDirectory"] = "work\\XeroxFile\\processed";
             configs["replacements"] = replacements;
-            return Gateway.Run("XeroxFile", configs, work =>
+            return configs;
+        }
+
+        private static string Relay(string xst, string replacements)
+        {
+            return Gateway.Run("XeroxFile", XeroxFileConfigs(replacements), work =>
             {
                 string scan = ProgramDomain.BaseDirectory + "scan1/";
                 Directory.CreateDirectory(scan);
@@ -66,12 +71,31 @@ namespace Tests.GatewayAgent
             Assert.Contains("userId: 7", dispatcher.Message(Gateway.Note(note)));
         }
 
-        private static string SendXst(string user)
+        [Fact]
+        public void AnOlderControlFileOfTheSameNameInTempIsNotSentInPlaceOfTheNew()
+        {
+            string note = Gateway.Run("XeroxFile", XeroxFileConfigs("userName|string UserName"), work =>
+            {
+                Gateway.LeaveInTemp(work, "job.ctl", "userName: bob\nrecipientAddress: 5551234\nfilename: a.pdf\n");
+                Gateway.Drop(work, "job.ctl", "userName: alice\nrecipientAddress: 5551234\nfilename: a.pdf\n", "a.pdf");
+            });
+
+            Assert.Contains("userId: 5", dispatcher.Message(Gateway.Note(note)));
+        }
+
+        /// <summary>
+        /// Sends scan1.xst of user, after an older one of olderUser, if given, was left in temp.
+        /// </summary>
+        private static string SendXst(string user, string olderUser = null)
         {
             NameValueCollection configs = Settings.For("XeroxXST", "*.xst");
             configs["inputFileType"] = "tif";
             return Gateway.Run("XeroxXST", configs, work =>
             {
+                if (olderUser != null)
+                {
+                    Gateway.LeaveInTemp(work, "scan1.xst", Xst.Replace("{user}", olderUser));
+                }
                 File.WriteAllText(work + "inbox/scan1.tif", "scan1");
                 File.WriteAllText(work + "inbox/scan2.tif", "scan2");
                 File.WriteAllText(work + "inbox/scan1.xst", Xst.Replace("{user}", user));
@@ -101,6 +125,14 @@ namespace Tests.GatewayAgent
 
             Assert.Contains("/XeroxXST/unauthorized/", note.Replace('\\', '/'));
             Assert.Equal("Invalid user name. User authorization failed.", Gateway.Note(note));
+        }
+
+        [Fact]
+        public void AnOlderXstOfTheSameNameInTempIsNotSentInPlaceOfTheNew()
+        {
+            string note = SendXst("alice", "bob");
+
+            Assert.Contains("userId: 5", dispatcher.Message(Gateway.Note(note)));
         }
     }
 }

@@ -71,7 +71,7 @@ namespace GatewayAgent.Gateways
     /// <summary>
     /// The is working
     /// </summary>
-    private bool _isWorking = false;
+    private int _isWorking = 0;
 
     /// <summary>
     /// Initializes a new instance of the <see cref="FileGateway" /> class.
@@ -151,12 +151,12 @@ namespace GatewayAgent.Gateways
       log.Info("Changed type: " + e.ChangeType);
       log.Info("File name: " + e.Name);
       log.Info("Full path: " + e.FullPath);
-      // While this is set, the timer sweep skips its pass.
-      _isWorking = true;
-      // The prefix is the date, the 12-hour time to the second and the UTC offset hours. Two files
+      // While any handler is at work, the timer sweep skips its pass.
+      Interlocked.Increment(ref _isWorking);
+      // The prefix is the date, the 24-hour time to the second and the UTC offset hours. Two files
       // handled in the same second get the same prefix, and MoveFile's suffix then settles the
       // name clash.
-      string guid = DateTime.Now.ToString("yyyyMMdd.hhmmsszz");
+      string guid = DateTime.Now.ToString("yyyyMMdd.HHmmsszz");
       try
       {
         // A later event for a file that was already moved finds nothing here and returns.
@@ -172,18 +172,21 @@ namespace GatewayAgent.Gateways
 
           // Moving the file out of the inbox before processing keeps later events and the sweep
           // from picking it up again.
-          MoveFile(e.FullPath, _configs.TemporaryDirectory + guid + e.Name);
+          string tempFile = MoveFile(e.FullPath, _configs.TemporaryDirectory + guid + e.Name);
           log.Debug("File " + e.Name + " moved to temp folder");
 
           // Processing runs on its own task so the handler returns promptly. The continuation runs
-          // whether the task completed or faulted, so the "processed" entry does not mean success.
+          // whether the task completed or faulted, and logs the fault in place of "processed".
           Task.Factory.StartNew(() =>
           {
-            ProcessCtrlFile(_configs.TemporaryDirectory + guid + e.Name);
+            ProcessCtrlFile(tempFile);
           }).ContinueWith(
                 delegate(Task d)
                 {
-                  log.InfoFormat("[CF-IN]: [{0}] processed", e.Name);
+                  if (d.IsFaulted)
+                    log.Error(d.Exception);
+                  else
+                    log.InfoFormat("[CF-IN]: [{0}] processed", e.Name);
                 });
 
           // Logged as soon as the task is queued, before processing has finished.
@@ -195,7 +198,7 @@ namespace GatewayAgent.Gateways
         log.Error(ex);
         EventLog.WriteEntry("FileGateway", "Watch Error " + ex.Message, EventLogEntryType.Error, 86);
       }
-      _isWorking = false;
+      Interlocked.Decrement(ref _isWorking);
     }
 
     private void ProcessCtrlFile(string fullPath)
@@ -208,9 +211,13 @@ namespace GatewayAgent.Gateways
     /// </summary>
     public void StopWatcher()
     {
-      // Stops new events and sweeps only; tasks that have already started keep running.
+      // Stops new events and sweeps only; tasks that have already started keep running. The lock
+      // waits for a sweep in progress, which restarts the timer at its end.
       watcher.EnableRaisingEvents = false;
-      timer.Enabled = false;
+      lock (timer)
+      {
+        timer.Enabled = false;
+      }
       log.Info("Monitor stopped");
     }
 
@@ -238,7 +245,7 @@ namespace GatewayAgent.Gateways
     {
       // Stopping first keeps a long sweep from overlapping the next tick.
       this.timer.Stop();
-      if (_isWorking == false)
+      if (_isWorking == 0)
       {
         if (string.IsNullOrEmpty(_configs.ProcessFileMask))
         {
@@ -249,7 +256,7 @@ namespace GatewayAgent.Gateways
           DirectoryInfo dir = new DirectoryInfo(this._inboxDir);
           foreach (FileInfo file in dir.GetFiles(_configs.ProcessFileMask, SearchOption.TopDirectoryOnly))
           {
-            string guid = DateTime.Now.ToString("yyyyMMdd.hhmmsszz");
+            string guid = DateTime.Now.ToString("yyyyMMdd.HHmmsszz");
             // This is negative for files written in the past. With BackUpProcessorIntervalMin at
             // 10, a file last written 12 minutes ago gives -12, which is below -10, so it is
             // toggled. A file written 5 minutes ago gives -5 and is left alone.
@@ -448,7 +455,7 @@ namespace GatewayAgent.Gateways
           // File.Move throw.
           string nfilename = Path.GetFileNameWithoutExtension(to);
           nfilename = string.Format("{0}-{1}", nfilename, DateTime.Now.ToString("yyyyMMddHHmmss"));
-          to = to.Replace(Path.GetFileNameWithoutExtension(to), nfilename);
+          to = Path.Combine(Path.GetDirectoryName(to), nfilename + Path.GetExtension(to));
         }
         File.Move(from, to);
       }
@@ -462,8 +469,8 @@ namespace GatewayAgent.Gateways
     /// <returns></returns>
     private bool IsFileReady(String path)
     {
-      // Only IOException counts as "not ready"; other failures, such as denied access, reach the
-      // caller's catch.
+      // Only IOException counts as "not ready"; other failures, such as denied access or a file
+      // that is gone, reach the caller's catch.
       bool retValue = true;
       // If the file can be opened for exclusive access it means that the file
       // is no longer locked by another process.
@@ -473,6 +480,10 @@ namespace GatewayAgent.Gateways
         {
           sr.Peek();
         }
+      }
+      catch (FileNotFoundException)
+      {
+        throw;
       }
       catch (IOException)
       {
@@ -490,6 +501,8 @@ namespace GatewayAgent.Gateways
       if (disposing && (components != null))
       {
         components.Dispose();
+        watcher.Dispose();
+        timer.Dispose();
       }
       base.Dispose(disposing);
     }

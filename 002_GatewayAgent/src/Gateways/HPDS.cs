@@ -148,7 +148,7 @@ namespace GatewayAgent.Gateways
       log.Info("Changed type: " + e.ChangeType);
       log.Info("file name: " + e.Name);
       log.Info("full path: " + e.FullPath);
-      string guid = DateTime.Now.ToString("yyyyMMdd.hhmmsszz");
+      string guid = DateTime.Now.ToString("yyyyMMdd.HHmmsszz");
       try
       {
         if (File.Exists(e.FullPath))
@@ -160,19 +160,21 @@ namespace GatewayAgent.Gateways
             Thread.Sleep(new TimeSpan(0, 0, _configs.RetryIntervalSec));
           }
 
-          MoveFile(e.FullPath, _configs.TemporaryDirectory + guid + e.Name);
+          string tempFile = MoveFile(e.FullPath, _configs.TemporaryDirectory + guid + e.Name);
           log.Debug("File " + e.Name + " moved to temp folder");
 
-          // The continuation runs whether GWHPDS completed or faulted, so the "processed" entry
-          // does not mean success.
+          // The continuation runs whether GWHPDS completed or faulted, and logs the fault in place
+          // of "processed".
           Task.Factory.StartNew(() =>
           {
-            ProcessHPDS(_configs.TemporaryDirectory + guid + e.Name);
+            ProcessHPDS(tempFile);
           }).ContinueWith(
                 delegate(Task d)
                 {
-                  
-                  log.InfoFormat("[HPDS-IN]: [{0}] processed.", e.Name);
+                  if (d.IsFaulted)
+                    log.Error(d.Exception);
+                  else
+                    log.InfoFormat("[HPDS-IN]: [{0}] processed.", e.Name);
                 });
 
           log.Info("Parsing complete");
@@ -195,7 +197,11 @@ namespace GatewayAgent.Gateways
     public void StopWatcher()
     {
       watcher.EnableRaisingEvents = false;
-      timer.Enabled = false;
+      // The lock waits for a sweep in progress, which restarts the timer at its end.
+      lock (timer)
+      {
+        timer.Enabled = false;
+      }
       log.Info("HPDS Monitor stopped");
     }
 
@@ -335,18 +341,18 @@ namespace GatewayAgent.Gateways
         // delays the rest.
         foreach (FileInfo file in dir.GetFiles(_configs.ProcessFileMask, SearchOption.TopDirectoryOnly))
         {
-          // The prefix is the date, the 12-hour time to the second and the UTC offset hours. Files
+          // The prefix is the date, the 24-hour time to the second and the UTC offset hours. Files
           // moved within the same second share it, and MoveFile's suffix settles the clash.
-          string guid = DateTime.Now.ToString("yyyyMMdd.hhmmsszz");
+          string guid = DateTime.Now.ToString("yyyyMMdd.HHmmsszz");
           if (file.Exists)
           {
             // No readiness check is made here: a file still being written is moved as soon as the
             // sweep reaches it, or the move throws.
-            FileGateway.MoveFile(file.FullName, _configs.TemporaryDirectory + guid + file.Name);
+            string tempFile = FileGateway.MoveFile(file.FullName, _configs.TemporaryDirectory + guid + file.Name);
             log.DebugFormat("[TP]File {0} moved to temp", file.Name);
             // Processing runs synchronously. An exception from the move or from GWHPDS ends this
             // sweep, and the remaining files wait for the next tick.
-            FXHpds.GWHPDS(_configs.TemporaryDirectory + guid + file.Name, this._configs);
+            FXHpds.GWHPDS(tempFile, this._configs);
             log.InfoFormat("[TP]File {0} processed", file.Name);
           }
         }
@@ -374,7 +380,7 @@ namespace GatewayAgent.Gateways
         DirectoryInfo dir = new DirectoryInfo(this._inboxDir);
         foreach (FileInfo file in dir.GetFiles(_configs.ProcessFileMask, SearchOption.TopDirectoryOnly))
         {
-          string guid = DateTime.Now.ToString("yyyyMMdd.hhmmsszz");
+          string guid = DateTime.Now.ToString("yyyyMMdd.HHmmsszz");
           TimeSpan fileAge = file.LastWriteTime.Subtract(DateTime.Now);
           if (fileAge.TotalMinutes < (-this._configs.BackUpProcessorIntervalMin))
           {
@@ -455,7 +461,7 @@ namespace GatewayAgent.Gateways
           // File.Move throw.
           string nfilename = Path.GetFileNameWithoutExtension(to);
           nfilename = string.Format("{0}-{1}", nfilename, DateTime.Now.ToString("yyyyMMddHHmmss"));
-          to = to.Replace(Path.GetFileNameWithoutExtension(to), nfilename);
+          to = Path.Combine(Path.GetDirectoryName(to), nfilename + Path.GetExtension(to));
         }
         File.Move(from, to);
       }
@@ -469,7 +475,8 @@ namespace GatewayAgent.Gateways
     /// <returns></returns>
     private bool IsFileReady(String path)
     {
-      // Only IOException counts as "not ready"; other failures reach the caller's catch.
+      // Only IOException counts as "not ready"; other failures, such as a file that is gone,
+      // reach the caller's catch.
       bool retValue = true;
       // If the file can be opened for exclusive access it means that the file
       // is no longer locked by another process.
@@ -479,6 +486,10 @@ namespace GatewayAgent.Gateways
         {
           sr.Peek();
         }
+      }
+      catch (FileNotFoundException)
+      {
+        throw;
       }
       catch (IOException ex)
       {
@@ -497,6 +508,8 @@ namespace GatewayAgent.Gateways
       if (disposing && (components != null))
       {
         components.Dispose();
+        watcher.Dispose();
+        timer.Dispose();
       }
       base.Dispose(disposing);
     }

@@ -109,25 +109,26 @@ namespace GatewayAgent.Gateways
             log.Info("file name: " + e.Name);
             log.Info("full path: " + e.FullPath);
 
-            // Prefix for the moved file's name. hh is the 12-hour clock and zz the UTC offset, so
-            // 14:05:09 at offset +01 ends in .020509+01. Two files with the same name in the same
-            // second, or twelve hours apart on one day, get the same target, and MoveFile then
-            // adds a time stamp.
-            string guid = DateTime.Now.ToString("yyyyMMdd.hhmmsszz");
+            // Prefix for the moved file's name. HH is the 24-hour clock and zz the UTC offset, so
+            // 14:05:09 at offset +01 ends in .140509+01. Two files with the same name in the same
+            // second get the same target, and MoveFile then adds a time stamp.
+            string guid = DateTime.Now.ToString("yyyyMMdd.HHmmsszz");
 
             try
             {
-                // Check that the file exists 
+                // Check that the file exists. Events for one file wait here one at a time, so a
+                // later event finds the file already moved.
+                lock (watcher)
                 if (System.IO.File.Exists(e.FullPath))
                 {
                     // Polls every 300 ms, with no upper limit, until the file can be opened for
                     // reading. This handler does not return until then.
                     while (!IsFileReady(e.FullPath)) { System.Threading.Thread.Sleep(300); }
                     //Move the file to the temporary
-                    MoveFile(e.FullPath, _configs.TemporaryDirectory + guid + e.Name);
+                    string tempFile = MoveFile(e.FullPath, _configs.TemporaryDirectory + guid + e.Name);
                     log.Debug("File " + e.Name + " moved to temp folder");
                     //Process the file
-                    FXOracle.GWOracleFile(_configs.TemporaryDirectory + guid + e.Name, _configs);
+                    FXOracle.GWOracleFile(tempFile, _configs);
                     log.Info("Parsing complete");
                 }
             }
@@ -299,7 +300,7 @@ namespace GatewayAgent.Gateways
                     // Example: if temp\a.txt exists, the target becomes temp\a-yyyyMMddHHmmss.txt,
                     // using the current time to the second.
                     filename = String.Format("{0}-{1}", filename, DateTime.Now.ToString("yyyyMMddHHmmss"));
-                    to = to.Replace(Path.GetFileNameWithoutExtension(to), filename);
+                    to = Path.Combine(Path.GetDirectoryName(to), filename + Path.GetExtension(to));
                 }
                 File.Move(from, to);
             }
@@ -308,8 +309,8 @@ namespace GatewayAgent.Gateways
 
         /// <summary>
         /// True when the file can be opened for reading. An IOException, such as a sharing
-        /// violation while the writer still holds the file, means not ready. Other exceptions reach
-        /// the caller.
+        /// violation while the writer still holds the file, means not ready. Other exceptions, such
+        /// as a file that is gone, reach the caller.
         /// </summary>
         private bool IsFileReady(String path)
         {
@@ -317,6 +318,10 @@ namespace GatewayAgent.Gateways
             try
             {
                 using (StreamReader sr = new StreamReader(path)) { sr.Peek(); }
+            }
+            catch (FileNotFoundException)
+            {
+                throw;
             }
             catch (IOException ex)
             {
@@ -343,6 +348,8 @@ namespace GatewayAgent.Gateways
                 {
                     components.Dispose();
                 }
+                watcher.Dispose();
+                timer.Dispose();
             }
             base.Dispose(disposing);
         }

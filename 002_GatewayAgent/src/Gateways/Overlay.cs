@@ -103,12 +103,14 @@ namespace GatewayAgent.Gateways
             log.Info("File name: " + e.Name);
             log.Info("Full path: " + e.FullPath);
 
-            // Same stamp as in the other gateway: 12-hour hh, UTC offset zz, one-second
+            // Same stamp as in the other gateway: 24-hour HH, UTC offset zz, one-second
             // resolution.
-            string guid = DateTime.Now.ToString("yyyyMMdd.hhmmsszz");
+            string guid = DateTime.Now.ToString("yyyyMMdd.HHmmsszz");
             try
             {
-                // Check that the file exists 
+                // Check that the file exists. Events for one file wait here one at a time, so a
+                // later event finds the file already moved.
+                lock (watcher)
                 if (System.IO.File.Exists(e.FullPath))
                 {
 
@@ -116,19 +118,22 @@ namespace GatewayAgent.Gateways
                     // of 0 makes this a tight loop.
                     while (!IsFileReady(e.FullPath)) { System.Threading.Thread.Sleep(new System.TimeSpan(0, 0, this._configs.RetryIntervalSec)); }
                     //Move the file to the temporary
-                    MoveFile(e.FullPath, _configs.TemporaryDirectory + guid + e.Name);
+                    string tempFile = MoveFile(e.FullPath, _configs.TemporaryDirectory + guid + e.Name);
                     log.Debug("File " + e.Name + " moved to temp folder");
                     //Process the file
                     System.Threading.Tasks.Task.Factory.StartNew(() =>
                     {
                         // Runs on a thread-pool task, so the handler returns without waiting for
                         // processing to finish.
-                        ProcessOverlay(_configs.TemporaryDirectory + guid + e.Name);
+                        ProcessOverlay(tempFile);
                     }).ContinueWith(t => 
                     {
-                        // ContinueWith without options also runs after a fault, so this line is
-                        // logged whether or not processing threw.
-                        log.InfoFormat("[OvLay-IN]: [{0}] processed", e.Name);
+                        // ContinueWith without options also runs after a fault, which is logged in
+                        // place of "processed".
+                        if (t.IsFaulted)
+                            log.Error(t.Exception);
+                        else
+                            log.InfoFormat("[OvLay-IN]: [{0}] processed", e.Name);
                     });
                     // Logged as soon as the task is queued, before processing ends.
                     log.Info("parsing complete");
@@ -161,7 +166,7 @@ namespace GatewayAgent.Gateways
                 FileInfo[] Files = d.GetFiles(_configs.ProcessFileMask, SearchOption.TopDirectoryOnly);
                 foreach (FileInfo _file in Files)
                 {
-                    string guid = DateTime.Now.ToString("yyyyMMdd.hhmmsszz");
+                    string guid = DateTime.Now.ToString("yyyyMMdd.HHmmsszz");
 
                     // Negative for files written in the past. With backupProcessorIntervalMin set
                     // to 10, a file last written 12 minutes ago gives -12 < -10 and is moved. One
@@ -353,7 +358,7 @@ namespace GatewayAgent.Gateways
                     // Example: if temp\a.txt exists, the target becomes temp\a-yyyyMMddHHmmss.txt,
                     // using the current time to the second.
                     filename = String.Format("{0}-{1}", filename, DateTime.Now.ToString("yyyyMMddHHmmss"));
-                    to = to.Replace(Path.GetFileNameWithoutExtension(to), filename);
+                    to = Path.Combine(Path.GetDirectoryName(to), filename + Path.GetExtension(to));
                 }
                 if (!Directory.Exists(Path.GetDirectoryName(to)))
                 {
@@ -366,8 +371,8 @@ namespace GatewayAgent.Gateways
         }
 
         /// <summary>
-        /// An IOException, such as a sharing violation, means not ready. Other exceptions reach the
-        /// caller.
+        /// An IOException, such as a sharing violation, means not ready. Other exceptions, such as a
+        /// file that is gone, reach the caller.
         /// </summary>
         private bool IsFileReady(String path)
         {
@@ -375,6 +380,10 @@ namespace GatewayAgent.Gateways
             try
             {
                 using (StreamReader sr = new StreamReader(path)) { sr.Peek(); }
+            }
+            catch (FileNotFoundException)
+            {
+                throw;
             }
             catch (IOException)
             {
@@ -428,6 +437,8 @@ namespace GatewayAgent.Gateways
                 {
                     components.Dispose();
                 }
+                watcher.Dispose();
+                timer.Dispose();
             }
             base.Dispose(disposing);
         }

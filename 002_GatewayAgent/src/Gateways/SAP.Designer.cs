@@ -9,6 +9,8 @@ namespace GatewayAgent.Gateways
             if (disposing && (components != null))
             {
                 components.Dispose();
+                watcher.Dispose();
+                timer.Dispose();
             }
             base.Dispose(disposing);
         }

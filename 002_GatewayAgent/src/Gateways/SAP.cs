@@ -91,7 +91,11 @@ namespace GatewayAgent.Gateways
         public void StopWatcher()
         {
             watcher.EnableRaisingEvents = false;
-            timer.Enabled = false;
+            // The lock waits for a poll in progress, which restarts the timer at its end.
+            lock (timer)
+            {
+                timer.Enabled = false;
+            }
             log.Info("SAP Monitor stopped");
         }
 
@@ -102,10 +106,9 @@ namespace GatewayAgent.Gateways
             log.Info("file name: " + e.Name);
             log.Info("full path: " + e.FullPath);
 
-            // hh is the 12-hour clock and zz the UTC offset in hours, so 02:05:09 and 14:05:09 on
-            // the same day give the same prefix. MoveFile's rename covers a target name that
-            // already exists.
-            string guid = DateTime.Now.ToString("yyyyMMdd.hhmmsszz");
+            // HH is the 24-hour clock and zz the UTC offset in hours. MoveFile's rename covers a
+            // target name that already exists.
+            string guid = DateTime.Now.ToString("yyyyMMdd.HHmmsszz");
 
             try
             {
@@ -116,17 +119,20 @@ namespace GatewayAgent.Gateways
                     while (!IsFileReady(e.FullPath)) { System.Threading.Thread.Sleep(new TimeSpan(0, 0, _configs.RetryIntervalSec)); };
                     // TemporaryDirectory ends in a backslash, so plain concatenation gives
                     // temp\<stamp><name>, with no separator between stamp and name.
-                    MoveFile(e.FullPath, _configs.TemporaryDirectory + guid + e.Name);
+                    string tempFile = MoveFile(e.FullPath, _configs.TemporaryDirectory + guid + e.Name);
                     log.Debug("File " + e.Name + " moved to temp folder");
 
-                    // ContinueWith without options also runs after a fault, so the "processed"
-                    // line does not mean ProcessSAP succeeded.
+                    // ContinueWith without options also runs after a fault, which is logged in
+                    // place of the "processed" line.
                     Task.Factory.StartNew(() =>
                     {
-                        ProcessSAP(_configs.TemporaryDirectory + guid + e.Name);
+                        ProcessSAP(tempFile);
                     }).ContinueWith((d) =>
                     {
-                        log.InfoFormat("[SAP-IN]: [{0}] processed.", e.Name);
+                        if (d.IsFaulted)
+                            log.Error(d.Exception);
+                        else
+                            log.InfoFormat("[SAP-IN]: [{0}] processed.", e.Name);
                     });
 
                     // Logged as soon as the task is queued, not when processing ends.
@@ -175,15 +181,15 @@ namespace GatewayAgent.Gateways
                 {
                     Console.WriteLine("processing file: {0}", file.Name);
 
-                    string guid = DateTime.Now.ToString("yyyyMMdd.hhmmsszz");
+                    string guid = DateTime.Now.ToString("yyyyMMdd.HHmmsszz");
 
                     log.Debug("File(ts) " + file.Name + " begin process");
-                    // The target name is <stamp>_<original name>. The processing call below
-                    // rebuilds the same path.
-                    MoveFile(file.FullName, System.IO.Path.Combine(this._configs.TemporaryDirectory, guid + '_' + file.Name));
+                    // The target name is <stamp>_<original name>, or MoveFile's rename of it, which
+                    // the processing call below takes.
+                    string tempFile = MoveFile(file.FullName, System.IO.Path.Combine(this._configs.TemporaryDirectory, guid + '_' + file.Name));
                     log.Debug("File(ts) " + file.Name + " moved to temp");
 
-                    FXSAP.GWSAP(System.IO.Path.Combine(this._configs.TemporaryDirectory, guid + '_' + file.Name), this._configs);
+                    FXSAP.GWSAP(tempFile, this._configs);
                 }
             }
             catch (Exception err)
@@ -337,7 +343,7 @@ namespace GatewayAgent.Gateways
                 {
                     string rename = System.IO.Path.GetFileNameWithoutExtension(to);
                     rename = string.Format("{0}-{1}", rename, System.DateTime.Now.ToString("yyyyMMddHHmmss"));
-                    to = to.Replace(System.IO.Path.GetFileNameWithoutExtension(to), rename);
+                    to = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(to), rename + System.IO.Path.GetExtension(to));
                 }
                 System.IO.File.Move(from, to);
             }
@@ -347,7 +353,7 @@ namespace GatewayAgent.Gateways
         /// <summary>
         /// StreamReader opens with read access and read sharing, so the open fails with IOException
         /// while another process holds the file for writing. Other exception types, such as
-        /// UnauthorizedAccessException, are not caught and reach the caller.
+        /// UnauthorizedAccessException or FileNotFoundException, reach the caller.
         /// </summary>
         private bool IsFileReady(string path)
         {
@@ -355,6 +361,10 @@ namespace GatewayAgent.Gateways
             try
             {
                 using (StreamReader check = new StreamReader(path)) { check.Peek(); }
+            }
+            catch (FileNotFoundException)
+            {
+                throw;
             }
             catch (IOException ex)
             {

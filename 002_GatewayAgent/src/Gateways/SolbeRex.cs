@@ -98,7 +98,11 @@ namespace GatewayAgent.Gateways
 		public void StopWatcher()
 		{
 			watcher.EnableRaisingEvents = false;
-            timer.Enabled = false;
+            // The lock waits for a poll in progress, which restarts the timer at its end.
+            lock (timer)
+            {
+                timer.Enabled = false;
+            }
 			log.Info("Solberex monitor stopped.");
 		}
 
@@ -108,9 +112,9 @@ namespace GatewayAgent.Gateways
 			log.Info("File name: " + e.Name);
 			log.Info("Full path: " + e.FullPath);
 
-            // hh is a 12-hour clock and zz is the UTC offset in hours. The prefix is put in front
+            // HH is a 24-hour clock and zz is the UTC offset in hours. The prefix is put in front
             // of the original name to form the temp file name.
-            string txnCurrDateTime = System.DateTime.Now.ToString("yyyyMMdd.hhmmsszz");
+            string txnCurrDateTime = System.DateTime.Now.ToString("yyyyMMdd.HHmmsszz");
 
 			//processing
 			try
@@ -128,9 +132,9 @@ namespace GatewayAgent.Gateways
                     {
                         Thread.Sleep(new TimeSpan(0, 0, _configs.RetryIntervalSec));
                     }
-                    MoveFile(e.FullPath, _configs.TemporaryDirectory + txnCurrDateTime + e.Name);
+                    string tempFile = MoveFile(e.FullPath, _configs.TemporaryDirectory + txnCurrDateTime + e.Name);
                     log.Debug("File " + e.Name + " moved to temp folder");
-                    FXSolbeRex.GWSolbeRex(_configs.TemporaryDirectory + txnCurrDateTime + e.Name, _configs);
+                    FXSolbeRex.GWSolbeRex(tempFile, _configs);
                     
 					log.Info("parsing complete");
                 }
@@ -180,7 +184,7 @@ namespace GatewayAgent.Gateways
                 foreach (FileInfo fileInfo in dirInfo.GetFiles(_configs.ProcessFileMask, System.IO.SearchOption.TopDirectoryOnly))
                 {
                     //Processing
-                    string txnCurrDateTime = System.DateTime.Now.ToString("yyyyMMdd.hhmmsszz");
+                    string txnCurrDateTime = System.DateTime.Now.ToString("yyyyMMdd.HHmmsszz");
 
                     // LastWriteTime minus now is negative for past writes. With
                     // BackUpProcessorIntervalMin = 10, a file last written 15 minutes ago gives
@@ -353,7 +357,7 @@ namespace GatewayAgent.Gateways
                 {
                     string file = System.IO.Path.GetFileNameWithoutExtension(to);
                     file = string.Format("{0}-{1}", file, DateTime.Now.ToString("yyyyMMddHHmmss"));
-                    to = to.Replace(System.IO.Path.GetFileNameWithoutExtension(to), file);
+                    to = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(to), file + System.IO.Path.GetExtension(to));
                 }
                 System.IO.File.Move(from, to);
             }
@@ -361,8 +365,8 @@ namespace GatewayAgent.Gateways
         }
 
         /// <summary>
-        /// Only an IOException counts as "still locked". Other exceptions, such as access denied,
-        /// reach the caller's catch.
+        /// Only an IOException counts as "still locked". Other exceptions, such as access denied or
+        /// a file that is gone, reach the caller's catch.
         /// </summary>
         private bool IsFileReady(String path)
         {
@@ -377,6 +381,10 @@ namespace GatewayAgent.Gateways
                     // happens if the file is empty
                     inputStream.Peek();
                 }
+            }
+            catch (System.IO.FileNotFoundException)
+            {
+                throw;
             }
             catch (System.IO.IOException)
             {
@@ -430,6 +438,8 @@ namespace GatewayAgent.Gateways
 			if(disposing && components != null)
 			{
 				components.Dispose();
+				watcher.Dispose();
+				timer.Dispose();
 			}
 			base.Dispose( disposing );
 		}

@@ -9,6 +9,10 @@ namespace GatewayAgent.Gateways
             if (disposing && (components != null))
             {
                 components.Dispose();
+                watcher.Dispose();
+                timer.Dispose();
+                relayWatcher.Dispose();
+                relayTimer.Dispose();
             }
             base.Dispose(disposing);
         }

@@ -124,7 +124,15 @@ namespace GatewayAgent.Gateways
         public void StopWatcher()
         {
             watcher.EnableRaisingEvents = false;
-            timer.Enabled = false;
+            // The locks wait for a pass in progress, which restarts its timer at its end.
+            lock (timer)
+            {
+                timer.Enabled = false;
+            }
+            lock (relayTimer)
+            {
+                relayTimer.Enabled = false;
+            }
             log.Info("XST monitor stopped.");
         }
 
@@ -136,7 +144,7 @@ namespace GatewayAgent.Gateways
                 log.Info("Relay Dir name: " + e.Name);
                 log.Info("Full path: " + e.FullPath);
 
-                string guid = DateTime.Now.ToString("yyyyMMdd.hhmmsszz");
+                string guid = DateTime.Now.ToString("yyyyMMdd.HHmmsszz");
 
                 try
                 {
@@ -157,7 +165,7 @@ namespace GatewayAgent.Gateways
                                 System.Threading.Thread.Sleep(1000);
 
                                 // The target is <ProcessingDirectory>\<folder name>-<stamp>, using
-                                // the 12-hour stamp format. Directory.Move throws if that target
+                                // the 24-hour stamp format. Directory.Move throws if that target
                                 // exists, and the folder then stays in the relay folder for the
                                 // relay poll.
                                 var movePath = _configs.ProcessingDirectory + @"\" + e.Name + "-" + guid;
@@ -165,14 +173,17 @@ namespace GatewayAgent.Gateways
                                 System.IO.Directory.Move(e.FullPath, movePath);
                                 log.Debug(string.Format("Directory {0} moved to {1}", e.Name, movePath));
 
-                                // The continuation also runs after a fault, so "processed" does
-                                // not mean GWXeroxFile succeeded.
+                                // The continuation also runs after a fault, which it logs in place
+                                // of "processed".
                                 Task.Factory.StartNew(() =>
                                 {
                                     ProcessXrxRelay(movePath);
                                 }).ContinueWith((d) =>
                                 {
-                                    log.InfoFormat("[XrxRelay]:[{0}] processed.", e.Name);
+                                    if (d.IsFaulted)
+                                        log.Error(d.Exception);
+                                    else
+                                        log.InfoFormat("[XrxRelay]:[{0}] processed.", e.Name);
                                 });
 
                                 log.Debug("Parsing Xerox relay complete");
@@ -213,15 +224,18 @@ namespace GatewayAgent.Gateways
                         while (!IsFileReady(e.FullPath)) { System.Threading.Thread.Sleep(new TimeSpan(0, 0, _configs.RetryIntervalSec)); };
                         // The file keeps its original name with no stamp, so a second file of the
                         // same name gets MoveFile's dated rename.
-                        MoveFile(e.FullPath, _configs.TemporaryDirectory + e.Name);
+                        string tempFile = MoveFile(e.FullPath, _configs.TemporaryDirectory + e.Name);
                         log.Debug("File " + e.Name + " moved to temp folder");
 
                         Task.Factory.StartNew(() =>
                         {
-                            ProcessXeroxFile(_configs.TemporaryDirectory + e.Name);
+                            ProcessXeroxFile(tempFile);
                         }).ContinueWith((d) =>
                         {
-                            log.InfoFormat("[XF-IN]: [{0}] processed.", e.Name);
+                            if (d.IsFaulted)
+                                log.Error(d.Exception);
+                            else
+                                log.InfoFormat("[XF-IN]: [{0}] processed.", e.Name);
                         });
 
                         log.Info("parsing complete");
@@ -266,9 +280,9 @@ namespace GatewayAgent.Gateways
                 {
                     if (file.Exists)
                     {
-                        MoveFile(file.FullName, _configs.TemporaryDirectory + file.Name);
+                        string tempFile = MoveFile(file.FullName, _configs.TemporaryDirectory + file.Name);
                         log.Debug("[238-PollP]File " + file.Name + " moved to temp folder");
-                        FXControlFile.GWControlFile(_configs.TemporaryDirectory + file.Name, _configs);
+                        FXControlFile.GWControlFile(tempFile, _configs);
                         log.Info("parsing complete(ts)");
                     }
                 }
@@ -306,7 +320,7 @@ namespace GatewayAgent.Gateways
                 // folders add 8 s to a pass.
                 foreach (System.IO.DirectoryInfo di in rinfo.GetDirectories( ))
                 {
-                    string guid = DateTime.Now.ToString("yyyyMMdd.hhmmsszz");
+                    string guid = DateTime.Now.ToString("yyyyMMdd.HHmmsszz");
                     if (di.Exists)
                         if (CheckXST(di.FullName))
                         {
@@ -510,7 +524,7 @@ namespace GatewayAgent.Gateways
                 {
                     string rename = System.IO.Path.GetFileNameWithoutExtension(to);
                     rename = string.Format("{0}-{1}", rename, System.DateTime.Now.ToString("yyyyMMddHHmmss"));
-                    to = to.Replace(System.IO.Path.GetFileNameWithoutExtension(to), rename);
+                    to = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(to), rename + System.IO.Path.GetExtension(to));
                 }
                 System.IO.File.Move(from, to);
             }
@@ -519,7 +533,7 @@ namespace GatewayAgent.Gateways
 
         /// <summary>
         /// Read access with read sharing fails with IOException while a writer holds the file.
-        /// Other exception types are not caught and reach the caller.
+        /// Other exception types, such as FileNotFoundException, reach the caller.
         /// </summary>
         private bool IsFileReady(string path)
         {
@@ -527,6 +541,10 @@ namespace GatewayAgent.Gateways
             try
             {
                 using (StreamReader check = new StreamReader(path)) { check.Peek(); }
+            }
+            catch (FileNotFoundException)
+            {
+                throw;
             }
             catch (IOException ex)
             {

@@ -98,7 +98,10 @@ namespace GatewayAgent.Gateways
 		public void StopWatcher()
 		{
 			watcher.EnableRaisingEvents = false;
-            timer.Enabled = false; //stop the timer from running
+            lock (timer)
+            {
+                timer.Enabled = false; //stop the timer from running
+            }
 			log.Info("XST monitor stopped.");
 		}
 		
@@ -107,11 +110,13 @@ namespace GatewayAgent.Gateways
             log.Info("Changed type: " + e.ChangeType);
             log.Info("File name: " + e.Name);
             log.Info("Full path: " + e.FullPath);
-            string exDateTime = DateTime.Now.ToString("yyyyMMdd.hhmmsszz");
+            string exDateTime = DateTime.Now.ToString("yyyyMMdd.HHmmsszz");
             try
             {
-                // A file can raise several Changed events. Once it has been moved out of the
-                // inbox, later events for it find no file and do nothing.
+                // A file can raise several Changed events. They wait here one at a time, and once
+                // the file has been moved out of the inbox, later events for it find no file and
+                // do nothing.
+                lock (watcher)
                 if (File.Exists(e.FullPath))
                 {
                     // This retries until the file opens for reading. RetryIntervalSec sets the
@@ -121,13 +126,13 @@ namespace GatewayAgent.Gateways
                         Thread.Sleep(new TimeSpan(0, 0, _configs.RetryIntervalSec));
                     }
 
-                    MoveFile(e.FullPath, _configs.TemporaryDirectory + e.Name);
+                    string tempFile = MoveFile(e.FullPath, _configs.TemporaryDirectory + e.Name);
                     log.Debug("File " + e.Name + " moved to temp folder");
                     
                     // Sending runs on the thread pool so the watcher event returns quickly. The
-                    // continuation runs whether ProcessXST completes or throws.
-                    Task.Factory.StartNew(() => { ProcessXST(_configs.TemporaryDirectory + e.Name); })
-                        .ContinueWith((d) => { log.InfoFormat("[XST-IN]:[{0}] processed.", e.Name); });
+                    // continuation runs whether ProcessXST completes or throws, and logs the fault.
+                    Task.Factory.StartNew(() => { ProcessXST(tempFile); })
+                        .ContinueWith((d) => { if (d.IsFaulted) log.Error(d.Exception); else log.InfoFormat("[XST-IN]:[{0}] processed.", e.Name); });
 
                     log.Info("parsing complete");
                 }
@@ -169,15 +174,15 @@ namespace GatewayAgent.Gateways
                 FileInfo[] Files = d.GetFiles(_configs.ProcessFileMask, SearchOption.TopDirectoryOnly);
                 foreach (FileInfo file in Files)
                 {
-                    string exDateTime = DateTime.Now.ToString("yyyyMMdd.hhmmsszz");
+                    string exDateTime = DateTime.Now.ToString("yyyyMMdd.HHmmsszz");
                     // The span is negative for past writes, so below -30 means the file was last
                     // written more than 30 minutes ago.
                     TimeSpan span = file.LastWriteTime.Subtract(DateTime.Now);
                     if (span.TotalMinutes < -30)
                     {
-                        MoveFile(file.FullName, _configs.TemporaryDirectory + file.Name);
+                        string tempFile = MoveFile(file.FullName, _configs.TemporaryDirectory + file.Name);
                         log.Debug("File(ts) " + file.Name + " moved to temp folder");
-                        FXXSTFile.GWXSTFile(_configs.TemporaryDirectory + file.Name, _configs);
+                        FXXSTFile.GWXSTFile(tempFile, _configs);
                         log.Info("parsing complete(ts)");
                     }
                     // Each file adds a 5 second pause, so 10 files take about 50 seconds, which is
@@ -345,7 +350,7 @@ namespace GatewayAgent.Gateways
 
         /// <summary>
         /// Only an IOException, such as a writer still holding the file, counts as not ready. Other
-        /// exceptions propagate to the caller's catch.
+        /// exceptions, such as a file that is gone, propagate to the caller's catch.
         /// </summary>
         bool IsFileReady(string path)
         {
@@ -357,6 +362,7 @@ namespace GatewayAgent.Gateways
                     s.Peek();
                 }
             }
+            catch (FileNotFoundException) { throw; }
             catch (IOException ex) {  log.Debug("File not ready: " + ex.Message); isReady = false; }
 
             return isReady;
@@ -378,6 +384,8 @@ namespace GatewayAgent.Gateways
             {
                 if (null != components)
                 { components.Dispose(); }
+                watcher.Dispose();
+                timer.Dispose();
             }
             base.Dispose(disposing);
         }
