@@ -69,6 +69,19 @@ namespace Tests.GatewayAgent
             Assert.StartsWith(work + "complete/" + DateTime.Now.ToString("yyyyMMdd") + "/", note);
         }
 
+        [Fact]
+        public void ABinaryFileWithoutTheMarkerIsSentFromTheEndOfItsCodes()
+        {
+            NameValueCollection configs = Configs();
+            configs["isInputFileBinary"] = "1";
+            configs["binaryDataStartIndex"] = "%%BODY";
+
+            string note = Send(configs, "^[Oalice^]^[D5551234^]\nHello\n");
+
+            Assert.StartsWith("Message create success: ", Gateway.Note(note));
+            Assert.Equal("Hello\n", Body(note));
+        }
+
         [Theory]
         [InlineData("^[Oalice^]", "0", "complete", "userId: 5")]
         [InlineData("", "1", "complete", "userId: 7")]

@@ -199,7 +199,7 @@ namespace GatewayAgent.Processors
                                     int openCodeIdx = strFile.IndexOf("^[", StringComparison.InvariantCultureIgnoreCase);
                                     int closeCodeIdx = strFile.LastIndexOf("^]", StringComparison.InvariantCultureIgnoreCase);
 
-                                    if (openCodeIdx != -1 || closeCodeIdx != -1)
+                                    if (openCodeIdx != -1 && closeCodeIdx != -1)
                                     {
                                         // Removes everything from the first "^[" through the last
                                         // "^]". The +2 covers the two-character closing code.
@@ -236,10 +236,10 @@ namespace GatewayAgent.Processors
                                 // int.MaxValue bytes.
                                 byte[] buffer = binWriter.ReadBytes(Convert.ToInt32(fi.Length));
 
-                                // With no marker configured or found (index 0), the cut point is
-                                // the byte length of the codes in the file's encoding. This
-                                // assumes the codes sit at the very start of the file.
-                                if (binaryStartIdx == 0)
+                                // With no marker configured (index 0) or found (-1), the cut
+                                // point is the byte length of the codes in the file's encoding.
+                                // This assumes the codes sit at the very start of the file.
+                                if (binaryStartIdx <= 0)
                                 {
                                     charLen = enc.GetBytes(codes).Length;
                                 }
