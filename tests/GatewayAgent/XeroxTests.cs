@@ -66,18 +66,31 @@ namespace Tests.GatewayAgent
             Assert.Contains("userId: 7", dispatcher.Message(Gateway.Note(note)));
         }
 
-        private static string SendXst(string user)
+        /// <summary>
+        /// Sends scan1.xst as user and, when next is given, then next as scan3.xst in the same
+        /// process; gives the last one's note.
+        /// </summary>
+        private static string SendXst(string user, string next = null)
         {
             NameValueCollection configs = Settings.For("XeroxXST", "*.xst");
             configs["inputFileType"] = "tif";
-            return Gateway.Run("XeroxXST", configs, work =>
+            string nextNote = null;
+            string note = Gateway.Run("XeroxXST", configs, work =>
             {
                 File.WriteAllText(work + "inbox/scan1.tif", "scan1");
                 File.WriteAllText(work + "inbox/scan2.tif", "scan2");
                 File.WriteAllText(work + "inbox/scan1.xst", Xst.Replace("{user}", user));
                 // Its watcher listens for attribute changes only.
                 File.SetLastWriteTime(work + "inbox/scan1.xst", DateTime.Now);
+                if (next != null)
+                {
+                    Wait.ForFile(work, "scan1.xst.xml");
+                    File.WriteAllText(work + "inbox/scan3.xst", next);
+                    File.SetLastWriteTime(work + "inbox/scan3.xst", DateTime.Now);
+                    nextNote = Wait.ForFile(work, "scan3.xst.xml");
+                }
             });
+            return nextNote ?? note;
         }
 
         [Fact]
@@ -92,6 +105,17 @@ namespace Tests.GatewayAgent
             Assert.Contains("recipient 2:  |  | 555-9876 |", message);
             Assert.Equal("scan1", Encoding.ASCII.GetString(dispatcher.Document(Gateway.Note(note), "1-scan1.tif")));
             Assert.Equal("scan2", Encoding.ASCII.GetString(dispatcher.Document(Gateway.Note(note), "2-scan2.tif")));
+        }
+
+        [Fact]
+        public void AnXstWithoutDocumentsIsNotSentWithTheDocumentsOfTheOneBefore()
+        {
+            string withoutDocuments = Xst.Substring(0, Xst.IndexOf("[doc_object")) + Xst.Substring(Xst.IndexOf("[description"));
+
+            string note = SendXst("alice", withoutDocuments.Replace("{user}", "alice"));
+
+            Assert.Contains("/XeroxXST/exception/", note.Replace('\\', '/'));
+            Assert.Equal("No fax number found.", Gateway.Note(note));
         }
 
         [Fact]

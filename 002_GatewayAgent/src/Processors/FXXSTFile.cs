@@ -80,6 +80,7 @@ namespace GatewayAgent.Processors
             {
                 string[] recipient = new string[0];
                 string strUser = "";
+                _Attachments = new string[0];
                 // The section pattern only admits printable ASCII except '[' and ']' (0x5B, 0x5D)
                 // plus CR, LF and tab, so a section ends at the first "end" before any bracket; a
                 // body holding a bracket or a non-ASCII character is not matched at all.
