@@ -28,10 +28,6 @@ namespace GatewayAgent.Processors
         private static fConfig configuration = new fConfig();
         private static GatewayObject objCtl = new GatewayObject();
         private static string[] _Attachments = new string[] { };
-        /// <summary>
-        /// These lists are never cleared between jobs, so recipients from an earlier control file
-        /// stay in them and are resent with the next one.
-        /// </summary>
         private static ArrayList recipientNos = new ArrayList();
         private static ArrayList recipientNames = new ArrayList();
         private static ArrayList recipientCompany = new ArrayList();
@@ -78,11 +74,14 @@ namespace GatewayAgent.Processors
         }
 
         /// <summary>
-        /// Starts a fresh message object for each file, but the recipient lists are not reset here.
+        /// Starts a fresh message object and recipient lists for each file.
         /// </summary>
         private static void ReadFile(string path)
         {
             objCtl = new GatewayObject();
+            recipientNos = new ArrayList();
+            recipientNames = new ArrayList();
+            recipientCompany = new ArrayList();
             
             try
             {
