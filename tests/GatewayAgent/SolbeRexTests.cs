@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Specialized;
+using System.Drawing;
+using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -9,7 +11,8 @@ namespace Tests.GatewayAgent
 {
     /// <summary>
     /// The SolbeRex job: SolbeRex hands each text file in its inbox to FXSolbeRex, which reads the
-    /// ^[...^] codes that lead it and sends the rest of the text as the document through SendFax.
+    /// ^[...^] codes that lead it and sends the rest of the text as the document through SendFax;
+    /// and the Overlay job, which reads the same codes to draw the text on a template.
     /// </summary>
     public class SolbeRexTests : IClassFixture<Dispatcher>
     {
@@ -80,6 +83,37 @@ namespace Tests.GatewayAgent
 
             Assert.StartsWith("Message create success: ", Gateway.Note(note));
             Assert.Equal("Hello\n", Body(note));
+        }
+
+        /// <summary>
+        /// Overlay cuts the text from the binaryDataStartIndex marker through the binaryDataEndIndex
+        /// one that follows it, then draws the rest: under Mono it stops there, as the README says.
+        /// </summary>
+        [Fact]
+        public void OverlayCutsTheCodesFromTheStartMarkerThroughTheLineEnd()
+        {
+            NameValueCollection configs = Settings.For("Overlay", "*.txt");
+            configs["isInputFileBinary"] = "0";
+            configs["binaryDataStartIndex"] = "^[";
+            configs["preserveCodesInOutput"] = "0";
+            configs["binaryDataEndIndex"] = "HEX 0A";
+            configs["binaryDataPageBreak"] = "HEX 0C";
+            configs["overlayFontFamily"] = "DejaVu Sans Mono";
+            configs["overlayFontSize"] = "10";
+            configs["overlayHMargin"] = "60";
+            configs["overlayVMargin"] = "120";
+            configs["templateDirectory"] = "work\\Overlay\\templates";
+
+            string note = Gateway.Run("Overlay", configs, overlay =>
+            {
+                using (Bitmap form = new Bitmap(850, 1100))
+                {
+                    form.Save(overlay + "templates/form.tif", ImageFormat.Tiff);
+                }
+                File.WriteAllText(overlay + "inbox/letter.txt", "Fax for Ann ^[Oalice^]^[D5551234^]^[Xform.tif^]\nSee you.\n");
+            });
+
+            Assert.StartsWith("The requested feature is not implemented", Gateway.Note(note));
         }
 
         [Theory]

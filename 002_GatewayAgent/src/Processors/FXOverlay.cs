@@ -218,16 +218,16 @@ namespace GatewayAgent.Processors
 
             if (!string.IsNullOrEmpty(_configuration.BinaryDataStartIndex))
             {
-                startIndex = content.IndexOf(_configuration.BinaryDataStartIndex, 0);
+                startIndex = Math.Max(content.IndexOf(_configuration.BinaryDataStartIndex, 0), 0);
             }
             if (!string.IsNullOrEmpty(_configuration.BinaryEndIndex))
             {
-                endIndex = content.IndexOf(_configuration.BinaryEndIndex);
+                endIndex = content.IndexOf(_configuration.BinaryEndIndex, startIndex);
             }
 
-            if (endIndex != 0)
+            if (endIndex > 0)
             {
-                newContent = content.Remove(startIndex, (endIndex + _configuration.BinaryEndIndex.Length));
+                newContent = content.Remove(startIndex, (endIndex - startIndex + _configuration.BinaryEndIndex.Length));
             }
             else
             {
