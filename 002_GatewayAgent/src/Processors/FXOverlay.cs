@@ -370,7 +370,7 @@ namespace GatewayAgent.Processors
 
             int sendRes = 60;
             bool sendCoverPage = _configuration.InclSenderCoverPage;
-            bool includeSenderCoverPage = false;
+            bool includeSenderCoverPage = _configuration.InclSenderCoverPage;
             bool sendAsRaw = false;
             int headerIndex = 1;
             ArrayList sendFaxList = new ArrayList();
@@ -473,8 +473,7 @@ namespace GatewayAgent.Processors
                     //set cover page
                     if (_configuration.InclSenderCoverPage)
                     {
-                        if (includeSenderCoverPage)
-                            sendCoverPage = includeSenderCoverPage;
+                        sendCoverPage = includeSenderCoverPage;
                     }
 
                     if (!string.IsNullOrEmpty(sendNote))

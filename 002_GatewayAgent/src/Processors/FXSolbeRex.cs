@@ -361,7 +361,7 @@ namespace GatewayAgent.Processors
 			string sendDatetime = DateTime.Now.ToString();
 			int pages = 60;
 			bool inclCoverPage = configuration.InclSenderCoverPage;
-			bool embeddedCoverPage = false;
+			bool embeddedCoverPage = configuration.InclSenderCoverPage;
 			bool isAttachment = false;
 			int xtrakey = 1;
 
@@ -462,14 +462,11 @@ namespace GatewayAgent.Processors
 				// ValidateControlFileUser returns -1 on any error.
 				if (ret > 2)
 				{
-                    // A Y code can only keep the cover page on. If InclSenderCoverPage is false in
-                    // the configuration, no code turns it on.
+                    // A Y code can turn the cover page off, and without one it stays on. If
+                    // InclSenderCoverPage is false in the configuration, no code turns it on.
                     if (configuration.InclSenderCoverPage)
                     {
-                        if (embeddedCoverPage)
-                        {
-                            inclCoverPage = embeddedCoverPage;
-                        }
+                        inclCoverPage = embeddedCoverPage;
                     }
 
                     if (!string.IsNullOrEmpty(coverPage))
