@@ -157,7 +157,10 @@ namespace GatewayAgent.Processors
                 for (int i = 0; i < pages.Length; i++)
                 {
                     tempTIFF.SelectActiveFrame(FrameDimension.Page, i);
-                    finalImage = RGB(tempTIFF.Clone() as Bitmap);
+                    if (finalImage != null)
+                        finalImage.Dispose();
+                    using (Bitmap frame = tempTIFF.Clone() as Bitmap)
+                        finalImage = RGB(frame);
                     Rectangle rect = new Rectangle(0, 0, finalImage.Width, finalImage.Height);
                     StringFormat stringFormat = new StringFormat();
 
@@ -189,6 +192,7 @@ namespace GatewayAgent.Processors
                         encodingParams2.Param[1] = new EncoderParameter(System.Drawing.Imaging.Encoder.SaveFlag, (long)EncoderValue.FrameDimensionPage);
                         resultImage.SaveAdd(contentPages[i], encodingParams2);
                     }
+                    contentPages[i].Dispose();
                 }
 
                 EncoderParameters encodingParams3 = new EncoderParameters(1);
@@ -529,6 +533,7 @@ namespace GatewayAgent.Processors
                 if (long.TryParse(fax.SDKResult, out joblog))
                 {
                     log.Info("Send Complete: " + sendResult);
+                    Gateways.Overlay.CreateWorkDirectory(Path.Combine(_configuration.CompleteDirectory, DateTime.Now.ToString("yyyyMMdd")));
                     Gateways.Overlay.MoveFile(tifFile2Remove, Path.Combine(_configuration.CompleteDirectory, DateTime.Now.ToString("yyyyMMdd"), Path.GetFileName(tifFile2Remove))); //v6.0.0.14
                 }
                 else
@@ -603,6 +608,7 @@ namespace GatewayAgent.Processors
             catch (Exception ex)
             {
                 log.Error("User validation error: " + ex.Message);
+                throw;
             }
 
             return result;
@@ -711,7 +717,7 @@ namespace GatewayAgent.Processors
                 for (int x = 0; x < width; x++)
                 {
                     // Compute pixel brightness (i.e. total of Red, Green, and Blue values)
-                    pixelTotal = sourceBuffer[sourceIndex + 1] + sourceBuffer[sourceIndex + 2] + sourceBuffer[sourceIndex + 3];
+                    pixelTotal = sourceBuffer[sourceIndex] + sourceBuffer[sourceIndex + 1] + sourceBuffer[sourceIndex + 2];
                     if (pixelTotal > threshold)
                     {
                         destinationValue += (byte)pixelValue;
