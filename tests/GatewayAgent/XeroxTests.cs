@@ -84,13 +84,16 @@ namespace Tests.GatewayAgent
         }
 
         /// <summary>
-        /// Sends scan1.xst of user, after an older one of olderUser, if given, was left in temp.
+        /// Sends scan1.xst as user, after an older one of olderUser, if given, was left in temp,
+        /// and, when next is given, then next as scan3.xst in the same process; gives the last
+        /// one's note.
         /// </summary>
-        private static string SendXst(string user, string olderUser = null)
+        private static string SendXst(string user, string next = null, string olderUser = null)
         {
             NameValueCollection configs = Settings.For("XeroxXST", "*.xst");
             configs["inputFileType"] = "tif";
-            return Gateway.Run("XeroxXST", configs, work =>
+            string nextNote = null;
+            string note = Gateway.Run("XeroxXST", configs, work =>
             {
                 if (olderUser != null)
                 {
@@ -101,7 +104,15 @@ namespace Tests.GatewayAgent
                 File.WriteAllText(work + "inbox/scan1.xst", Xst.Replace("{user}", user));
                 // Its watcher listens for attribute changes only.
                 File.SetLastWriteTime(work + "inbox/scan1.xst", DateTime.Now);
+                if (next != null)
+                {
+                    Wait.ForFile(work, "scan1.xst.xml");
+                    File.WriteAllText(work + "inbox/scan3.xst", next);
+                    File.SetLastWriteTime(work + "inbox/scan3.xst", DateTime.Now);
+                    nextNote = Wait.ForFile(work, "scan3.xst.xml");
+                }
             });
+            return nextNote ?? note;
         }
 
         [Fact]
@@ -119,6 +130,17 @@ namespace Tests.GatewayAgent
         }
 
         [Fact]
+        public void AnXstWithoutDocumentsIsNotSentWithTheDocumentsOfTheOneBefore()
+        {
+            string withoutDocuments = Xst.Substring(0, Xst.IndexOf("[doc_object")) + Xst.Substring(Xst.IndexOf("[description"));
+
+            string note = SendXst("alice", withoutDocuments.Replace("{user}", "alice"));
+
+            Assert.Contains("/XeroxXST/exception/", note.Replace('\\', '/'));
+            Assert.Equal("No fax number found.", Gateway.Note(note));
+        }
+
+        [Fact]
         public void AnXstOfAnUnknownUserEndsInUnauthorized()
         {
             string note = SendXst("mallory");
@@ -130,7 +152,7 @@ namespace Tests.GatewayAgent
         [Fact]
         public void AnOlderXstOfTheSameNameInTempIsNotSentInPlaceOfTheNew()
         {
-            string note = SendXst("alice", "bob");
+            string note = SendXst("alice", olderUser: "bob");
 
             Assert.Contains("userId: 5", dispatcher.Message(Gateway.Note(note)));
         }
