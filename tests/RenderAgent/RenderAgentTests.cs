@@ -103,6 +103,44 @@ namespace Tests.RenderAgent
         }
 
         [Fact]
+        public void ReadsTheJobFileOfAnEncryptedStorageUnderItsEncName()
+        {
+            string data = ProgramDomain.BaseDirectory + "rendering-enc/";
+            if (Directory.Exists(data))
+            {
+                Directory.Delete(data, true);
+            }
+            Directory.CreateDirectory(data + "out");
+            using (Bitmap page = new Bitmap(850, 1100))
+            {
+                page.SetResolution(100, 100);
+                new TiffMgr().JoinTiff(new Image[] { page }, data + "doc.tif", false);
+            }
+            RenderJob job = new RenderJob { OutputFile = data + "out/", SID = "s1" };
+            job.InputFiles.Add(new RenderDoc { Path = data + "doc.tif" });
+            job.Recipients.Add(new RenderRecp { ID = "17", OutputFileName = "m2-17" });
+            // The job's storage is encrypted, so its file is kept under the ".enc" name.
+            Write(data + "job.xml.enc", job);
+            Write(data + "renderjobs/1.xml", new PickAndDropJob { RenderJobID = "10", MessageID = 2, XmlJobFilePath = data + "job.xml||1" });
+            string reports = data + "renderreports/10";
+
+            using (ProgramDomain program = new ProgramDomain("RenderAgent.exe"))
+            using (new StandIn(data, 2374))
+            {
+                Service service = program.Create<Service>();
+                service.Start();
+                for (int i = 0; i < 300 && !(Directory.Exists(reports) && Directory.GetFiles(reports, "*-status.txt").Any()); i++)
+                {
+                    Thread.Sleep(100);
+                }
+                service.Stop();
+            }
+
+            Assert.Contains("status: 0", File.ReadAllText(Directory.GetFiles(reports, "*-status.txt").Single()));
+            Assert.True(File.Exists(data + "out/m2-17.tif"));
+        }
+
+        [Fact]
         public void LogsAChangeOfItsConfigFile()
         {
             string config = ProgramDomain.BaseDirectory + "RenderAgent.exe.config";

@@ -1431,7 +1431,7 @@ namespace RenderAgent
                     log.DebugFormat("[GETJOB]JobPath={0}", jobPath);
                     if (jobStorage.IsEncrypted && !Path.GetExtension(jobStorage.FilePath).ToLower().Equals(".enc"))
                     {
-                        jobPath = jobStorage.FilePath.Remove(jobStorage.FilePath.Length - ".enc".Length).Trim();
+                        jobPath = string.Format("{0}.enc", jobStorage.FilePath.Trim());
                     }
 
                     using (FileManager fm = new FileManager(jobStorage.LoginName, jobStorage.LoginDomain, jobStorage.LoginPwd))
