@@ -989,7 +989,7 @@ namespace RenderAgent
                 }
             }
 
-            theClient.Close();
+            this.CloseWCFConnection();
 
             return ret;
         }
