@@ -806,6 +806,11 @@ namespace RenderAgent
 
                                     tiff.JoinTiff(layers, tmpOutputFile, _manipulateTiff);
 
+                                    foreach (Image layer in layers)
+                                    {
+                                        layer.Dispose();
+                                    }
+
                                     FileInfo tmpInfo = new FileInfo(tmpOutputFile);
                                     if (tmpInfo.Exists)
                                     {
