@@ -1161,6 +1161,7 @@ namespace RenderAgent
         {
             Stream fileStream = null;
             FileMetaInfo fileInfo = new FileMetaInfo();
+            FileManager fmInst = null;
 
             try
             {
@@ -1184,7 +1185,7 @@ namespace RenderAgent
                 Console.WriteLine("[RENDER_DOC]Temp doc deleted: {0}", tempInputPath);
 
                 //gets the input document and save it to temp
-                FileManager fmInst = new FileManager(inputStorage.LoginName, inputStorage.LoginDomain, inputStorage.LoginPwd);//to download file
+                fmInst = new FileManager(inputStorage.LoginName, inputStorage.LoginDomain, inputStorage.LoginPwd);//to download file
                 if (!fmInst.GetFileInfo(inputPath, ref fileInfo))
                 {
                     log.ErrorFormat("[RENDER_DOC]Error in getfileinfo: {0}", fmInst.Error);
@@ -1221,6 +1222,7 @@ namespace RenderAgent
                     // one, the input storage credentials are reused.
                     if (outputStorage != null)
                     {
+                        fmInst.Dispose();
                         fmInst = new FileManager(outputStorage.LoginName, outputStorage.LoginDomain, outputStorage.LoginPwd);//to drop file
                     }
 
@@ -1267,6 +1269,10 @@ namespace RenderAgent
             }
             catch (Exception ex)
             {
+                if (fmInst != null)
+                {
+                    fmInst.Dispose();
+                }
                 log.Error("[RENDER_DOC|ERROR]", ex);
                 throw ex;
             }
