@@ -106,38 +106,21 @@ namespace Tests.RenderAgent
         public void ReadsTheJobFileOfAnEncryptedStorageUnderItsEncName()
         {
             string data = ProgramDomain.BaseDirectory + "rendering-enc/";
-            if (Directory.Exists(data))
-            {
-                Directory.Delete(data, true);
-            }
-            Directory.CreateDirectory(data + "out");
-            using (Bitmap page = new Bitmap(850, 1100))
-            {
-                page.SetResolution(100, 100);
-                new TiffMgr().JoinTiff(new Image[] { page }, data + "doc.tif", false);
-            }
-            RenderJob job = new RenderJob { OutputFile = data + "out/", SID = "s1" };
-            job.InputFiles.Add(new RenderDoc { Path = data + "doc.tif" });
-            job.Recipients.Add(new RenderRecp { ID = "17", OutputFileName = "m2-17" });
             // The job's storage is encrypted, so its file is kept under the ".enc" name.
-            Write(data + "job.xml.enc", job);
-            Write(data + "renderjobs/1.xml", new PickAndDropJob { RenderJobID = "10", MessageID = 2, XmlJobFilePath = data + "job.xml||1" });
-            string reports = data + "renderreports/10";
-
-            using (ProgramDomain program = new ProgramDomain("RenderAgent.exe"))
-            using (new StandIn(data, 2374))
-            {
-                Service service = program.Create<Service>();
-                service.Start();
-                for (int i = 0; i < 300 && !(Directory.Exists(reports) && Directory.GetFiles(reports, "*-status.txt").Any()); i++)
-                {
-                    Thread.Sleep(100);
-                }
-                service.Stop();
-            }
+            string reports = RunOnePageJob(data, "job.xml.enc", data + "job.xml||1", data + "out/");
 
             Assert.Contains("status: 0", File.ReadAllText(Directory.GetFiles(reports, "*-status.txt").Single()));
             Assert.True(File.Exists(data + "out/m2-17.tif"));
+        }
+
+        [Fact]
+        public void ReportsARecipientWhoseTiffCannotBeStoredAsFailed()
+        {
+            string data = ProgramDomain.BaseDirectory + "rendering-unstored/";
+            string reports = RunOnePageJob(data, "job.xml", data + "job.xml", data + "missing/");
+
+            Assert.Contains("renderStatus: 1", File.ReadAllText(reports + "/1-rendering.txt"));
+            Assert.Contains("status: 1", File.ReadAllText(reports + "/2-status.txt"));
         }
 
         [Fact]
@@ -153,6 +136,43 @@ namespace Tests.RenderAgent
                 Assert.True(service.Logged("config file change detected"));
                 service.Stop();
             }
+        }
+
+        /// <summary>
+        /// Renders, through the stand-in in data, a job of one recipient and one single-page TIFF,
+        /// its job file written as jobFile in data and queued under jobPath; gives its reports' folder.
+        /// </summary>
+        private static string RunOnePageJob(string data, string jobFile, string jobPath, string output)
+        {
+            if (Directory.Exists(data))
+            {
+                Directory.Delete(data, true);
+            }
+            Directory.CreateDirectory(data + "out");
+            using (Bitmap page = new Bitmap(850, 1100))
+            {
+                page.SetResolution(100, 100);
+                new TiffMgr().JoinTiff(new Image[] { page }, data + "doc.tif", false);
+            }
+            RenderJob job = new RenderJob { OutputFile = output, SID = "s1" };
+            job.InputFiles.Add(new RenderDoc { Path = data + "doc.tif" });
+            job.Recipients.Add(new RenderRecp { ID = "17", OutputFileName = "m2-17" });
+            Write(data + jobFile, job);
+            Write(data + "renderjobs/1.xml", new PickAndDropJob { RenderJobID = "10", MessageID = 2, XmlJobFilePath = jobPath });
+            string reports = data + "renderreports/10";
+
+            using (ProgramDomain program = new ProgramDomain("RenderAgent.exe"))
+            using (new StandIn(data, 2374))
+            {
+                Service service = program.Create<Service>();
+                service.Start();
+                for (int i = 0; i < 300 && !(Directory.Exists(reports) && Directory.GetFiles(reports, "*-status.txt").Any()); i++)
+                {
+                    Thread.Sleep(100);
+                }
+                service.Stop();
+            }
+            return reports;
         }
 
         private static void Write<T>(string path, T value)

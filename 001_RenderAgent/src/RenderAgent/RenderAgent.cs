@@ -764,7 +764,10 @@ namespace RenderAgent
                                 if (!_manipulateTiff && inputFiles.Count == 1 && Path.GetExtension(shooter).ToLower().Equals(".tif"))
                                 {
                                     log.Debug("[RENDERING]Bypass tif");
-                                    fmInst.DropFile(outputFile, (inputStreams[0] as MemoryStream).ToArray());
+                                    if (!fmInst.DropFile(outputFile, (inputStreams[0] as MemoryStream).ToArray()))
+                                    {
+                                        throw new Exception(fmInst.Error);
+                                    }
                                 }
                                 else
                                 {
@@ -821,7 +824,10 @@ namespace RenderAgent
                                             byte[] buffer = new byte[(int)stream.Length];
                                             stream.Read(buffer, 0, buffer.Length);
                                             fileSize = buffer.Length;
-                                            fmInst.DropFile(outputFile, buffer);
+                                            if (!fmInst.DropFile(outputFile, buffer))
+                                            {
+                                                throw new Exception(fmInst.Error);
+                                            }
                                         }
 
                                         DeleteFile(tmpOutputFile);
