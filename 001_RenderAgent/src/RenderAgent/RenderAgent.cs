@@ -764,7 +764,10 @@ namespace RenderAgent
                                 if (!_manipulateTiff && inputFiles.Count == 1 && Path.GetExtension(shooter).ToLower().Equals(".tif"))
                                 {
                                     log.Debug("[RENDERING]Bypass tif");
-                                    fmInst.DropFile(outputFile, (inputStreams[0] as MemoryStream).ToArray());
+                                    if (!fmInst.DropFile(outputFile, (inputStreams[0] as MemoryStream).ToArray()))
+                                    {
+                                        throw new Exception(fmInst.Error);
+                                    }
                                 }
                                 else
                                 {
@@ -806,6 +809,11 @@ namespace RenderAgent
 
                                     tiff.JoinTiff(layers, tmpOutputFile, _manipulateTiff);
 
+                                    foreach (Image layer in layers)
+                                    {
+                                        layer.Dispose();
+                                    }
+
                                     FileInfo tmpInfo = new FileInfo(tmpOutputFile);
                                     if (tmpInfo.Exists)
                                     {
@@ -816,7 +824,10 @@ namespace RenderAgent
                                             byte[] buffer = new byte[(int)stream.Length];
                                             stream.Read(buffer, 0, buffer.Length);
                                             fileSize = buffer.Length;
-                                            fmInst.DropFile(outputFile, buffer);
+                                            if (!fmInst.DropFile(outputFile, buffer))
+                                            {
+                                                throw new Exception(fmInst.Error);
+                                            }
                                         }
 
                                         DeleteFile(tmpOutputFile);
@@ -989,7 +1000,7 @@ namespace RenderAgent
                 }
             }
 
-            theClient.Close();
+            this.CloseWCFConnection();
 
             return ret;
         }
@@ -1156,6 +1167,7 @@ namespace RenderAgent
         {
             Stream fileStream = null;
             FileMetaInfo fileInfo = new FileMetaInfo();
+            FileManager fmInst = null;
 
             try
             {
@@ -1179,7 +1191,7 @@ namespace RenderAgent
                 Console.WriteLine("[RENDER_DOC]Temp doc deleted: {0}", tempInputPath);
 
                 //gets the input document and save it to temp
-                FileManager fmInst = new FileManager(inputStorage.LoginName, inputStorage.LoginDomain, inputStorage.LoginPwd);//to download file
+                fmInst = new FileManager(inputStorage.LoginName, inputStorage.LoginDomain, inputStorage.LoginPwd);//to download file
                 if (!fmInst.GetFileInfo(inputPath, ref fileInfo))
                 {
                     log.ErrorFormat("[RENDER_DOC]Error in getfileinfo: {0}", fmInst.Error);
@@ -1216,6 +1228,7 @@ namespace RenderAgent
                     // one, the input storage credentials are reused.
                     if (outputStorage != null)
                     {
+                        fmInst.Dispose();
                         fmInst = new FileManager(outputStorage.LoginName, outputStorage.LoginDomain, outputStorage.LoginPwd);//to drop file
                     }
 
@@ -1262,6 +1275,10 @@ namespace RenderAgent
             }
             catch (Exception ex)
             {
+                if (fmInst != null)
+                {
+                    fmInst.Dispose();
+                }
                 log.Error("[RENDER_DOC|ERROR]", ex);
                 throw ex;
             }
@@ -1431,7 +1448,7 @@ namespace RenderAgent
                     log.DebugFormat("[GETJOB]JobPath={0}", jobPath);
                     if (jobStorage.IsEncrypted && !Path.GetExtension(jobStorage.FilePath).ToLower().Equals(".enc"))
                     {
-                        jobPath = jobStorage.FilePath.Remove(jobStorage.FilePath.Length - ".enc".Length).Trim();
+                        jobPath = string.Format("{0}.enc", jobStorage.FilePath.Trim());
                     }
 
                     using (FileManager fm = new FileManager(jobStorage.LoginName, jobStorage.LoginDomain, jobStorage.LoginPwd))
