@@ -57,6 +57,17 @@ namespace Tests.GatewayAgent
             }
         }
 
+        [Fact]
+        public void APrinterRecipientShiftsNoEmailFlag()
+        {
+            string note = Send(Settings.For("ControlFile", "*.ctl"), "userName: alice\nrecipientAddress: [PRINTER]lab\n" +
+                "recipientAddress: ben@example.com\nfilename: a.pdf\n", "a.pdf");
+
+            string message = dispatcher.Message(Gateway.Note(note));
+            Assert.Contains("recipient 1:  |  | [PRINTER]lab | raw=False | email=False", message);
+            Assert.Contains("recipient 2:  |  | ben@example.com | raw=False | email=True", message);
+        }
+
         [Theory]
         [InlineData("userName: alice", "0", "complete", "userId: 5")]
         [InlineData("", "1", "complete", "userId: 7")]
@@ -110,6 +121,23 @@ namespace Tests.GatewayAgent
 
             Assert.StartsWith(work + "exception/", note);
             Assert.StartsWith("Invalid file. Does not exist: ", Gateway.Note(note));
+        }
+
+        [Fact]
+        public void AnAttachmentGivenAsANetworkPathFollowsAFailedControlFileToException()
+        {
+            NameValueCollection configs = Settings.For("ControlFile", "*.ctl");
+            string share = work + "share/";
+            Directory.CreateDirectory(share);
+            File.WriteAllText(share + "c.pdf", "c.pdf");
+            // Under MONO_IOMAP the network path \\work\...\c.pdf is the file /work/.../c.pdf.
+            string attachment = "\\" + (share + "c.pdf").Replace('/', '\\');
+
+            string note = Send(configs, "userName: alice\nrecipientAddress: 5551234\nfilename: " + attachment + "\nfilename: missing.pdf\n");
+
+            Assert.StartsWith(work + "exception/", note);
+            Assert.True(File.Exists(work + "exception/c.pdf"));
+            Assert.False(File.Exists(share + "c.pdf"));
         }
 
         [Fact]

@@ -47,7 +47,7 @@ namespace GatewayAgent.Processors {
                         string orgsrcAttachpath = string.Empty;
                         string srcAttachPath = objCtl.FileName[i].ToString();
 
-                        if (srcAttachPath.IndexOf(":\\") < 1) {
+                        if ((srcAttachPath.IndexOf(":\\") < 1) && !srcAttachPath.StartsWith(@"\\")) {
                             orgsrcAttachpath = configuration.InboxDirectory + "\\" + srcAttachPath;
                         }
                         else {
@@ -345,6 +345,7 @@ namespace GatewayAgent.Processors {
             }
             catch (Exception ex) {
                 log.Error("User validation error: " + ex.Message);
+                throw;
             }
 
             return fxUserID;
@@ -533,9 +534,7 @@ namespace GatewayAgent.Processors {
                 objCtl.IsEmail.Add(true);
             }
             else {
-                if (!addr.StartsWith("[PRINTER]")) {
-                    objCtl.IsEmail.Add(false);
-                }
+                objCtl.IsEmail.Add(false);
             }
         }
 
