@@ -92,6 +92,28 @@ namespace Tests.GatewayAgent
         }
 
         [Fact]
+        public void AnAttachmentGivenAsANetworkPathOutsideTheInboxIsTakenFromTheInbox()
+        {
+            // The path is upper-cased, so the share is an upper-case folder of the root; under
+            // MONO_IOMAP the network path \\GWSHARE...\A.PDF is the file /GWSHARE.../A.PDF.
+            string share = "/GWSHARE" + Guid.NewGuid().ToString("N").ToUpper() + "/";
+            Directory.CreateDirectory(share);
+            try
+            {
+                File.WriteAllText(share + "A.PDF", "share");
+
+                string note = Send(Settings.For("Oracle", "*.txt"), "{{USERID alice}}\n{{FAX 5551234}}\n{{ATTACH \\" +
+                    (share + "A.PDF").Replace('/', '\\') + "}}\n", "A.PDF");
+
+                Assert.Equal("A.PDF", Encoding.ASCII.GetString(dispatcher.Document(Gateway.Note(note), "1-A.PDF")));
+            }
+            finally
+            {
+                Directory.Delete(share, true);
+            }
+        }
+
+        [Fact]
         public void ACoverPageIsSentFirstAndMerged()
         {
             string note = Send(Settings.For("Oracle", "*.txt"), "{{USERID alice}}\n{{FAX 5551234}}\n{{ATTACH a.pdf}}\n{{COVERPAGE memo}}\n", "A.PDF");

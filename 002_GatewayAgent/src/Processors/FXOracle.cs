@@ -373,6 +373,10 @@ namespace GatewayAgent.Processors
                                                      oData, 
                                                      isDoc);                     
                 }
+                else
+                {
+                    throw new Exception("Unable to open the connection to the server.");
+                }
                 log.Debug("msg sent: " + tempFile);
                 CloseWCFConnection();
             }
@@ -421,7 +425,12 @@ namespace GatewayAgent.Processors
                 catch (Exception ex)
                 {
                     log.Error("User validation error: " + ex.Message);
+                    throw;
                 }
+            }
+            else
+            {
+                throw new Exception("Unable to open the connection to the server.");
             }
 
             return userid;
@@ -508,6 +517,11 @@ namespace GatewayAgent.Processors
                     {
                         throw new Exception("File attachment not permitted.");
                     }
+                }
+                else if (!IsInInbox(filename))
+                {
+                    //a drive or network path outside the inbox: its file is taken from the inbox, where it is moved from
+                    filename = _configuration.InboxDirectory + "\\" + System.IO.Path.GetFileName(filename);
                 }
                 try
                 {
