@@ -212,9 +212,12 @@ namespace WelsaRix.SDK
             bool bl = false;
             try
             {
-                if (OpenWCFConnection())
+                lock (wcfObj)
                 {
-                    _User = theClient.AuthenticateGateway(2, UserID);
+                    if (OpenWCFConnection())
+                    {
+                        _User = theClient.AuthenticateGateway(2, UserID);
+                    }
                 }
 
                 if (_User > 2)
@@ -336,10 +339,10 @@ namespace WelsaRix.SDK
                 _isRawFax[lastRecipient] = isRaw;
 
                 Array.Resize(ref _isRRFOn, lastRecipient + 1);
-                _isRRFOn[lastRecipient] = NotifyAddress == string.Empty ? false : true;
+                _isRRFOn[lastRecipient] = string.IsNullOrWhiteSpace(NotifyAddress) ? false : true;
 
                 Array.Resize(ref _isRRSOn, lastRecipient + 1);
-                _isRRSOn[lastRecipient] = NotifyAddress == string.Empty ? false : true;
+                _isRRSOn[lastRecipient] = string.IsNullOrWhiteSpace(NotifyAddress) ? false : true;
 
                 Array.Resize(ref _ToNotifyAddress, lastRecipient + 1);
                 _ToNotifyAddress[lastRecipient] = NotifyAddress == null ? "" : NotifyAddress.ToString().Trim();
@@ -364,13 +367,13 @@ namespace WelsaRix.SDK
 
 
                 tmpRecip.CompanyName = Company == null ? "" : Company.ToString().Trim();
-                tmpRecip.IsRRFOn = NotifyAddress == string.Empty ? false : true;
-                tmpRecip.IsRRSOn = NotifyAddress == string.Empty ? false : true;
+                tmpRecip.IsRRFOn = string.IsNullOrWhiteSpace(NotifyAddress) ? false : true;
+                tmpRecip.IsRRSOn = string.IsNullOrWhiteSpace(NotifyAddress) ? false : true;
                 tmpRecip.Name = Name == null ? "" : Name.ToString().Trim();
 
                 tmpRecip.ContactTypeID = 1;
 
-                if (string.IsNullOrEmpty(NotifyAddress.Trim()))
+                if (string.IsNullOrWhiteSpace(NotifyAddress))
                 {
                     tmpRecip.NotifyList = new OBNotify[] { };
                 }
@@ -660,7 +663,10 @@ namespace WelsaRix.SDK
                 long.TryParse(result, out ret);
                 sdkResult = result.ToString();
 
-                CloseWCFConnection();
+                lock (wcfObj)
+                {
+                    CloseWCFConnection();
+                }
             }
             catch (COMException comEx)
             {
