@@ -36,7 +36,7 @@ namespace GatewayAgent.Processors
 
                 if (_ctlFileBuilder.Length > 0)
                 {
-                    if (!_ctlFileBuilder.ToString().Contains("userName"))
+                    if (!Regex.IsMatch(_ctlFileBuilder.ToString(), "^userName:", RegexOptions.Multiline))
                         _ctlFileBuilder.AppendLine("userName:" + _configuration.DefaultUsername);
 
                     using (StreamWriter sw = new StreamWriter(config.InboxDirectory + "\\" + Guid.NewGuid().ToString() + config.ProcessFileMask.TrimStart('*')))
