@@ -12,6 +12,7 @@ namespace Tests.GatewayAgent
     /// </summary>
     public class SapTests : IClassFixture<Dispatcher>
     {
+        private static readonly string drop = ProgramDomain.BaseDirectory + "sapdrop/";
         private readonly Dispatcher dispatcher;
 
         public SapTests(Dispatcher dispatcher)
@@ -19,12 +20,13 @@ namespace Tests.GatewayAgent
             this.dispatcher = dispatcher;
         }
 
-        [Fact]
-        public void SendsTheFileListInItsPrintModesAndSkipsTheTypesNotTaken()
+        /// <summary>
+        /// SAP's settings, after the files (each holding its own name) were dropped in sapdrop.
+        /// </summary>
+        private static NameValueCollection Configs(params string[] files)
         {
-            string drop = ProgramDomain.BaseDirectory + "sapdrop/";
             Directory.CreateDirectory(drop);
-            foreach (string file in new[] { "a.dat", "b.dat", "c.dat", "d.dat" })
+            foreach (string file in files)
             {
                 File.WriteAllText(drop + file, file);
             }
@@ -32,8 +34,13 @@ namespace Tests.GatewayAgent
             configs["inputFileType"] = "TXT|PCL|PDF";
             configs["inboxImagesDirectory"] = "work\\SAP\\images";
             configs["ignoreFileType"] = "PDF";
+            return configs;
+        }
 
-            string note = Gateway.Run("SAP", configs, work => File.WriteAllText(work + "inbox/job.sap",
+        [Fact]
+        public void SendsTheFileListInItsPrintModesAndSkipsTheTypesNotTaken()
+        {
+            string note = Gateway.Run("SAP", Configs("a.dat", "b.dat", "c.dat", "d.dat"), work => File.WriteAllText(work + "inbox/job.sap",
                 "REQ-ID:4712\nUSERINFO:alice\nUSERKEY:Invoice December\nADDRESS:5551234\nADDRESS:ann@example.com\n" +
                 "FILELIST:" + drop + "a.dat,ASCII,0\nFILELIST:" + drop + "b.dat,VOID,0\nFILELIST:" + drop + "c.dat,XLS,0\n" +
                 "FILELIST:" + drop + "d.dat,PDF,0\n"));
@@ -53,15 +60,7 @@ namespace Tests.GatewayAgent
         [Fact]
         public void AnOlderFileOfTheSameNameInTempIsNotSentInPlaceOfTheNew()
         {
-            NameValueCollection configs = Settings.For("SAP", "*.sap");
-            configs["inputFileType"] = "TXT";
-            configs["inboxImagesDirectory"] = "work\\SAP\\images";
-            configs["ignoreFileType"] = "PDF";
-            string drop = ProgramDomain.BaseDirectory + "sapdrop/";
-            Directory.CreateDirectory(drop);
-            File.WriteAllText(drop + "e.dat", "e.dat");
-
-            string note = Gateway.Run("SAP", configs, work =>
+            string note = Gateway.Run("SAP", Configs("e.dat"), work =>
             {
                 Gateway.LeaveInTemp(work, "job.sap", "USERINFO:bob\nADDRESS:5551234\nFILELIST:" + drop + "e.dat,ASCII,0\n");
                 File.WriteAllText(work + "inbox/job.sap", "USERINFO:alice\nADDRESS:5551234\nFILELIST:" + drop + "e.dat,ASCII,0\n");
