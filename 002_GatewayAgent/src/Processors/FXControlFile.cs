@@ -320,7 +320,7 @@ namespace GatewayAgent.Processors {
                 if (string.IsNullOrEmpty(objCtl.UserName)) {
                     if (configuration.AllowAnonymousUser) {
                         userName = configuration.DefaultUsername;
-                        fxUserID = disp.AuthenticateGateway(2, userName);
+                        fxUserID = disp.AuthenticateGateway((long)FAXREST.FERPA_LOGIN_TYPE.TYPE_MSG_GATEWAY, userName);
                     }
 
                     return fxUserID;
@@ -333,12 +333,12 @@ namespace GatewayAgent.Processors {
                     }
                 }
 
-                fxUserID = disp.AuthenticateGateway(2, userName);
+                fxUserID = disp.AuthenticateGateway((long)FAXREST.FERPA_LOGIN_TYPE.TYPE_MSG_GATEWAY, userName);
 
                 if (fxUserID < 3) {
                     if (configuration.AllowAnonymousUser) {
                         userName = configuration.DefaultUsername;
-                        fxUserID = disp.AuthenticateGateway(2, userName);
+                        fxUserID = disp.AuthenticateGateway((long)FAXREST.FERPA_LOGIN_TYPE.TYPE_MSG_GATEWAY, userName);
                         log.Info("allow anonymous authentication triggered.");
                     }
                 }

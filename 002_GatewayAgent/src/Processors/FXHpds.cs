@@ -499,7 +499,7 @@ namespace GatewayAgent.Processors
                         if (_configuration.AllowAnonymousUser)
                         {
                             strUser = _configuration.DefaultUsername;
-                            authResult = theClient.AuthenticateGateway(2, strUser);
+                            authResult = theClient.AuthenticateGateway((long)FAXREST.FERPA_LOGIN_TYPE.TYPE_MSG_GATEWAY, strUser);
                         }
                     }
                     else
@@ -517,11 +517,11 @@ namespace GatewayAgent.Processors
                             strUser = _ScannerName;
                         }                        
                         //try to authenticate agent
-                        authResult = theClient.AuthenticateGateway(2, strUser);
+                        authResult = theClient.AuthenticateGateway((long)FAXREST.FERPA_LOGIN_TYPE.TYPE_MSG_GATEWAY, strUser);
                         if (authResult < 3 && _configuration.AllowAnonymousUser)
                         {
                             strUser = _configuration.DefaultUsername;
-                            authResult = theClient.AuthenticateGateway(2, strUser);
+                            authResult = theClient.AuthenticateGateway((long)FAXREST.FERPA_LOGIN_TYPE.TYPE_MSG_GATEWAY, strUser);
                             log.Info("allow anonymous authentication triggered.");
                         }
                     }

@@ -577,7 +577,7 @@ namespace GatewayAgent.Processors
                     if (_configuration.AllowAnonymousUser)
                     {
                         userName = _configuration.DefaultUsername;
-                        result = disp.AuthenticateGateway(2, userName);
+                        result = disp.AuthenticateGateway((long)FAXREST.FERPA_LOGIN_TYPE.TYPE_MSG_GATEWAY, userName);
                     }
                 }
                 else
@@ -591,14 +591,14 @@ namespace GatewayAgent.Processors
                     }
 
                     //authenticate sender
-                    result = disp.AuthenticateGateway(2, userName);
+                    result = disp.AuthenticateGateway((long)FAXREST.FERPA_LOGIN_TYPE.TYPE_MSG_GATEWAY, userName);
 
                     if (result < 3)
                     {
                         if (_configuration.AllowAnonymousUser)
                         {
                             userName = _configuration.DefaultUsername;
-                            result = disp.AuthenticateGateway(2, userName);
+                            result = disp.AuthenticateGateway((long)FAXREST.FERPA_LOGIN_TYPE.TYPE_MSG_GATEWAY, userName);
 
                             log.Info("allow anonymous authentication triggered.");
                         }

@@ -569,7 +569,7 @@ namespace GatewayAgent.Processors
                     {
                         uname = configuration.DefaultUsername;
 
-                        xStatus = fxRelay.AuthenticateGateway(2, uname);
+                        xStatus = fxRelay.AuthenticateGateway((long)FAXREST.FERPA_LOGIN_TYPE.TYPE_MSG_GATEWAY, uname);
                     }
                 }
                 else
@@ -581,13 +581,13 @@ namespace GatewayAgent.Processors
                             uname = uname.Remove(0, configuration.UsernamePrefix.Length);
                     }
 
-                    xStatus = fxRelay.AuthenticateGateway(2, uname);
+                    xStatus = fxRelay.AuthenticateGateway((long)FAXREST.FERPA_LOGIN_TYPE.TYPE_MSG_GATEWAY, uname);
 
                     if (xStatus < 3 && configuration.AllowAnonymousUser)
                     {
                         uname = configuration.DefaultUsername;
 
-                        xStatus = fxRelay.AuthenticateGateway(2, uname);
+                        xStatus = fxRelay.AuthenticateGateway((long)FAXREST.FERPA_LOGIN_TYPE.TYPE_MSG_GATEWAY, uname);
 
                         log.Info("allow anonymous authentication triggered.");
                     }

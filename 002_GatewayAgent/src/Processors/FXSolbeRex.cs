@@ -584,14 +584,14 @@ namespace GatewayAgent.Processors
                     // Named users are checked through the ASMX service, while the default user
                     // goes through the WCF channel.
                     wfDispatcherASMX _wfDs = new wfDispatcherASMX();
-                    result = _wfDs.AuthenticateGateway(Convert.ToInt64(FAXREST.FERPA_LOGIN_TYPE.TYPE_MSG_GATEWAY), loginUser);
+                    result = _wfDs.AuthenticateGateway((long)FAXREST.FERPA_LOGIN_TYPE.TYPE_MSG_GATEWAY, loginUser);
 
                     // When a named user fails (result below 3), the file falls back to the default
                     // user if anonymous access is allowed.
                     if (result < 3 && configuration.AllowAnonymousUser)
                     {
                         loginUser = configuration.DefaultUsername;
-                        result = theClient.AuthenticateGateway(Convert.ToInt64(FAXREST.FERPA_LOGIN_TYPE.TYPE_MSG_GATEWAY), loginUser);
+                        result = theClient.AuthenticateGateway((long)FAXREST.FERPA_LOGIN_TYPE.TYPE_MSG_GATEWAY, loginUser);
                         log.Info("allow anonymous authentication triggered.");
                     }
 				}

@@ -311,18 +311,18 @@ namespace GatewayAgent.Processors
                         if (_configuration.AllowAnonymousUser)
                         {
                             strUser = _configuration.DefaultUsername;
-                            userId = theClient.AuthenticateGateway(2, strUser);
+                            userId = theClient.AuthenticateGateway((long)FAXREST.FERPA_LOGIN_TYPE.TYPE_MSG_GATEWAY, strUser);
                         }
                     }
                     else
                     {
-                        userId = theClient.AuthenticateGateway(2, strUser);
+                        userId = theClient.AuthenticateGateway((long)FAXREST.FERPA_LOGIN_TYPE.TYPE_MSG_GATEWAY, strUser);
                         // A named user whose id comes back below 100 is replaced by the default
                         // account when anonymous sending is allowed, so that account's id decides
                         // the next check.
                         if (userId < 100 && _configuration.AllowAnonymousUser)
                         {
-                            userId = theClient.AuthenticateGateway(2, _configuration.DefaultUsername);
+                            userId = theClient.AuthenticateGateway((long)FAXREST.FERPA_LOGIN_TYPE.TYPE_MSG_GATEWAY, _configuration.DefaultUsername);
                             log.Info("allow anonymous authentication triggered");
                         }
                     }

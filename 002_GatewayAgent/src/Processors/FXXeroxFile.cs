@@ -257,7 +257,7 @@ namespace GatewayAgent.Processors
                         {
                             _userName = configuration.DefaultUsername;
 
-                            _result = theClient.AuthenticateGateway(2, _userName);          // Xerox Gateway id "2"
+                            _result = theClient.AuthenticateGateway((long)FAXREST.FERPA_LOGIN_TYPE.TYPE_MSG_GATEWAY, _userName);          // Xerox Gateway id "2"
                         }
                     }
                     else
@@ -269,14 +269,14 @@ namespace GatewayAgent.Processors
                             _userName = _userName.Remove(0, configuration.UsernamePrefix.Length);
                         }
                     
-                        _result = theClient.AuthenticateGateway(2, _userName);          // Xerox Gateway id "2"
+                        _result = theClient.AuthenticateGateway((long)FAXREST.FERPA_LOGIN_TYPE.TYPE_MSG_GATEWAY, _userName);          // Xerox Gateway id "2"
 
                         // A named user the server rejects falls back to the default user when
                         // anonymous use is allowed.
                         if (_result < 3 && configuration.AllowAnonymousUser)
                         {
                             _userName = configuration.DefaultUsername;
-                            _result = theClient.AuthenticateGateway(2, _userName);
+                            _result = theClient.AuthenticateGateway((long)FAXREST.FERPA_LOGIN_TYPE.TYPE_MSG_GATEWAY, _userName);
                             log.Info("allow anonymous authentication triggered.");
                         }
                     }

@@ -216,7 +216,7 @@ namespace WelsaRix.SDK
                 {
                     if (OpenWCFConnection())
                     {
-                        _User = theClient.AuthenticateGateway(2, UserID);
+                        _User = theClient.AuthenticateGateway((long)FAXREST.FERPA_LOGIN_TYPE.TYPE_MSG_GATEWAY, UserID);
                     }
                 }
 
