@@ -156,7 +156,7 @@ namespace GatewayAgent.Gateways
       // The prefix is the date, the 24-hour time to the second and the UTC offset hours. Two files
       // handled in the same second get the same prefix, and MoveFile's suffix then settles the
       // name clash.
-      string guid = DateTime.Now.ToString("yyyyMMdd.HHmmsszz");
+      string stamp = DateTime.Now.ToString("yyyyMMdd.HHmmsszz");
       try
       {
         // A later event for a file that was already moved finds nothing here and returns.
@@ -172,7 +172,7 @@ namespace GatewayAgent.Gateways
 
           // Moving the file out of the inbox before processing keeps later events and the sweep
           // from picking it up again.
-          string tempFile = MoveFile(e.FullPath, _configs.TemporaryDirectory + guid + e.Name);
+          string tempFile = MoveFile(e.FullPath, _configs.TemporaryDirectory + stamp + e.Name);
           log.Debug("File " + e.Name + " moved to temp folder");
 
           // Processing runs on its own task so the handler returns promptly. The continuation runs
@@ -256,7 +256,7 @@ namespace GatewayAgent.Gateways
           DirectoryInfo dir = new DirectoryInfo(this._inboxDir);
           foreach (FileInfo file in dir.GetFiles(_configs.ProcessFileMask, SearchOption.TopDirectoryOnly))
           {
-            string guid = DateTime.Now.ToString("yyyyMMdd.HHmmsszz");
+            string stamp = DateTime.Now.ToString("yyyyMMdd.HHmmsszz");
             // This is negative for files written in the past. With BackUpProcessorIntervalMin at
             // 10, a file last written 12 minutes ago gives -12, which is below -10, so it is
             // toggled. A file written 5 minutes ago gives -5 and is left alone.

@@ -148,7 +148,7 @@ namespace GatewayAgent.Gateways
       log.Info("Changed type: " + e.ChangeType);
       log.Info("file name: " + e.Name);
       log.Info("full path: " + e.FullPath);
-      string guid = DateTime.Now.ToString("yyyyMMdd.HHmmsszz");
+      string stamp = DateTime.Now.ToString("yyyyMMdd.HHmmsszz");
       try
       {
         if (File.Exists(e.FullPath))
@@ -160,7 +160,7 @@ namespace GatewayAgent.Gateways
             Thread.Sleep(new TimeSpan(0, 0, _configs.RetryIntervalSec));
           }
 
-          string tempFile = MoveFile(e.FullPath, _configs.TemporaryDirectory + guid + e.Name);
+          string tempFile = MoveFile(e.FullPath, _configs.TemporaryDirectory + stamp + e.Name);
           log.Debug("File " + e.Name + " moved to temp folder");
 
           // The continuation runs whether GWHPDS completed or faulted, and logs the fault in place
@@ -343,12 +343,12 @@ namespace GatewayAgent.Gateways
         {
           // The prefix is the date, the 24-hour time to the second and the UTC offset hours. Files
           // moved within the same second share it, and MoveFile's suffix settles the clash.
-          string guid = DateTime.Now.ToString("yyyyMMdd.HHmmsszz");
+          string stamp = DateTime.Now.ToString("yyyyMMdd.HHmmsszz");
           if (file.Exists)
           {
             // No readiness check is made here: a file still being written is moved as soon as the
             // sweep reaches it, or the move throws.
-            string tempFile = FileGateway.MoveFile(file.FullName, _configs.TemporaryDirectory + guid + file.Name);
+            string tempFile = FileGateway.MoveFile(file.FullName, _configs.TemporaryDirectory + stamp + file.Name);
             log.DebugFormat("[TP]File {0} moved to temp", file.Name);
             // Processing runs synchronously. An exception from the move or from GWHPDS ends this
             // sweep, and the remaining files wait for the next tick.
@@ -380,7 +380,7 @@ namespace GatewayAgent.Gateways
         DirectoryInfo dir = new DirectoryInfo(this._inboxDir);
         foreach (FileInfo file in dir.GetFiles(_configs.ProcessFileMask, SearchOption.TopDirectoryOnly))
         {
-          string guid = DateTime.Now.ToString("yyyyMMdd.HHmmsszz");
+          string stamp = DateTime.Now.ToString("yyyyMMdd.HHmmsszz");
           TimeSpan fileAge = file.LastWriteTime.Subtract(DateTime.Now);
           if (fileAge.TotalMinutes < (-this._configs.BackUpProcessorIntervalMin))
           {

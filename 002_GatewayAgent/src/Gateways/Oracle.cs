@@ -112,7 +112,7 @@ namespace GatewayAgent.Gateways
             // Prefix for the moved file's name. HH is the 24-hour clock and zz the UTC offset, so
             // 14:05:09 at offset +01 ends in .140509+01. Two files with the same name in the same
             // second get the same target, and MoveFile then adds a time stamp.
-            string guid = DateTime.Now.ToString("yyyyMMdd.HHmmsszz");
+            string stamp = DateTime.Now.ToString("yyyyMMdd.HHmmsszz");
 
             try
             {
@@ -125,7 +125,7 @@ namespace GatewayAgent.Gateways
                     // reading. This handler does not return until then.
                     while (!IsFileReady(e.FullPath)) { System.Threading.Thread.Sleep(300); }
                     //Move the file to the temporary
-                    string tempFile = MoveFile(e.FullPath, _configs.TemporaryDirectory + guid + e.Name);
+                    string tempFile = MoveFile(e.FullPath, _configs.TemporaryDirectory + stamp + e.Name);
                     log.Debug("File " + e.Name + " moved to temp folder");
                     //Process the file
                     FXOracle.GWOracleFile(tempFile, _configs);

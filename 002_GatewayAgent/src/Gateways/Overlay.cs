@@ -105,7 +105,7 @@ namespace GatewayAgent.Gateways
 
             // Same stamp as in the other gateway: 24-hour HH, UTC offset zz, one-second
             // resolution.
-            string guid = DateTime.Now.ToString("yyyyMMdd.HHmmsszz");
+            string stamp = DateTime.Now.ToString("yyyyMMdd.HHmmsszz");
             try
             {
                 // Check that the file exists. Events for one file wait here one at a time, so a
@@ -118,7 +118,7 @@ namespace GatewayAgent.Gateways
                     // of 0 makes this a tight loop.
                     while (!IsFileReady(e.FullPath)) { System.Threading.Thread.Sleep(new System.TimeSpan(0, 0, this._configs.RetryIntervalSec)); }
                     //Move the file to the temporary
-                    string tempFile = MoveFile(e.FullPath, _configs.TemporaryDirectory + guid + e.Name);
+                    string tempFile = MoveFile(e.FullPath, _configs.TemporaryDirectory + stamp + e.Name);
                     log.Debug("File " + e.Name + " moved to temp folder");
                     //Process the file
                     System.Threading.Tasks.Task.Factory.StartNew(() =>
@@ -166,7 +166,7 @@ namespace GatewayAgent.Gateways
                 FileInfo[] Files = d.GetFiles(_configs.ProcessFileMask, SearchOption.TopDirectoryOnly);
                 foreach (FileInfo _file in Files)
                 {
-                    string guid = DateTime.Now.ToString("yyyyMMdd.HHmmsszz");
+                    string stamp = DateTime.Now.ToString("yyyyMMdd.HHmmsszz");
 
                     // Negative for files written in the past. With backupProcessorIntervalMin set
                     // to 10, a file last written 12 minutes ago gives -12 < -10 and is moved. One
@@ -175,7 +175,7 @@ namespace GatewayAgent.Gateways
                     if (ts.TotalMinutes < (-_configs.BackUpProcessorIntervalMin))
                     {
                         //Move the file to the temporary
-                        MoveFile(_file.FullName, _configs.TemporaryDirectory + guid + _file.Name);
+                        MoveFile(_file.FullName, _configs.TemporaryDirectory + stamp + _file.Name);
                         log.Debug("File(ts) " + _file.Name + " moved to temp folder");
                         log.Info("parsing complete(ts)");
                     }

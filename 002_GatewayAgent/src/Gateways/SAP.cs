@@ -108,7 +108,7 @@ namespace GatewayAgent.Gateways
 
             // HH is the 24-hour clock and zz the UTC offset in hours. MoveFile's rename covers a
             // target name that already exists.
-            string guid = DateTime.Now.ToString("yyyyMMdd.HHmmsszz");
+            string stamp = DateTime.Now.ToString("yyyyMMdd.HHmmsszz");
 
             try
             {
@@ -119,7 +119,7 @@ namespace GatewayAgent.Gateways
                     while (!IsFileReady(e.FullPath)) { System.Threading.Thread.Sleep(new TimeSpan(0, 0, _configs.RetryIntervalSec)); };
                     // TemporaryDirectory ends in a backslash, so plain concatenation gives
                     // temp\<stamp><name>, with no separator between stamp and name.
-                    string tempFile = MoveFile(e.FullPath, _configs.TemporaryDirectory + guid + e.Name);
+                    string tempFile = MoveFile(e.FullPath, _configs.TemporaryDirectory + stamp + e.Name);
                     log.Debug("File " + e.Name + " moved to temp folder");
 
                     // ContinueWith without options also runs after a fault, which is logged in
@@ -181,12 +181,12 @@ namespace GatewayAgent.Gateways
                 {
                     Console.WriteLine("processing file: {0}", file.Name);
 
-                    string guid = DateTime.Now.ToString("yyyyMMdd.HHmmsszz");
+                    string stamp = DateTime.Now.ToString("yyyyMMdd.HHmmsszz");
 
                     log.Debug("File(ts) " + file.Name + " begin process");
                     // The target name is <stamp>_<original name>, or MoveFile's rename of it, which
                     // the processing call below takes.
-                    string tempFile = MoveFile(file.FullName, System.IO.Path.Combine(this._configs.TemporaryDirectory, guid + '_' + file.Name));
+                    string tempFile = MoveFile(file.FullName, System.IO.Path.Combine(this._configs.TemporaryDirectory, stamp + '_' + file.Name));
                     log.Debug("File(ts) " + file.Name + " moved to temp");
 
                     FXSAP.GWSAP(tempFile, this._configs);

@@ -144,7 +144,7 @@ namespace GatewayAgent.Gateways
                 log.Info("Relay Dir name: " + e.Name);
                 log.Info("Full path: " + e.FullPath);
 
-                string guid = DateTime.Now.ToString("yyyyMMdd.HHmmsszz");
+                string stamp = DateTime.Now.ToString("yyyyMMdd.HHmmsszz");
 
                 try
                 {
@@ -168,7 +168,7 @@ namespace GatewayAgent.Gateways
                                 // the 24-hour stamp format. Directory.Move throws if that target
                                 // exists, and the folder then stays in the relay folder for the
                                 // relay poll.
-                                var movePath = _configs.ProcessingDirectory + @"\" + e.Name + "-" + guid;
+                                var movePath = _configs.ProcessingDirectory + @"\" + e.Name + "-" + stamp;
 
                                 System.IO.Directory.Move(e.FullPath, movePath);
                                 log.Debug(string.Format("Directory {0} moved to {1}", e.Name, movePath));
@@ -320,11 +320,11 @@ namespace GatewayAgent.Gateways
                 // folders add 8 s to a pass.
                 foreach (System.IO.DirectoryInfo di in rinfo.GetDirectories( ))
                 {
-                    string guid = DateTime.Now.ToString("yyyyMMdd.HHmmsszz");
+                    string stamp = DateTime.Now.ToString("yyyyMMdd.HHmmsszz");
                     if (di.Exists)
                         if (CheckXST(di.FullName))
                         {
-                            var d = _configs.ProcessingDirectory + @"\" + di.Name + "-" + guid;
+                            var d = _configs.ProcessingDirectory + @"\" + di.Name + "-" + stamp;
                             // After MoveTo, di points at the new location. The folder is processed
                             // synchronously before the next one is examined.
                             di.MoveTo(d);
