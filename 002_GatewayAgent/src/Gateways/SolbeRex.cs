@@ -148,7 +148,7 @@ namespace GatewayAgent.Gateways
 
         #endregion
 
-        private void ProcessEm(string fullPath)
+        private void ProcessSolbeRex(string fullPath)
         {
             FXSolbeRex.GWSolbeRex(fullPath, _configs);
         }

@@ -229,7 +229,7 @@ namespace GatewayAgent.Gateways
 
                         Task.Factory.StartNew(() =>
                         {
-                            ProcessXeroxFile(tempFile);
+                            ProcessCtrlFile(tempFile);
                         }).ContinueWith((d) =>
                         {
                             if (d.IsFaulted)
@@ -251,7 +251,7 @@ namespace GatewayAgent.Gateways
             }
         }
 
-        private void ProcessXeroxFile(string fullPath)
+        private void ProcessCtrlFile(string fullPath)
         {
             FXControlFile.GWControlFile(fullPath, _configs);
         }
