@@ -181,10 +181,10 @@ namespace GatewayAgent.Gateways
           {
             ProcessCtrlFile(tempFile);
           }).ContinueWith(
-                delegate(Task d)
+                delegate(Task t)
                 {
-                  if (d.IsFaulted)
-                    log.Error(d.Exception);
+                  if (t.IsFaulted)
+                    log.Error(t.Exception);
                   else
                     log.InfoFormat("[CF-IN]: [{0}] processed", e.Name);
                 });

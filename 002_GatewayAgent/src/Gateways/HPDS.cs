@@ -169,10 +169,10 @@ namespace GatewayAgent.Gateways
           {
             ProcessHPDS(tempFile);
           }).ContinueWith(
-                delegate(Task d)
+                delegate(Task t)
                 {
-                  if (d.IsFaulted)
-                    log.Error(d.Exception);
+                  if (t.IsFaulted)
+                    log.Error(t.Exception);
                   else
                     log.InfoFormat("[HPDS-IN]: [{0}] processed.", e.Name);
                 });

@@ -162,8 +162,8 @@ namespace GatewayAgent.Gateways
             if (String.IsNullOrEmpty(_configs.ProcessFileMask)) { _configs.ProcessFileMask = "*.*"; }
             try
             {
-                DirectoryInfo d = new DirectoryInfo(_inboxDir);
-                FileInfo[] Files = d.GetFiles(_configs.ProcessFileMask, SearchOption.TopDirectoryOnly);
+                DirectoryInfo dir = new DirectoryInfo(_inboxDir);
+                FileInfo[] Files = dir.GetFiles(_configs.ProcessFileMask, SearchOption.TopDirectoryOnly);
                 foreach (FileInfo _file in Files)
                 {
                     string stamp = DateTime.Now.ToString("yyyyMMdd.HHmmsszz");

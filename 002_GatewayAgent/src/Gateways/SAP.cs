@@ -82,10 +82,10 @@ namespace GatewayAgent.Gateways
                 log.Info("Monitor SAP Started");
                 log.Info("Buffer: " + watcher.InternalBufferSize);
             }
-            catch (Exception ee)
+            catch (Exception ex)
             {
-                log.Error("SAP Gateway Error[Start] " + ee.Message);
-                System.Diagnostics.EventLog.WriteEntry("SAP Gateway Start", ee.Message, System.Diagnostics.EventLogEntryType.Error, 40);
+                log.Error("SAP Gateway Error[Start] " + ex.Message);
+                System.Diagnostics.EventLog.WriteEntry("SAP Gateway Start", ex.Message, System.Diagnostics.EventLogEntryType.Error, 40);
             }
         }
         public void StopWatcher()
@@ -127,10 +127,10 @@ namespace GatewayAgent.Gateways
                     Task.Factory.StartNew(() =>
                     {
                         ProcessSAP(tempFile);
-                    }).ContinueWith((d) =>
+                    }).ContinueWith((t) =>
                     {
-                        if (d.IsFaulted)
-                            log.Error(d.Exception);
+                        if (t.IsFaulted)
+                            log.Error(t.Exception);
                         else
                             log.InfoFormat("[SAP-IN]: [{0}] processed.", e.Name);
                     });
@@ -139,9 +139,9 @@ namespace GatewayAgent.Gateways
                     log.Info("Parsing complete");
                 }
             }
-            catch (System.Exception e3)
+            catch (System.Exception ex)
             {
-                log.Error("File watch error[105]: " + e3.Message);
+                log.Error("File watch error[105]: " + ex.Message);
             }
 
         }
@@ -304,7 +304,7 @@ namespace GatewayAgent.Gateways
 
                 }
             }
-            catch (System.Exception ee) { log.Error("Load Config Error: " + ee.Message); }
+            catch (System.Exception ex) { log.Error("Load Config Error: " + ex.Message); }
             return status;
         }
 

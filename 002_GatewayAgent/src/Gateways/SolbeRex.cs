@@ -336,12 +336,12 @@ namespace GatewayAgent.Gateways
 
         private bool CheckValidFile(string filepath)
         {
-            bool bIsValidDirectory = false;
+            bool bIsValidFile = false;
             if (System.IO.File.Exists(filepath))
             {
-                bIsValidDirectory = true;
+                bIsValidFile = true;
             }
-            return bIsValidDirectory;
+            return bIsValidFile;
         }
 
         /// <summary>

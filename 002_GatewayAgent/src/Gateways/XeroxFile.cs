@@ -115,10 +115,10 @@ namespace GatewayAgent.Gateways
                 log.Info("Monitor Xerox started.");
                 log.Info("Buffer: " + watcher.InternalBufferSize);
             }
-            catch (Exception ee)
+            catch (Exception ex)
             {
-                log.Error("Xerox Gateway Error[Start]: " + ee.Message);
-                System.Diagnostics.EventLog.WriteEntry("Xerox Gatway Start", ee.Message, System.Diagnostics.EventLogEntryType.Error, 72);
+                log.Error("Xerox Gateway Error[Start]: " + ex.Message);
+                System.Diagnostics.EventLog.WriteEntry("Xerox Gatway Start", ex.Message, System.Diagnostics.EventLogEntryType.Error, 72);
             }
         }
         public void StopWatcher()
@@ -178,10 +178,10 @@ namespace GatewayAgent.Gateways
                                 Task.Factory.StartNew(() =>
                                 {
                                     ProcessXrxRelay(movePath);
-                                }).ContinueWith((d) =>
+                                }).ContinueWith((t) =>
                                 {
-                                    if (d.IsFaulted)
-                                        log.Error(d.Exception);
+                                    if (t.IsFaulted)
+                                        log.Error(t.Exception);
                                     else
                                         log.InfoFormat("[XrxRelay]:[{0}] processed.", e.Name);
                                 });
@@ -192,10 +192,10 @@ namespace GatewayAgent.Gateways
                     }
 
                 }
-                catch (Exception e3)
+                catch (Exception ex)
                 {
-                    log.Error("Relay watcher error: " + e3.Message);
-                    System.Diagnostics.EventLog.WriteEntry("Watch Error", e3.Message, System.Diagnostics.EventLogEntryType.Error, 97);
+                    log.Error("Relay watcher error: " + ex.Message);
+                    System.Diagnostics.EventLog.WriteEntry("Watch Error", ex.Message, System.Diagnostics.EventLogEntryType.Error, 97);
                 }
             }
         }
@@ -230,10 +230,10 @@ namespace GatewayAgent.Gateways
                         Task.Factory.StartNew(() =>
                         {
                             ProcessCtrlFile(tempFile);
-                        }).ContinueWith((d) =>
+                        }).ContinueWith((t) =>
                         {
-                            if (d.IsFaulted)
-                                log.Error(d.Exception);
+                            if (t.IsFaulted)
+                                log.Error(t.Exception);
                             else
                                 log.InfoFormat("[XF-IN]: [{0}] processed.", e.Name);
                         });
@@ -243,10 +243,10 @@ namespace GatewayAgent.Gateways
 
                     }
                 }
-                catch (System.Exception e3)
+                catch (System.Exception ex)
                 {
-                    log.Error(e3);
-                    System.Diagnostics.EventLog.WriteEntry("Watch Error", e3.Message, System.Diagnostics.EventLogEntryType.Error, 39);
+                    log.Error(ex);
+                    System.Diagnostics.EventLog.WriteEntry("Watch Error", ex.Message, System.Diagnostics.EventLogEntryType.Error, 39);
                 }
             }
         }
@@ -324,12 +324,12 @@ namespace GatewayAgent.Gateways
                     if (di.Exists)
                         if (CheckXST(di.FullName))
                         {
-                            var d = _configs.ProcessingDirectory + @"\" + di.Name + "-" + stamp;
+                            var movePath = _configs.ProcessingDirectory + @"\" + di.Name + "-" + stamp;
                             // After MoveTo, di points at the new location. The folder is processed
                             // synchronously before the next one is examined.
-                            di.MoveTo(d);
-                            log.Debug(string.Format("[283-Relay]Directory {0} moved to {1}", di.Name, d));
-                            FXXeroxFile.GWXeroxFile(d, _configs);
+                            di.MoveTo(movePath);
+                            log.Debug(string.Format("[283-Relay]Directory {0} moved to {1}", di.Name, movePath));
+                            FXXeroxFile.GWXeroxFile(movePath, _configs);
                             log.Debug("Relay BackProc parsing complete");
                         }
 
@@ -456,7 +456,7 @@ namespace GatewayAgent.Gateways
 
                 }
             }
-            catch (System.Exception ee) { log.Error("Load Config Error: " + ee.Message); }
+            catch (System.Exception ex) { log.Error("Load Config Error: " + ex.Message); }
             return status;
         }
 

@@ -132,7 +132,7 @@ namespace GatewayAgent.Gateways
                     // Sending runs on the thread pool so the watcher event returns quickly. The
                     // continuation runs whether ProcessXST completes or throws, and logs the fault.
                     Task.Factory.StartNew(() => { ProcessXST(tempFile); })
-                        .ContinueWith((d) => { if (d.IsFaulted) log.Error(d.Exception); else log.InfoFormat("[XST-IN]:[{0}] processed.", e.Name); });
+                        .ContinueWith((t) => { if (t.IsFaulted) log.Error(t.Exception); else log.InfoFormat("[XST-IN]:[{0}] processed.", e.Name); });
 
                     log.Info("parsing complete");
                 }
@@ -170,8 +170,8 @@ namespace GatewayAgent.Gateways
 
             try
             {
-                var d = new DirectoryInfo(_inboxDir);
-                FileInfo[] Files = d.GetFiles(_configs.ProcessFileMask, SearchOption.TopDirectoryOnly);
+                var dir = new DirectoryInfo(_inboxDir);
+                FileInfo[] Files = dir.GetFiles(_configs.ProcessFileMask, SearchOption.TopDirectoryOnly);
                 foreach (FileInfo file in Files)
                 {
                     string exDateTime = DateTime.Now.ToString("yyyyMMdd.HHmmsszz");

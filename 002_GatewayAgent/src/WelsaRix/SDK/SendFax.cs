@@ -209,7 +209,7 @@ namespace WelsaRix.SDK
         /// </summary>
 		public bool CheckUserID(string UserID, string Password)
 		{
-            bool bl = false;
+            bool isAuthenticated = false;
             try
             {
                 lock (wcfObj)
@@ -221,7 +221,7 @@ namespace WelsaRix.SDK
                 }
 
                 if (_User > 2)
-                    bl = true;
+                    isAuthenticated = true;
             }
             catch (COMException comEx)
             {
@@ -232,7 +232,7 @@ namespace WelsaRix.SDK
             {
                 InsertEvent(ex.Message, EventLogEntryType.Warning, 9001);
             }
-            return bl;
+            return isAuthenticated;
 		}
 
 		/// <summary>
