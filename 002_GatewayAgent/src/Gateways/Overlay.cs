@@ -163,8 +163,7 @@ namespace GatewayAgent.Gateways
             try
             {
                 DirectoryInfo dir = new DirectoryInfo(_inboxDir);
-                FileInfo[] Files = dir.GetFiles(_configs.ProcessFileMask, SearchOption.TopDirectoryOnly);
-                foreach (FileInfo _file in Files)
+                foreach (FileInfo _file in dir.GetFiles(_configs.ProcessFileMask, SearchOption.TopDirectoryOnly))
                 {
                     string stamp = DateTime.Now.ToString("yyyyMMdd.HHmmsszz");
 
@@ -408,8 +407,7 @@ namespace GatewayAgent.Gateways
                 {
                     // ConvertFromUtf32 throws for code points above 10FFFF or in the surrogate
                     // range.
-                    var rv = char.ConvertFromUtf32(Convert.ToInt32(val, 16));
-                    retVal += rv;
+                    retVal += char.ConvertFromUtf32(Convert.ToInt32(val, 16));
                 }
             }
             else

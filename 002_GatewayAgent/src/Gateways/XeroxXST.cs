@@ -171,8 +171,7 @@ namespace GatewayAgent.Gateways
             try
             {
                 var dir = new DirectoryInfo(_inboxDir);
-                FileInfo[] Files = dir.GetFiles(_configs.ProcessFileMask, SearchOption.TopDirectoryOnly);
-                foreach (FileInfo file in Files)
+                foreach (FileInfo file in dir.GetFiles(_configs.ProcessFileMask, SearchOption.TopDirectoryOnly))
                 {
                     string exDateTime = DateTime.Now.ToString("yyyyMMdd.HHmmsszz");
                     // The span is negative for past writes, so below -30 means the file was last

@@ -685,8 +685,7 @@ namespace WelsaRix.SDK
 		/// </summary>
 		private long SendDelegate(string Delegator)
 		{
-			long returnValue=0;
-			return returnValue;
+			return 0;
 		}
 
         /// <summary>
