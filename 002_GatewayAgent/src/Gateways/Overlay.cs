@@ -228,7 +228,7 @@ namespace GatewayAgent.Gateways
                     log.Info("is input binary: " + _configs.IsInputFileBinary.ToString());
                     // Takes either literal text or a HEX list; see HEXToStr.
                     _configs.BinaryDataStartIndex = HEXToStr(values.Get("binaryDataStartIndex"));
-                    log.Info("binary start index: " + _configs.BinaryDataStartIndex.ToString());
+                    log.Info("binary start index: " + _configs.BinaryDataStartIndex);
                     _configs.IsPreserveCodesInOutput = Convert.ToBoolean(int.Parse(values.Get("preserveCodesInOutput")));
                     log.Info("is preserve codes in output: " + _configs.IsPreserveCodesInOutput.ToString());
                     _configs.BinaryEndIndex = HEXToStr(values.Get("binaryDataEndIndex"));

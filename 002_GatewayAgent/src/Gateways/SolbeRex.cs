@@ -253,7 +253,7 @@ namespace GatewayAgent.Gateways
                     _configs.IsInputFileBinary = Convert.ToBoolean(Int32.Parse(values.Get("isInputFileBinary")));
                     log.Info("is input binary: " + _configs.IsInputFileBinary.ToString());
                     _configs.BinaryDataStartIndex = HEXToStr(values.Get("binaryDataStartIndex"));
-                    log.Info("binary start index: " + _configs.BinaryDataStartIndex.ToString());
+                    log.Info("binary start index: " + _configs.BinaryDataStartIndex);
                     _configs.IsPreserveCodesInOutput = Convert.ToBoolean(Int32.Parse(values.Get("preserveCodesInOutput")));
                     log.Info("is preserve codes in output: " + _configs.IsPreserveCodesInOutput.ToString());
 					

@@ -444,7 +444,7 @@ namespace GatewayAgent.Gateways
                     log.Info("processed directory: " + _configs.ProcessedDirectory);
 
                     // An empty value here leaves relay intake unconfigured in StartWatcher.
-                    _configs.Replacements = values.Get("replacements").ToString().Trim();
+                    _configs.Replacements = values.Get("replacements").Trim();
 
                     _configs.BackUpProcessorIntervalMin = Convert.ToInt32(values.Get("backupProcessorIntervalMin"));
 

@@ -242,10 +242,10 @@ namespace WelsaRix.SDK
 		{
             try
             {
-                _FromName = Name.ToString().Trim();
-                _FromCompany = Company.ToString().Trim();
-                _Subject = Subject.ToString().Trim();
-                _Notes = Notes.ToString().Trim();
+                _FromName = Name.Trim();
+                _FromCompany = Company.Trim();
+                _Subject = Subject.Trim();
+                _Notes = Notes.Trim();
                 _isNotifySucc = isNotifySuccess;
                 _isNotifyFail = isNotifyFailed;
             }
@@ -268,7 +268,7 @@ namespace WelsaRix.SDK
             try
             {
                 _isHeld = isHeldForPreview;
-                _BillCode = BillingCode.ToString().Trim();
+                _BillCode = BillingCode.Trim();
 
                 if (SendTime > DateTime.Now) _Schedule = string.Format("{0:yyyy/MM/dd HH:mm:ss}", SendTime);
                 _Priority = Priority;
@@ -327,13 +327,13 @@ namespace WelsaRix.SDK
             {
                 int lastRecipient = _ToAddress.Length;
                 Array.Resize(ref _ToName, lastRecipient + 1);
-                _ToName[lastRecipient] = Name == null ? "" : Name.ToString().Trim();
+                _ToName[lastRecipient] = Name == null ? "" : Name.Trim();
 
                 Array.Resize(ref _ToCompany, lastRecipient + 1);
-                _ToCompany[lastRecipient] = Company == null ? "" : Company.ToString().Trim();
+                _ToCompany[lastRecipient] = Company == null ? "" : Company.Trim();
 
                 Array.Resize(ref _ToAddress, lastRecipient + 1);
-                _ToAddress[lastRecipient] = FaxNumber == null ? "" : FaxNumber.ToString().Trim();
+                _ToAddress[lastRecipient] = FaxNumber == null ? "" : FaxNumber.Trim();
 
                 Array.Resize(ref _isRawFax, lastRecipient + 1);
                 _isRawFax[lastRecipient] = isRaw;
@@ -345,14 +345,14 @@ namespace WelsaRix.SDK
                 _isRRSOn[lastRecipient] = string.IsNullOrWhiteSpace(NotifyAddress) ? false : true;
 
                 Array.Resize(ref _ToNotifyAddress, lastRecipient + 1);
-                _ToNotifyAddress[lastRecipient] = NotifyAddress == null ? "" : NotifyAddress.ToString().Trim();
+                _ToNotifyAddress[lastRecipient] = NotifyAddress == null ? "" : NotifyAddress.Trim();
 
                 Array.Resize(ref _isEmail, lastRecipient + 1);
                 _isEmail[lastRecipient] = isEmail;
 
                 OBRecipient tmpRecip = new OBRecipient();
 
-                tmpRecip.DisplayAddr = FaxNumber == null ? "" : FaxNumber.ToString().Trim() ;
+                tmpRecip.DisplayAddr = FaxNumber == null ? "" : FaxNumber.Trim() ;
                 tmpRecip.CanonicalAddr = tmpRecip.DisplayAddr;
                 tmpRecip.ContactTypeID = 1;
                 if (isEmail)
@@ -366,10 +366,10 @@ namespace WelsaRix.SDK
                 }
 
 
-                tmpRecip.CompanyName = Company == null ? "" : Company.ToString().Trim();
+                tmpRecip.CompanyName = Company == null ? "" : Company.Trim();
                 tmpRecip.IsRRFOn = string.IsNullOrWhiteSpace(NotifyAddress) ? false : true;
                 tmpRecip.IsRRSOn = string.IsNullOrWhiteSpace(NotifyAddress) ? false : true;
-                tmpRecip.Name = Name == null ? "" : Name.ToString().Trim();
+                tmpRecip.Name = Name == null ? "" : Name.Trim();
 
                 tmpRecip.ContactTypeID = 1;
 
