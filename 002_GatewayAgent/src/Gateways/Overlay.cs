@@ -105,7 +105,7 @@ namespace GatewayAgent.Gateways
 
             // Same stamp as in the other gateway: 24-hour HH, UTC offset zz, one-second
             // resolution.
-            string guid = DateTime.Now.ToString("yyyyMMdd.HHmmsszz");
+            string stamp = DateTime.Now.ToString("yyyyMMdd.HHmmsszz");
             try
             {
                 // Check that the file exists. Events for one file wait here one at a time, so a
@@ -118,7 +118,7 @@ namespace GatewayAgent.Gateways
                     // of 0 makes this a tight loop.
                     while (!IsFileReady(e.FullPath)) { System.Threading.Thread.Sleep(new System.TimeSpan(0, 0, this._configs.RetryIntervalSec)); }
                     //Move the file to the temporary
-                    string tempFile = MoveFile(e.FullPath, _configs.TemporaryDirectory + guid + e.Name);
+                    string tempFile = MoveFile(e.FullPath, _configs.TemporaryDirectory + stamp + e.Name);
                     log.Debug("File " + e.Name + " moved to temp folder");
                     //Process the file
                     System.Threading.Tasks.Task.Factory.StartNew(() =>
@@ -162,11 +162,10 @@ namespace GatewayAgent.Gateways
             if (String.IsNullOrEmpty(_configs.ProcessFileMask)) { _configs.ProcessFileMask = "*.*"; }
             try
             {
-                DirectoryInfo d = new DirectoryInfo(_inboxDir);
-                FileInfo[] Files = d.GetFiles(_configs.ProcessFileMask, SearchOption.TopDirectoryOnly);
-                foreach (FileInfo _file in Files)
+                DirectoryInfo dir = new DirectoryInfo(_inboxDir);
+                foreach (FileInfo _file in dir.GetFiles(_configs.ProcessFileMask, SearchOption.TopDirectoryOnly))
                 {
-                    string guid = DateTime.Now.ToString("yyyyMMdd.HHmmsszz");
+                    string stamp = DateTime.Now.ToString("yyyyMMdd.HHmmsszz");
 
                     // Negative for files written in the past. With backupProcessorIntervalMin set
                     // to 10, a file last written 12 minutes ago gives -12 < -10 and is moved. One
@@ -175,7 +174,7 @@ namespace GatewayAgent.Gateways
                     if (ts.TotalMinutes < (-_configs.BackUpProcessorIntervalMin))
                     {
                         //Move the file to the temporary
-                        MoveFile(_file.FullName, _configs.TemporaryDirectory + guid + _file.Name);
+                        MoveFile(_file.FullName, _configs.TemporaryDirectory + stamp + _file.Name);
                         log.Debug("File(ts) " + _file.Name + " moved to temp folder");
                         log.Info("parsing complete(ts)");
                     }
@@ -229,7 +228,7 @@ namespace GatewayAgent.Gateways
                     log.Info("is input binary: " + _configs.IsInputFileBinary.ToString());
                     // Takes either literal text or a HEX list; see HEXToStr.
                     _configs.BinaryDataStartIndex = HEXToStr(values.Get("binaryDataStartIndex"));
-                    log.Info("binary start index: " + _configs.BinaryDataStartIndex.ToString());
+                    log.Info("binary start index: " + _configs.BinaryDataStartIndex);
                     _configs.IsPreserveCodesInOutput = Convert.ToBoolean(int.Parse(values.Get("preserveCodesInOutput")));
                     log.Info("is preserve codes in output: " + _configs.IsPreserveCodesInOutput.ToString());
                     _configs.BinaryEndIndex = HEXToStr(values.Get("binaryDataEndIndex"));
@@ -408,8 +407,7 @@ namespace GatewayAgent.Gateways
                 {
                     // ConvertFromUtf32 throws for code points above 10FFFF or in the surrogate
                     // range.
-                    var rv = char.ConvertFromUtf32(Convert.ToInt32(val, 16));
-                    retVal += rv;
+                    retVal += char.ConvertFromUtf32(Convert.ToInt32(val, 16));
                 }
             }
             else

@@ -82,10 +82,10 @@ namespace GatewayAgent.Gateways
                 log.Info("Monitor SAP Started");
                 log.Info("Buffer: " + watcher.InternalBufferSize);
             }
-            catch (Exception ee)
+            catch (Exception ex)
             {
-                log.Error("SAP Gateway Error[Start] " + ee.Message);
-                System.Diagnostics.EventLog.WriteEntry("SAP Gateway Start", ee.Message, System.Diagnostics.EventLogEntryType.Error, 40);
+                log.Error("SAP Gateway Error[Start] " + ex.Message);
+                System.Diagnostics.EventLog.WriteEntry("SAP Gateway Start", ex.Message, System.Diagnostics.EventLogEntryType.Error, 40);
             }
         }
         public void StopWatcher()
@@ -108,7 +108,7 @@ namespace GatewayAgent.Gateways
 
             // HH is the 24-hour clock and zz the UTC offset in hours. MoveFile's rename covers a
             // target name that already exists.
-            string guid = DateTime.Now.ToString("yyyyMMdd.HHmmsszz");
+            string stamp = DateTime.Now.ToString("yyyyMMdd.HHmmsszz");
 
             try
             {
@@ -119,7 +119,7 @@ namespace GatewayAgent.Gateways
                     while (!IsFileReady(e.FullPath)) { System.Threading.Thread.Sleep(new TimeSpan(0, 0, _configs.RetryIntervalSec)); };
                     // TemporaryDirectory ends in a backslash, so plain concatenation gives
                     // temp\<stamp><name>, with no separator between stamp and name.
-                    string tempFile = MoveFile(e.FullPath, _configs.TemporaryDirectory + guid + e.Name);
+                    string tempFile = MoveFile(e.FullPath, _configs.TemporaryDirectory + stamp + e.Name);
                     log.Debug("File " + e.Name + " moved to temp folder");
 
                     // ContinueWith without options also runs after a fault, which is logged in
@@ -127,10 +127,10 @@ namespace GatewayAgent.Gateways
                     Task.Factory.StartNew(() =>
                     {
                         ProcessSAP(tempFile);
-                    }).ContinueWith((d) =>
+                    }).ContinueWith((t) =>
                     {
-                        if (d.IsFaulted)
-                            log.Error(d.Exception);
+                        if (t.IsFaulted)
+                            log.Error(t.Exception);
                         else
                             log.InfoFormat("[SAP-IN]: [{0}] processed.", e.Name);
                     });
@@ -139,9 +139,9 @@ namespace GatewayAgent.Gateways
                     log.Info("Parsing complete");
                 }
             }
-            catch (System.Exception e3)
+            catch (System.Exception ex)
             {
-                log.Error("File watch error[105]: " + e3.Message);
+                log.Error("File watch error[105]: " + ex.Message);
             }
 
         }
@@ -181,12 +181,12 @@ namespace GatewayAgent.Gateways
                 {
                     Console.WriteLine("processing file: {0}", file.Name);
 
-                    string guid = DateTime.Now.ToString("yyyyMMdd.HHmmsszz");
+                    string stamp = DateTime.Now.ToString("yyyyMMdd.HHmmsszz");
 
                     log.Debug("File(ts) " + file.Name + " begin process");
                     // The target name is <stamp>_<original name>, or MoveFile's rename of it, which
                     // the processing call below takes.
-                    string tempFile = MoveFile(file.FullName, System.IO.Path.Combine(this._configs.TemporaryDirectory, guid + '_' + file.Name));
+                    string tempFile = MoveFile(file.FullName, System.IO.Path.Combine(this._configs.TemporaryDirectory, stamp + '_' + file.Name));
                     log.Debug("File(ts) " + file.Name + " moved to temp");
 
                     FXSAP.GWSAP(tempFile, this._configs);
@@ -304,7 +304,7 @@ namespace GatewayAgent.Gateways
 
                 }
             }
-            catch (System.Exception ee) { log.Error("Load Config Error: " + ee.Message); }
+            catch (System.Exception ex) { log.Error("Load Config Error: " + ex.Message); }
             return status;
         }
 

@@ -148,7 +148,7 @@ namespace GatewayAgent.Gateways
 
         #endregion
 
-        private void ProcessEm(string fullPath)
+        private void ProcessSolbeRex(string fullPath)
         {
             FXSolbeRex.GWSolbeRex(fullPath, _configs);
         }
@@ -253,7 +253,7 @@ namespace GatewayAgent.Gateways
                     _configs.IsInputFileBinary = Convert.ToBoolean(Int32.Parse(values.Get("isInputFileBinary")));
                     log.Info("is input binary: " + _configs.IsInputFileBinary.ToString());
                     _configs.BinaryDataStartIndex = HEXToStr(values.Get("binaryDataStartIndex"));
-                    log.Info("binary start index: " + _configs.BinaryDataStartIndex.ToString());
+                    log.Info("binary start index: " + _configs.BinaryDataStartIndex);
                     _configs.IsPreserveCodesInOutput = Convert.ToBoolean(Int32.Parse(values.Get("preserveCodesInOutput")));
                     log.Info("is preserve codes in output: " + _configs.IsPreserveCodesInOutput.ToString());
 					
@@ -336,12 +336,12 @@ namespace GatewayAgent.Gateways
 
         private bool CheckValidFile(string filepath)
         {
-            bool bIsValidDirectory = false;
+            bool bIsValidFile = false;
             if (System.IO.File.Exists(filepath))
             {
-                bIsValidDirectory = true;
+                bIsValidFile = true;
             }
-            return bIsValidDirectory;
+            return bIsValidFile;
         }
 
         /// <summary>
