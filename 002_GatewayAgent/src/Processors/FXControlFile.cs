@@ -44,18 +44,18 @@ namespace GatewayAgent.Processors {
                     var newCtlFile = Gateways.FileGateway.MoveFile(controlFilePath, configuration.ExceptionDirectory + Path.GetFileName(controlFilePath));
 
                     for (int i = 0; i < objCtl.FileName.Count; i++) {
-                        string orgsrcAttachpath = string.Empty;
+                        string attachPath = string.Empty;
                         string srcAttachPath = objCtl.FileName[i].ToString();
 
                         if ((srcAttachPath.IndexOf(":\\") < 1) && !srcAttachPath.StartsWith(@"\\")) {
-                            orgsrcAttachpath = configuration.InboxDirectory + "\\" + srcAttachPath;
+                            attachPath = configuration.InboxDirectory + "\\" + srcAttachPath;
                         }
                         else {
-                            orgsrcAttachpath = srcAttachPath;
+                            attachPath = srcAttachPath;
                         }
 
                         // move attachment to exception folder. 
-                        Gateways.FileGateway.MoveFile(orgsrcAttachpath, configuration.ExceptionDirectory + "\\" + Path.GetFileName(orgsrcAttachpath));
+                        Gateways.FileGateway.MoveFile(attachPath, configuration.ExceptionDirectory + "\\" + Path.GetFileName(attachPath));
                     }
 
                     HandleException(ex, newCtlFile);
@@ -96,17 +96,17 @@ namespace GatewayAgent.Processors {
 
                 // move attachments
                 for (int i = 0; i < objCtl.FileName.Count; i++) {
-                    string orgsrcAttachpath = string.Empty;
+                    string attachPath = string.Empty;
                     string srcAttachPath = objCtl.FileName[i].ToString();
 
                     if ((srcAttachPath.IndexOf(":\\") < 1) && (srcAttachPath.IndexOf("\\") < 0)) {
-                        orgsrcAttachpath = configuration.InboxDirectory + "\\" + srcAttachPath;
+                        attachPath = configuration.InboxDirectory + "\\" + srcAttachPath;
                     }
                     else {
-                        orgsrcAttachpath = srcAttachPath;
+                        attachPath = srcAttachPath;
                     }
 
-                    workfile = Gateways.FileGateway.MoveFile(orgsrcAttachpath, workdir + "\\" + Path.GetFileName(orgsrcAttachpath));
+                    workfile = Gateways.FileGateway.MoveFile(attachPath, workdir + "\\" + Path.GetFileName(attachPath));
                 }
 
                 HandleException(new Exception("Unauthorized: Invalid user or password"), workfile);
@@ -121,23 +121,23 @@ namespace GatewayAgent.Processors {
 
                 // move attachments
                 for (int i = 0; i < objCtl.FileName.Count; i++) {
-                    string orgsrcAttachpath = string.Empty;
+                    string attachPath = string.Empty;
                     string srcAttachPath = objCtl.FileName[i].ToString();
 
                     if ((srcAttachPath.IndexOf(":\\") < 1) && (srcAttachPath.IndexOf("\\") < 0)) {
-                        orgsrcAttachpath = configuration.InboxDirectory + "\\" + srcAttachPath;
+                        attachPath = configuration.InboxDirectory + "\\" + srcAttachPath;
                     }
                     else {
-                        orgsrcAttachpath = srcAttachPath;
+                        attachPath = srcAttachPath;
                     }
 
                     try {
-                        workfile = Gateways.FileGateway.MoveFile(orgsrcAttachpath, strMoveDir + "\\" + Path.GetFileName(orgsrcAttachpath));
+                        workfile = Gateways.FileGateway.MoveFile(attachPath, strMoveDir + "\\" + Path.GetFileName(attachPath));
                     }
                     catch (Exception ex) {
-                        log.Error($@"Move attachment error[126]: {orgsrcAttachpath} {ex.Message}");
+                        log.Error($@"Move attachment error[126]: {attachPath} {ex.Message}");
                         Thread.Sleep(350);
-                        workfile = Gateways.FileGateway.MoveFile(orgsrcAttachpath, strMoveDir + "\\" + Path.GetFileName(orgsrcAttachpath));
+                        workfile = Gateways.FileGateway.MoveFile(attachPath, strMoveDir + "\\" + Path.GetFileName(attachPath));
                     }
                 }
 
@@ -157,7 +157,7 @@ namespace GatewayAgent.Processors {
             string[] filename = new string[0];
             object[] filebinary = new object[0];
             bool[] isMerge = new bool[0];
-            string[] specialInstruction = new string[0];
+            string[] docPaths = new string[0];
             string[] trkKeys = new string[0];
             string[] trkKeyNames = new string[0];
             bool[] isRaw = new bool[0];
@@ -257,8 +257,8 @@ namespace GatewayAgent.Processors {
             }
 
             if (objCtl.DocPath.Count > 0) {
-                specialInstruction = new string[objCtl.DocPath.Count];
-                objCtl.DocPath.CopyTo(specialInstruction);
+                docPaths = new string[objCtl.DocPath.Count];
+                objCtl.DocPath.CopyTo(docPaths);
             }
 
             if (objCtl.IsEmail.Count > 0) {
@@ -301,7 +301,7 @@ namespace GatewayAgent.Processors {
                         objCtl.BillingCode, objCtl.ScheduleDate, objCtl.Priority, false,
                         configuration.InclSenderNotification, configuration.InclSenderNotification, sendCover, trkKeyNames, trkKeys,
                         recName, recCompany, recAddress, isRaw, isEmail, notification, msf, mss,
-                        filename, specialInstruction, filebinary, isMerge);
+                        filename, docPaths, filebinary, isMerge);
 
                 log.Debug("msg sent: " + msgId);
             }
@@ -539,14 +539,14 @@ namespace GatewayAgent.Processors {
         }
 
         private static bool IsEmail(string addr) {
-            string ordered = "FMT=PDF";
-            string traditional = "FMT=TIF";
+            string pdfSuffix = "FMT=PDF";
+            string tifSuffix = "FMT=TIF";
 
             if (addr.ToUpper().EndsWith("FMT=PDF")) {
-                addr = addr.ToUpper().Substring(0, addr.Length - ordered.Length);
+                addr = addr.ToUpper().Substring(0, addr.Length - pdfSuffix.Length);
             }
             else if (addr.ToUpper().EndsWith("FMT=TIF")) {
-                addr = addr.ToUpper().Substring(0, addr.Length - traditional.Length);
+                addr = addr.ToUpper().Substring(0, addr.Length - tifSuffix.Length);
             }
 
             string strRegex = @"^([\w-\.]+)@((\[[0-9]{1,3}\.[0-9]{1,3}\.[0-9]{1,3}\.)|(([\w-]+\.)+))([a-zA-Z]{2,4}|[0-9]{1,3})(\]?)$";
@@ -716,11 +716,11 @@ namespace GatewayAgent.Processors {
                             httpscust.Elements.Add(new TextMessageEncodingBindingElement());
                             httpscust.Elements.Add(new ReliableSessionBindingElement());
 
-                            var httpsti = new HttpsTransportBindingElement();
-                            httpsti.AuthenticationScheme = System.Net.AuthenticationSchemes.Anonymous;
-                            httpsti.MaxReceivedMessageSize = 51200000;
+                            var httpsTransport = new HttpsTransportBindingElement();
+                            httpsTransport.AuthenticationScheme = System.Net.AuthenticationSchemes.Anonymous;
+                            httpsTransport.MaxReceivedMessageSize = 51200000;
 
-                            httpscust.Elements.Add(httpsti);
+                            httpscust.Elements.Add(httpsTransport);
 
                             theFactory = new ChannelFactory<wfDispatcherChannel>(httpscust, endPoint);
                         }
