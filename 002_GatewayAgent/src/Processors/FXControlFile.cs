@@ -352,11 +352,11 @@ namespace GatewayAgent.Processors {
         }
 
         private static void AssignCtlObject(string[] ctlVal) {
-            string fldName = ctlVal[0].ToString();
+            string fldName = ctlVal[0];
 
             switch (fldName) {
                 case "userName":
-                    objCtl.UserName = ctlVal[1].ToString().Trim();
+                    objCtl.UserName = ctlVal[1].Trim();
                     break;
                 case "priority":
                     objCtl.Priority = Convert.ToInt32(ctlVal[1]);
@@ -365,28 +365,28 @@ namespace GatewayAgent.Processors {
                     if (ctlVal.Length > 2) {
                         string scheddt = string.Empty;
                         for (int i = 1; i < ctlVal.Length; i++) {
-                            scheddt += ctlVal[i].ToString() + ":";
+                            scheddt += ctlVal[i] + ":";
                         }
                         objCtl.ScheduleDate = scheddt.TrimEnd(':');
 
                         log.Debug("Schedule date value: " + objCtl.ScheduleDate);
                     }
                     else {
-                        objCtl.ScheduleDate = ctlVal[1].ToString().Trim();
+                        objCtl.ScheduleDate = ctlVal[1].Trim();
                     }
                     break;
                 case "subject":
                     if (ctlVal.Length > 2) {
                         string subj = string.Empty;
                         for (int i = 1; i < ctlVal.Length; i++) {
-                            subj += ctlVal[i].ToString() + ":";
+                            subj += ctlVal[i] + ":";
                         }
                         objCtl.Subject = subj.TrimEnd(':');
                     }
                     else {
 
                         try {
-                            objCtl.Subject = ctlVal[1].ToString().Trim();
+                            objCtl.Subject = ctlVal[1].Trim();
                         }
                         catch (Exception ex) {
                             log.ErrorFormat("Subject not found. Set to empty value. Err:{0}", ex.Message);
@@ -400,67 +400,67 @@ namespace GatewayAgent.Processors {
                     if (ctlVal.Length > 2) {
                         string notes = string.Empty;
                         for (int i = 1; i < ctlVal.Length; i++) {
-                            notes += ctlVal[i].ToString() + ":";
+                            notes += ctlVal[i] + ":";
                         }
                         objCtl.Notes = notes.TrimEnd(':');
                     }
                     else {
-                        objCtl.Notes = ctlVal[1].ToString().Trim();
+                        objCtl.Notes = ctlVal[1].Trim();
                     }
                     break;
                 case "trackingKey":
                     if (ctlVal.Length > 2) {
                         string trkkey = string.Empty;
                         for (int i = 1; i < ctlVal.Length; i++) {
-                            trkkey += ctlVal[i].ToString() + ":";
+                            trkkey += ctlVal[i] + ":";
                         }
                         objCtl.TrackingKeys.Add(trkkey.TrimEnd(':'));
                     }
                     else {
-                        objCtl.TrackingKeys.Add(ctlVal[1].ToString().Trim());
+                        objCtl.TrackingKeys.Add(ctlVal[1].Trim());
                     }
                     break;
                 case "senderName":
                     if (ctlVal.Length > 2) {
                         string sendername = string.Empty;
                         for (int i = 1; i < ctlVal.Length; i++) {
-                            sendername += ctlVal[i].ToString() + ":";
+                            sendername += ctlVal[i] + ":";
                         }
                         objCtl.SenderName = sendername.TrimEnd(':');
                     }
                     else {
-                        objCtl.SenderName = ctlVal[1].ToString().Trim();
+                        objCtl.SenderName = ctlVal[1].Trim();
                     }
                     break;
                 case "senderCompany":
                     if (ctlVal.Length > 2) {
                         string sendercomp = string.Empty;
                         for (int i = 1; i < ctlVal.Length; i++) {
-                            sendercomp += ctlVal[i].ToString() + ":";
+                            sendercomp += ctlVal[i] + ":";
                         }
                         objCtl.SenderCompany = sendercomp.TrimEnd(':');
                     }
                     else {
-                        objCtl.SenderCompany = ctlVal[1].ToString().Trim();
+                        objCtl.SenderCompany = ctlVal[1].Trim();
                     }
                     break;
                 case "senderAddress":
-                    objCtl.SenderAddress = ctlVal[1].ToString().Trim();
+                    objCtl.SenderAddress = ctlVal[1].Trim();
                     break;
                 case "billingCode":
                     if (ctlVal.Length > 2) {
                         string billCode = string.Empty;
                         for (int i = 1; i < ctlVal.Length; i++) {
-                            billCode += ctlVal[i].ToString() + ":";
+                            billCode += ctlVal[i] + ":";
                         }
                         objCtl.BillingCode = billCode.Trim(':');
                     }
                     else {
-                        objCtl.BillingCode = ctlVal[1].ToString().Trim();
+                        objCtl.BillingCode = ctlVal[1].Trim();
                     }
                     break;
                 case "coverPageName":
-                    objCtl.CoverPageName = ctlVal[1].ToString().Trim();
+                    objCtl.CoverPageName = ctlVal[1].Trim();
 
                     objCtl.FileName.Add(objCtl.CoverPageName);
                     objCtl.IsDocMerge.Add(true);
@@ -469,44 +469,44 @@ namespace GatewayAgent.Processors {
                     break;
                 case "nocover":
                     cpSet = true;
-                    objCtl.NoCover = Convert.ToBoolean(int.Parse(ctlVal[1].ToString()));
+                    objCtl.NoCover = Convert.ToBoolean(int.Parse(ctlVal[1]));
                     break;
                 case "recipientName":
                     if (ctlVal.Length > 2) {
                         string name = string.Empty;
                         for (int i = 1; i < ctlVal.Length; i++) {
-                            name += ctlVal[i].ToString() + ":";
+                            name += ctlVal[i] + ":";
                         }
                         objCtl.RecipientName.Add(name.TrimEnd(':'));
                     }
                     else {
-                        objCtl.RecipientName.Add(ctlVal[1].ToString().Trim());
+                        objCtl.RecipientName.Add(ctlVal[1].Trim());
                     }
                     break;
                 case "recipientCompany":
                     if (ctlVal.Length > 2) {
                         string comp = string.Empty;
                         for (int i = 1; i < ctlVal.Length; i++) {
-                            comp += ctlVal[i].ToString() + ":";
+                            comp += ctlVal[i] + ":";
                         }
                         objCtl.RecipientCompany.Add(comp.TrimEnd(':'));
                     }
                     else {
-                        objCtl.RecipientCompany.Add(ctlVal[1].ToString().Trim());
+                        objCtl.RecipientCompany.Add(ctlVal[1].Trim());
                     }
                     break;
                 case "recipientAddress":
-                    AssignAddresses(ctlVal[1].ToString().Trim());
+                    AssignAddresses(ctlVal[1].Trim());
                     break;
                 case "filename":
                     string fullpath = string.Empty;
                     if (ctlVal.Length > 2) {
-                        fullpath = ctlVal[1].ToString() + ":" + ctlVal[2].ToString();
+                        fullpath = ctlVal[1] + ":" + ctlVal[2];
                         objCtl.FileName.Add(fullpath.Trim());
                     }
                     else {
-                        objCtl.FileName.Add(ctlVal[1].ToString().Trim());
-                        fullpath = ctlVal[1].ToString().Trim();
+                        objCtl.FileName.Add(ctlVal[1].Trim());
+                        fullpath = ctlVal[1].Trim();
                     }
 
 
@@ -517,7 +517,7 @@ namespace GatewayAgent.Processors {
 
                     break;
                 case "notification":
-                    objCtl.Notification.Add(ctlVal[1].ToString().Trim());
+                    objCtl.Notification.Add(ctlVal[1].Trim());
                     objCtl.MSFNotification.Add(false);
                     objCtl.MSSNotification.Add(true);
                     break;
