@@ -90,9 +90,9 @@ namespace GatewayAgent.Processors
             if (strRes.Equals("UNAUTHORIZED"))
             {
                 string newPath = string.Empty;
-                string completedir = _configuration.UnauthorisedDirectory + "\\" + DateTime.Now.ToString("yyyyMMdd");
-                Gateways.HPDS.CreateWorkDirectory(completedir);
-                Gateways.HPDS.MoveFile(path, completedir + "\\" + Path.GetFileName(path));
+                string unauthorisedDir = _configuration.UnauthorisedDirectory + "\\" + DateTime.Now.ToString("yyyyMMdd");
+                Gateways.HPDS.CreateWorkDirectory(unauthorisedDir);
+                Gateways.HPDS.MoveFile(path, unauthorisedDir + "\\" + Path.GetFileName(path));
                 for (int i = 0; i < objCtl.FileName.Count; i++)
                 {
                     string imgPath = objCtl.FileName[i].ToString();
@@ -105,7 +105,7 @@ namespace GatewayAgent.Processors
                     {
                         newimgPath = imgPath.TrimEnd(_configuration.InputFileType.ToCharArray());
                     }
-                    newPath = Gateways.HPDS.MoveFile(newimgPath, completedir + "\\" + Path.GetFileName(newimgPath));                    
+                    newPath = Gateways.HPDS.MoveFile(newimgPath, unauthorisedDir + "\\" + Path.GetFileName(newimgPath));                    
                 }                
                 HandleException(new Exception("Authentication Error: Invalid user or password"), newPath);
             }
@@ -287,8 +287,8 @@ namespace GatewayAgent.Processors
 			bool[] _isDocMerge = new bool[0];
             bool[] _isRaw = new bool[0];
 			string[] _DocPath = new string[0];
-			string[] __Kn = new string[1];
-			__Kn[0] = objCtl.TrackingKey;
+			string[] trackValues = new string[1];
+			trackValues[0] = objCtl.TrackingKey;
 			bool[] _isEmail = new bool[0];
             bool[] _isMSFNotification = new bool[0];
             bool[] _isMSSNotification = new bool[0];
@@ -433,18 +433,18 @@ namespace GatewayAgent.Processors
                     {
                         if (!_isDocMerge[i])  //MUST be set to false because consumer's not using IsDocMerge
                         {
-                            byte[] wwfile = _dataBinary[i] as Byte[];
-                            int wwOffset = 0;
-                            int wwCount = wwfile.Length;
-                            byte[] wwbuffer = new byte[16384];
-                            int wwbytesRead;
-                            theClient.UploadAttBegin(wwCount);
-                            while (0 < (wwbytesRead = Math.Min(wwbuffer.Length, wwCount)))
+                            byte[] byteArray = _dataBinary[i] as Byte[];
+                            int offset = 0;
+                            int bytesRemaining = byteArray.Length;
+                            byte[] buffer = new byte[16384];
+                            int bytesToCopy;
+                            theClient.UploadAttBegin(bytesRemaining);
+                            while (0 < (bytesToCopy = Math.Min(buffer.Length, bytesRemaining)))
                             {
-                                System.Buffer.BlockCopy(wwfile, wwOffset, wwbuffer, 0, wwbytesRead);
-                                theClient.UploadAtt(wwbuffer, wwbytesRead);
-                                wwOffset += wwbytesRead;
-                                wwCount -= wwbytesRead;
+                                System.Buffer.BlockCopy(byteArray, offset, buffer, 0, bytesToCopy);
+                                theClient.UploadAtt(buffer, bytesToCopy);
+                                offset += bytesToCopy;
+                                bytesRemaining -= bytesToCopy;
                             }
                             theClient.UploadAttEnd();
                             _dataBinary[i] = new byte[1]; //to reduce transfer O/H and per request attachment too
@@ -465,7 +465,7 @@ namespace GatewayAgent.Processors
                     _configuration.InclSenderNotification,
                     _configuration.InclSenderCoverPage,
                     new string[] { "Tracking Key" },
-                    __Kn,
+                    trackValues,
                     _RecipientName,
                     _RecipientCompany,
                     _RecipientAddress,
@@ -595,9 +595,9 @@ namespace GatewayAgent.Processors
                             httpsBinding.CloseTimeout = TimeSpan.FromMinutes(3);
                             httpsBinding.Elements.Add(new System.ServiceModel.Channels.TextMessageEncodingBindingElement());
                             httpsBinding.Elements.Add(new System.ServiceModel.Channels.ReliableSessionBindingElement());
-                            System.ServiceModel.Channels.HttpsTransportBindingElement ht = new System.ServiceModel.Channels.HttpsTransportBindingElement();
-                            ht.AuthenticationScheme = System.Net.AuthenticationSchemes.Anonymous;
-                            httpsBinding.Elements.Add(ht);
+                            System.ServiceModel.Channels.HttpsTransportBindingElement httpsTransport = new System.ServiceModel.Channels.HttpsTransportBindingElement();
+                            httpsTransport.AuthenticationScheme = System.Net.AuthenticationSchemes.Anonymous;
+                            httpsBinding.Elements.Add(httpsTransport);
                             theFactory = new ChannelFactory<wfDispatcherChannel>(httpsBinding, endPoint);
                         }
                         theClient = theFactory.CreateChannel();
