@@ -79,8 +79,8 @@ namespace GatewayAgent.Processors
 				foreach ( Match mitem in mcol ) 
 				{
 					GroupCollection groups = mitem.Groups;
-					AssignHPDSObject(groups["ParamHeader"].Value.ToUpper().ToString() + "|" + 
-						groups["ParamValue"].Value.ToUpper().ToString());
+					AssignHPDSObject(groups["ParamHeader"].Value.ToUpper() + "|" + 
+						groups["ParamValue"].Value.ToUpper());
 				}
 			}
 			
@@ -139,45 +139,44 @@ namespace GatewayAgent.Processors
 			switch(hpdsVals[0].ToUpper())
 			{
 				case "USERNAME":
-					objCtl.UserName = hpdsVals[1].ToString().Trim();
+					objCtl.UserName = hpdsVals[1].Trim();
 					break;
 				case "DIAL":
-					AssignAddress(hpdsVals[1].ToString().Trim());
+					AssignAddress(hpdsVals[1].Trim());
 					break;
 				case "BILLBACK":
-					objCtl.BillingCode = hpdsVals[1].ToString().Trim();
+					objCtl.BillingCode = hpdsVals[1].Trim();
 					break;
 				case "FILENAME":
-                    if (hpdsVals[1].ToString().IndexOf(":") > 0)
+                    if (hpdsVals[1].IndexOf(":") > 0)
                     {
-                        string[] imgArr = hpdsVals[1].ToString().Split(new char[] { '\\' });
+                        string[] imgArr = hpdsVals[1].Split(new char[] { '\\' });
                         objCtl.FileName.Add(imgArr.GetValue(imgArr.Length - 1).ToString().Trim());
                     }
                     else
                     {
-					    objCtl.FileName.Add(hpdsVals[1].ToString().Trim());
+					    objCtl.FileName.Add(hpdsVals[1].Trim());
                     }
 					objCtl.IsDocMerge.Add(false); //always file merge:: true = html body ::false - attachment
 					objCtl.DocPath.Add(string.Empty);
-					objCtl.DataBinary.Add(ConvertFileToByte(hpdsVals[1].ToString()));
+					objCtl.DataBinary.Add(ConvertFileToByte(hpdsVals[1]));
 					break;
 				case "REQ-ID":
-					objCtl.TrackingKey = hpdsVals[1].ToString().Trim();
+					objCtl.TrackingKey = hpdsVals[1].Trim();
 					break;
 				case "DESCRIPTION":
-					objCtl.Subject = hpdsVals[1].ToString().Trim();
+					objCtl.Subject = hpdsVals[1].Trim();
 					break;
                 case "SCANNERNAME":
                     _ScannerName = string.Empty;
-                    _ScannerName = hpdsVals[1].ToString().Trim();
+                    _ScannerName = hpdsVals[1].Trim();
                     break;
                 case "SCANNERHOSTNAME":
                     _ScannerHostname = string.Empty;
-                    _ScannerHostname = hpdsVals[1].ToString().Trim();
+                    _ScannerHostname = hpdsVals[1].Trim();
                     break;
                 case "COVERPAGENAME":
-                    string cName = hpdsVals[1].ToString().Trim();
-                    objCtl.CoverPageName = cName;
+                    objCtl.CoverPageName = hpdsVals[1].Trim();
                     break;
                 case "NOCOVER":
                     objCtl.NoCover = true;
