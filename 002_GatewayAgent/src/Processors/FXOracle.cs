@@ -102,9 +102,9 @@ namespace GatewayAgent.Processors
                 }
 
 
-                string tempFile = SendFax();
+                string result = SendFax();
 
-                if (tempFile.Equals("UNAUTHORIZED"))
+                if (result.Equals("UNAUTHORIZED"))
                 {
                     string destnLocationUnAuthDoc = _configuration.UnauthorisedDirectory + "\\" + DateTime.Now.ToString("yyyyMMdd");
                     Oracle.CreateWorkDirectory(destnLocationUnAuthDoc);
@@ -112,20 +112,20 @@ namespace GatewayAgent.Processors
                     Oracle.MoveFile(path, destnLocationUnAuthDoc + "\\" + System.IO.Path.GetFileName(path));
                     for (int i = 0; i < objCtl.FileName.Count; i++)
                     {
-                        string temp = objCtl.FileName[i].ToString();
-                        string tempInbox = string.Empty;
+                        string srcAttachPath = objCtl.FileName[i].ToString();
+                        string attachPath = string.Empty;
 
                         //trim path if in .ctl file
-                         if (temp.IndexOf(":\\") < 1 && temp.IndexOf("\\\\") < 0)
+                         if (srcAttachPath.IndexOf(":\\") < 1 && srcAttachPath.IndexOf("\\\\") < 0)
                         {
-                            tempInbox = _configuration.InboxDirectory + "\\" + temp;
+                            attachPath = _configuration.InboxDirectory + "\\" + srcAttachPath;
                         }
-                         else if (temp.IndexOf(":\\") > 0)
+                         else if (srcAttachPath.IndexOf(":\\") > 0)
                          {
-                             tempInbox = _configuration.InboxDirectory + "\\" + System.IO.Path.GetFileName(temp);
+                             attachPath = _configuration.InboxDirectory + "\\" + System.IO.Path.GetFileName(srcAttachPath);
                          }
 
-                        Oracle.MoveFile(tempInbox, destnLocationUnAuthDoc + "\\" + System.IO.Path.GetFileName(tempInbox));
+                        Oracle.MoveFile(attachPath, destnLocationUnAuthDoc + "\\" + System.IO.Path.GetFileName(attachPath));
 
                     }
 
@@ -142,28 +142,28 @@ namespace GatewayAgent.Processors
                     {
                         string fname = string.Empty;
 
-                        string temp = objCtl.FileName[i].ToString();
+                        string srcAttachPath = objCtl.FileName[i].ToString();
                         //trim path if in .ctl file
-                        if (temp.IndexOf(":\\") < 1 && temp.IndexOf("\\\\") < 0)
+                        if (srcAttachPath.IndexOf(":\\") < 1 && srcAttachPath.IndexOf("\\\\") < 0)
                         {
-                            fname = _configuration.InboxDirectory + "\\" + temp;
+                            fname = _configuration.InboxDirectory + "\\" + srcAttachPath;
                         }
-                        else if (temp.IndexOf(":\\") > 0)
+                        else if (srcAttachPath.IndexOf(":\\") > 0)
                         {
-                            fname = _configuration.InboxDirectory + "\\" + System.IO.Path.GetFileName(temp);
+                            fname = _configuration.InboxDirectory + "\\" + System.IO.Path.GetFileName(srcAttachPath);
                         }
 
                         Oracle.MoveFile(fname, destnLocation + "\\" + System.IO.Path.GetFileName(fname));
                     }
 
-                    HandleException(new Exception("Message create success: " + tempFile), file);
+                    HandleException(new Exception("Message create success: " + result), file);
                 }
             }           
         }
 
         private static string SendFax()
         {
-            string tempFile = string.Empty;
+            string msgId = string.Empty;
             long userid = ValidateControlFileUser();
             string[] recipientName = new string[0];
             string[] recipientCompany = new string[0];
@@ -189,8 +189,8 @@ namespace GatewayAgent.Processors
             //which could lead to null send to engines
             if (objCtl.RecipientCompany.Count != objCtl.RecipientAddress.Count)
             {
-               int tmp = objCtl.RecipientAddress.Count - objCtl.RecipientCompany.Count;
-               for (int i = 0; i < tmp; i++) { objCtl.RecipientCompany.Add(""); }
+               int diffCount = objCtl.RecipientAddress.Count - objCtl.RecipientCompany.Count;
+               for (int i = 0; i < diffCount; i++) { objCtl.RecipientCompany.Add(""); }
  
                recipientCompany = new string[objCtl.RecipientCompany.Count];
                objCtl.RecipientCompany.CopyTo(recipientCompany);
@@ -205,8 +205,8 @@ namespace GatewayAgent.Processors
             //which could lead to null send to engines
             if (objCtl.RecipientName.Count != objCtl.RecipientAddress.Count)
             {
-               int tmp = objCtl.RecipientAddress.Count - objCtl.RecipientName.Count;
-               for (int i = 0; i < tmp; i++) { objCtl.RecipientName.Add(""); }
+               int diffCount = objCtl.RecipientAddress.Count - objCtl.RecipientName.Count;
+               for (int i = 0; i < diffCount; i++) { objCtl.RecipientName.Add(""); }
  
                recipientName = new string[objCtl.RecipientName.Count];
                objCtl.RecipientName.CopyTo(recipientName);
@@ -221,8 +221,8 @@ namespace GatewayAgent.Processors
             //which could lead to null send to engines
             if (objCtl.MSFNotification.Count != objCtl.RecipientAddress.Count)
             {
-               int tmp = objCtl.RecipientAddress.Count - objCtl.MSFNotification.Count;
-               for (int i = 0; i < tmp; i++) { objCtl.MSFNotification.Add(false); }
+               int diffCount = objCtl.RecipientAddress.Count - objCtl.MSFNotification.Count;
+               for (int i = 0; i < diffCount; i++) { objCtl.MSFNotification.Add(false); }
  
                bMSFNotify = new bool[objCtl.MSFNotification.Count];
                objCtl.MSFNotification.CopyTo(bMSFNotify);
@@ -237,8 +237,8 @@ namespace GatewayAgent.Processors
             //which could lead to null send to engines
             if (objCtl.MSSNotification.Count != objCtl.RecipientAddress.Count)
             {
-               int tmp = objCtl.RecipientAddress.Count - objCtl.MSSNotification.Count;
-               for (int i = 0; i < tmp; i++) { objCtl.MSSNotification.Add(false); }
+               int diffCount = objCtl.RecipientAddress.Count - objCtl.MSSNotification.Count;
+               for (int i = 0; i < diffCount; i++) { objCtl.MSSNotification.Add(false); }
  
                bMSSNotify = new bool[objCtl.MSSNotification.Count];
                objCtl.MSSNotification.CopyTo(bMSSNotify);
@@ -253,8 +253,8 @@ namespace GatewayAgent.Processors
             //which could lead to null send to engines
             if (objCtl.Notification.Count != objCtl.RecipientAddress.Count)
             {
-               int tmp = objCtl.RecipientAddress.Count - objCtl.Notification.Count;
-               for (int i = 0; i < tmp; i++) { objCtl.Notification.Add(""); }
+               int diffCount = objCtl.RecipientAddress.Count - objCtl.Notification.Count;
+               for (int i = 0; i < diffCount; i++) { objCtl.Notification.Add(""); }
  
                notification = new string[objCtl.Notification.Count];
                objCtl.Notification.CopyTo(notification);
@@ -303,7 +303,7 @@ namespace GatewayAgent.Processors
 
             if (userid == -1)
             {
-                tempFile = "UNAUTHORIZED";
+                msgId = "UNAUTHORIZED";
             }
             else
             {
@@ -347,7 +347,7 @@ namespace GatewayAgent.Processors
                         }
                     }
                     log.Debug("complete streaming attachment to server. begin sending...");
-                    tempFile = theClient.SendMessage(userid.ToString(),
+                    msgId = theClient.SendMessage(userid.ToString(),
                                                      objCtl.SenderName,
                                                      objCtl.SenderCompany,
                                                      objCtl.Subject,
@@ -377,11 +377,11 @@ namespace GatewayAgent.Processors
                 {
                     throw new Exception("Unable to open the connection to the server.");
                 }
-                log.Debug("msg sent: " + tempFile);
+                log.Debug("msg sent: " + msgId);
                 CloseWCFConnection();
             }
 
-           return tempFile;
+           return msgId;
         }
 
         private static long ValidateControlFileUser()
@@ -471,11 +471,11 @@ namespace GatewayAgent.Processors
                         break;
 
                     case "ATTACH":
-                        string temp = s.ToUpper().TrimStart(new char[] { 'A', 'T', 'T', 'A', 'C', 'H' }).Trim();
+                        string attachPath = s.ToUpper().TrimStart(new char[] { 'A', 'T', 'T', 'A', 'C', 'H' }).Trim();
                         objCtl.FileName.Add(System.IO.Path.GetFileName(s.ToUpper().TrimStart(new char[] { 'A', 'T', 'T', 'A', 'C', 'H' }).Trim()));
                         objCtl.DocPath.Add(string.Empty);
                         objCtl.IsDocMerge.Add(false);
-                        objCtl.DataBinary.Add(ConvertFileToByte(temp));
+                        objCtl.DataBinary.Add(ConvertFileToByte(attachPath));
                         break;
 
                     case "OWNER":
@@ -620,14 +620,14 @@ namespace GatewayAgent.Processors
         
         private static void HandleException(Exception ex, string path)
         {
-            fException neException = new fException();
-            neException.ErrorInfo = ex.Message;
-            neException.ExtendedInfo = ex.ToString();
+            fException exceptionData = new fException();
+            exceptionData.ErrorInfo = ex.Message;
+            exceptionData.ExtendedInfo = ex.ToString();
             string fileName = string.Format("{0}.xml", path);
 
             System.Xml.Serialization.XmlSerializer xmlFormat = new System.Xml.Serialization.XmlSerializer(typeof(fException));
             StreamWriter stream = new StreamWriter(fileName);
-            xmlFormat.Serialize(stream, neException);
+            xmlFormat.Serialize(stream, exceptionData);
             stream.Flush();
             stream.Close();
         }
