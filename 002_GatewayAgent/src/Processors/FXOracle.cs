@@ -81,8 +81,7 @@ namespace GatewayAgent.Processors
                     string token = m.Value;
                     if (!token.ToUpper().Equals("{{BEGIN}}") && !token.ToUpper().Equals("{{END}}"))
                     {
-                        string temp = token.TrimEnd('}', '}').TrimStart('{', '{');
-                        list.Add(temp);
+                        list.Add(token.TrimEnd('}', '}').TrimStart('{', '{'));
                     }
                 }
             }           
