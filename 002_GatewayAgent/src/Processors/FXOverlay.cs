@@ -149,24 +149,24 @@ namespace GatewayAgent.Processors
             string fileName = _configuration.TemporaryDirectory + "\\" + Guid.NewGuid().ToString().Remove(0, 20).Trim('-');
 
             //start overlay temp file
-            using (FileStream tempFile = new FileStream(templatePath, FileMode.Open))
+            using (FileStream templateStream = new FileStream(templatePath, FileMode.Open))
             {
-                Bitmap tempTIFF = new Bitmap(tempFile);
-                Font arial_9pt = new Font(_configuration.FontFamily, Int32.Parse(_configuration.FontSize));
+                Bitmap templateTiff = new Bitmap(templateStream);
+                Font font = new Font(_configuration.FontFamily, Int32.Parse(_configuration.FontSize));
 
                 for (int i = 0; i < pages.Length; i++)
                 {
-                    tempTIFF.SelectActiveFrame(FrameDimension.Page, i);
+                    templateTiff.SelectActiveFrame(FrameDimension.Page, i);
                     if (finalImage != null)
                         finalImage.Dispose();
-                    using (Bitmap frame = tempTIFF.Clone() as Bitmap)
+                    using (Bitmap frame = templateTiff.Clone() as Bitmap)
                         finalImage = RGB(frame);
                     Rectangle rect = new Rectangle(0, 0, finalImage.Width, finalImage.Height);
                     StringFormat stringFormat = new StringFormat();
 
-                    using (Graphics TIFF = Graphics.FromImage(finalImage))
+                    using (Graphics graphics = Graphics.FromImage(finalImage))
                     {                        
-                        TIFF.DrawString(pages[i], arial_9pt, Brushes.Black, Int32.Parse(_configuration.HorizontalMargin), Int32.Parse(_configuration.VerticalMargin));
+                        graphics.DrawString(pages[i], font, Brushes.Black, Int32.Parse(_configuration.HorizontalMargin), Int32.Parse(_configuration.VerticalMargin));
                     }
 
                     finalBIImage = ConvertToBitonal(finalImage);
@@ -177,31 +177,31 @@ namespace GatewayAgent.Processors
 
                     if (i == 0) //Save and flush the contents
                     {
-                        EncoderParameters encodingParamsFlush = new EncoderParameters(2);
+                        EncoderParameters firstPageParams = new EncoderParameters(2);
                         EncoderParameter encodingParam11 = new EncoderParameter(encoder, (long)EncoderValue.CompressionCCITT4);
                         EncoderParameter encodingParam2 = new EncoderParameter(System.Drawing.Imaging.Encoder.SaveFlag, (long)EncoderValue.MultiFrame);
-                        encodingParamsFlush.Param[0] = encodingParam11;
-                        encodingParamsFlush.Param[1] = encodingParam2;
+                        firstPageParams.Param[0] = encodingParam11;
+                        firstPageParams.Param[1] = encodingParam2;
                         resultImage = contentPages[i].Clone() as Bitmap;
-                        resultImage.Save(string.Format("{0}.tif", fileName), codecInfo, encodingParamsFlush);
+                        resultImage.Save(string.Format("{0}.tif", fileName), codecInfo, firstPageParams);
                     }
                     else
                     {
-                        EncoderParameters encodingParams2 = new EncoderParameters(2);
-                        encodingParams2.Param[0] = new EncoderParameter(encoder, (long)EncoderValue.CompressionCCITT4);
-                        encodingParams2.Param[1] = new EncoderParameter(System.Drawing.Imaging.Encoder.SaveFlag, (long)EncoderValue.FrameDimensionPage);
-                        resultImage.SaveAdd(contentPages[i], encodingParams2);
+                        EncoderParameters nextPageParams = new EncoderParameters(2);
+                        nextPageParams.Param[0] = new EncoderParameter(encoder, (long)EncoderValue.CompressionCCITT4);
+                        nextPageParams.Param[1] = new EncoderParameter(System.Drawing.Imaging.Encoder.SaveFlag, (long)EncoderValue.FrameDimensionPage);
+                        resultImage.SaveAdd(contentPages[i], nextPageParams);
                     }
                     contentPages[i].Dispose();
                 }
 
-                EncoderParameters encodingParams3 = new EncoderParameters(1);
-                encodingParams3.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.SaveFlag, (long)EncoderValue.Flush);
-                resultImage.SaveAdd(encodingParams3);
+                EncoderParameters flushParams = new EncoderParameters(1);
+                flushParams.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.SaveFlag, (long)EncoderValue.Flush);
+                resultImage.SaveAdd(flushParams);
 
-                tempTIFF.Dispose();
-                if (tempTIFF != null)
-                    tempTIFF = null;
+                templateTiff.Dispose();
+                if (templateTiff != null)
+                    templateTiff = null;
             }
 
             if (finalImage != null)
@@ -264,7 +264,7 @@ namespace GatewayAgent.Processors
             return result;
         }
 
-        private static string PrepareTemplate(int pageCount, string templateName)
+        private static string PrepareTemplate(int pageCount, string templatePath)
         {
             Bitmap resultImage = null;
             Bitmap finalImage = null;
@@ -272,11 +272,11 @@ namespace GatewayAgent.Processors
             string fileName = _configuration.TemporaryDirectory + "\\" + Guid.NewGuid().ToString();
 
             //start overlay temp file
-            using (FileStream tempFile = new FileStream(templateName, FileMode.Open))
+            using (FileStream templateStream = new FileStream(templatePath, FileMode.Open))
             {
-                Bitmap tempTIFF = new Bitmap(tempFile);
-                tempTIFF.SelectActiveFrame(FrameDimension.Page, 0);
-                preImage = tempTIFF.Clone() as Bitmap;
+                Bitmap templateTiff = new Bitmap(templateStream);
+                templateTiff.SelectActiveFrame(FrameDimension.Page, 0);
+                preImage = templateTiff.Clone() as Bitmap;
                 ImageCodecInfo codecInfo = GetEncoderInfo("image/tiff");
                 System.Drawing.Imaging.Encoder encoder = System.Drawing.Imaging.Encoder.Compression;
 
@@ -284,31 +284,31 @@ namespace GatewayAgent.Processors
                 {
                     if (i == 0) //Save and flush the contents
                     {
-                        EncoderParameters encodingParamsFlush = new EncoderParameters(2);
+                        EncoderParameters firstPageParams = new EncoderParameters(2);
                         EncoderParameter encodingParam11 = new EncoderParameter(encoder, (long)EncoderValue.CompressionCCITT4);
                         EncoderParameter encodingParam2 = new EncoderParameter(System.Drawing.Imaging.Encoder.SaveFlag, (long)EncoderValue.MultiFrame);
-                        encodingParamsFlush.Param[0] = encodingParam11;
-                        encodingParamsFlush.Param[1] = encodingParam2;
+                        firstPageParams.Param[0] = encodingParam11;
+                        firstPageParams.Param[1] = encodingParam2;
                         finalImage = preImage.Clone() as Bitmap;
-                        finalImage.Save(string.Format("{0}.tif", fileName), codecInfo, encodingParamsFlush);
+                        finalImage.Save(string.Format("{0}.tif", fileName), codecInfo, firstPageParams);
                     }
                     else
                     {
-                        EncoderParameters encodingParams2 = new EncoderParameters(2);
-                        encodingParams2.Param[0] = new EncoderParameter(encoder, (long)EncoderValue.CompressionCCITT4);
-                        encodingParams2.Param[1] = new EncoderParameter(System.Drawing.Imaging.Encoder.SaveFlag, (long)EncoderValue.FrameDimensionPage);
-                        finalImage.SaveAdd(preImage, encodingParams2);
+                        EncoderParameters nextPageParams = new EncoderParameters(2);
+                        nextPageParams.Param[0] = new EncoderParameter(encoder, (long)EncoderValue.CompressionCCITT4);
+                        nextPageParams.Param[1] = new EncoderParameter(System.Drawing.Imaging.Encoder.SaveFlag, (long)EncoderValue.FrameDimensionPage);
+                        finalImage.SaveAdd(preImage, nextPageParams);
                     }
                 }
 
-                EncoderParameters encodingParams3 = new EncoderParameters(1);
-                encodingParams3.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.SaveFlag, (long)EncoderValue.Flush);
-                finalImage.SaveAdd(encodingParams3);
+                EncoderParameters flushParams = new EncoderParameters(1);
+                flushParams.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.SaveFlag, (long)EncoderValue.Flush);
+                finalImage.SaveAdd(flushParams);
 
-                if (tempTIFF != null)
+                if (templateTiff != null)
                 {
-                    tempTIFF.Dispose();
-                    tempTIFF = null;
+                    templateTiff.Dispose();
+                    templateTiff = null;
                 }
 
                 resultImage = finalImage;
@@ -335,16 +335,16 @@ namespace GatewayAgent.Processors
         {
             log.Info("Start rx codes...");
             ArrayList arrayList = new ArrayList();
-            char emChar = (char)0x1B;
-            char emChar2 = ']';
-            char emChar3 = '[';
-            char emChar4 = '^';
+            char escapeChar = (char)0x1B;
+            char charClose = ']';
+            char charOpen = '[';
+            char charTrans = '^';
             string trimStr = @"\r\n";
 
             string strPattern = @"\x1B\x2Ap\d+x";
             string codesString = Regex.Replace(codes, strPattern, string.Empty, RegexOptions.IgnoreCase | RegexOptions.IgnorePatternWhitespace | RegexOptions.CultureInvariant);
 
-            foreach (string s in codesString.Replace(emChar, emChar4).Replace(emChar2, emChar3).Trim(trimStr.ToCharArray()).Split(new string[] { "^[" }, StringSplitOptions.RemoveEmptyEntries))
+            foreach (string s in codesString.Replace(escapeChar, charTrans).Replace(charClose, charOpen).Trim(trimStr.ToCharArray()).Split(new string[] { "^[" }, StringSplitOptions.RemoveEmptyEntries))
             {
                 string str = s.ToString().TrimEnd(new char[] { '^', ']' }).Trim();
                 if (!string.IsNullOrEmpty(str))
@@ -363,26 +363,26 @@ namespace GatewayAgent.Processors
 
             log.Debug("Start stripping codes...");
             string sendResult = string.Empty,
-                sendTo = string.Empty,
+                billingCode = string.Empty,
                 sendFrom = string.Empty,
-                sendCompany = string.Empty,
-                sendAddress = string.Empty,
-                sendPhone = string.Empty,
-                sendFax = string.Empty,
+                subject = string.Empty,
+                senderName = string.Empty,
+                notes = string.Empty,
+                senderCompany = string.Empty,
                 sendWhn = DateTime.Now.ToString(),
-                sendNote = string.Empty;
+                coverPageName = string.Empty;
 
-            int sendRes = 60;
+            int priority = 60;
             bool sendCoverPage = _configuration.InclSenderCoverPage;
             bool includeSenderCoverPage = _configuration.InclSenderCoverPage;
             bool sendAsRaw = false;
             int headerIndex = 1;
             ArrayList sendFaxList = new ArrayList();
-            ArrayList sendFaxCompanyList = new ArrayList();
-            ArrayList sendFaxToList = new ArrayList();
+            ArrayList recipientNames = new ArrayList();
+            ArrayList recipientCompanies = new ArrayList();
 
-            string sendPDF = string.Empty;
-            string tifFile2Remove = string.Empty;
+            string templateName = string.Empty;
+            string overlayTif = string.Empty;
 
             try
             {
@@ -392,43 +392,43 @@ namespace GatewayAgent.Processors
                     switch (type)
                     {
                         case "B":
-                            sendTo = code.Remove(0, 1).Trim();
+                            billingCode = code.Remove(0, 1).Trim();
                             break;
                         case "C":
-                            sendPhone = code.Remove(0, 1).Trim();
+                            notes = code.Remove(0, 1).Trim();
                             break;
                         case "D":
                             sendFaxList.Add(code.Remove(0, 1).Trim());
                             break;
                         case "M":
-                            sendCompany = code.Remove(0, 1).Trim();
+                            subject = code.Remove(0, 1).Trim();
                             break;
                         case "N":
-                            sendFaxCompanyList.Add(code.Remove(0, 1).Trim());
+                            recipientNames.Add(code.Remove(0, 1).Trim());
                             break;
                         case "G":
-                            sendFaxToList.Add(code.Remove(0, 1).Trim());
+                            recipientCompanies.Add(code.Remove(0, 1).Trim());
                             break;
                         case "O":
                             sendFrom = code.Remove(0, 1).Trim();
                             break;
                         case "P":
-                            sendRes = Convert.ToInt32(code.Remove(0, 1).Trim());
+                            priority = Convert.ToInt32(code.Remove(0, 1).Trim());
                             break;
                         case "S":
-                            sendAddress = code.Remove(0, 1).Trim();
+                            senderName = code.Remove(0, 1).Trim();
                             break;
                         case "T":
                             sendWhn = code.Remove(0, 1).Trim();
                             break;
                         case "X":
-                            sendPDF = code.Remove(0, 1).Trim();
+                            templateName = code.Remove(0, 1).Trim();
                             break;
                         case "Y":
                             includeSenderCoverPage = Convert.ToBoolean(code.Remove(0, 1).Trim());
                             break;
                         case "Z":
-                            sendNote = code.Remove(0, 1).Trim();
+                            coverPageName = code.Remove(0, 1).Trim();
                             break;
                         case "K":
                             fax.SetTrackingProperty("Track Key " + headerIndex, code.Remove(0, 1));
@@ -450,9 +450,9 @@ namespace GatewayAgent.Processors
                 }
 
                 string[] contentPages = BreakContentPages(fileContent);
-                string preTemplate = PrepareTemplate(contentPages.Length, ResolveTemplatePath(_configuration.TemplateDirectory, sendPDF));
+                string preTemplate = PrepareTemplate(contentPages.Length, ResolveTemplatePath(_configuration.TemplateDirectory, templateName));
 
-                tifFile2Remove = Overlay(preTemplate, contentPages);
+                overlayTif = Overlay(preTemplate, contentPages);
 
                 //clean up preTemplate
                 if (File.Exists(preTemplate))
@@ -460,9 +460,9 @@ namespace GatewayAgent.Processors
                     File.Delete(preTemplate);
                 }
 
-                if (contentPages.Length < 1 || string.IsNullOrEmpty(tifFile2Remove))
+                if (contentPages.Length < 1 || string.IsNullOrEmpty(overlayTif))
                 {
-                    throw new Exception(string.Format("Overlay Process Error: Content count={0}; Prep Template={1}", contentPages.Length.ToString(), tifFile2Remove));
+                    throw new Exception(string.Format("Overlay Process Error: Content count={0}; Prep Template={1}", contentPages.Length.ToString(), overlayTif));
                 }
 
                 //validate control file auth data
@@ -480,8 +480,8 @@ namespace GatewayAgent.Processors
                         sendCoverPage = includeSenderCoverPage;
                     }
 
-                    if (!string.IsNullOrEmpty(sendNote))
-                        fax.AddDocuments(sendNote);
+                    if (!string.IsNullOrEmpty(coverPageName))
+                        fax.AddDocuments(coverPageName);
 
 
                     //check if internal fax recipients persist
@@ -495,13 +495,13 @@ namespace GatewayAgent.Processors
 
                             recNumber = sendFaxList[index].ToString();
 
-                            if (sendFaxToList.Count > index)
+                            if (recipientCompanies.Count > index)
                             {
-                                recCompany = sendFaxToList[index].ToString();
+                                recCompany = recipientCompanies[index].ToString();
                             }
-                            if (sendFaxCompanyList.Count > index)
+                            if (recipientNames.Count > index)
                             {
-                                recName = sendFaxCompanyList[index].ToString();
+                                recName = recipientNames[index].ToString();
                             }
 
                             if (IsEmail(recNumber))
@@ -518,9 +518,9 @@ namespace GatewayAgent.Processors
 
                     fax.UserID = resultValidation;
                     fax.ServiceURL = _configuration.FXServer;
-                    fax.SetFaxProperty(false, sendTo, Convert.ToDateTime(sendWhn), sendRes, sendCoverPage);
-                    fax.SetSenderInfo(sendAddress, sendFax, sendCompany, sendPhone, _configuration.InclSenderNotification, _configuration.InclSenderNotification);
-                    fax.AddDocuments(sendAsRaw, tifFile2Remove, "Overlay.TIF");
+                    fax.SetFaxProperty(false, billingCode, Convert.ToDateTime(sendWhn), priority, sendCoverPage);
+                    fax.SetSenderInfo(senderName, senderCompany, subject, notes, _configuration.InclSenderNotification, _configuration.InclSenderNotification);
+                    fax.AddDocuments(sendAsRaw, overlayTif, "Overlay.TIF");
                     fax.ServiceName = "SolbeRex " + _configuration.BaseDirectory.Split(new string[] { "\\" }, StringSplitOptions.None)[1];
                     sendResult = fax.Send().ToString();
                     log.Info("Fax Send result: " + fax.SDKResult);
@@ -534,7 +534,7 @@ namespace GatewayAgent.Processors
                 {
                     log.Info("Send Complete: " + sendResult);
                     Gateways.Overlay.CreateWorkDirectory(Path.Combine(_configuration.CompleteDirectory, DateTime.Now.ToString("yyyyMMdd")));
-                    Gateways.Overlay.MoveFile(tifFile2Remove, Path.Combine(_configuration.CompleteDirectory, DateTime.Now.ToString("yyyyMMdd"), Path.GetFileName(tifFile2Remove))); //v6.0.0.14
+                    Gateways.Overlay.MoveFile(overlayTif, Path.Combine(_configuration.CompleteDirectory, DateTime.Now.ToString("yyyyMMdd"), Path.GetFileName(overlayTif))); //v6.0.0.14
                 }
                 else
                 {
@@ -544,8 +544,8 @@ namespace GatewayAgent.Processors
             }
             catch (Exception ex)
             {
-                if (File.Exists(tifFile2Remove))
-                    Gateways.Overlay.MoveFile(tifFile2Remove, _configuration.ExceptionDirectory + Path.GetFileName(tifFile2Remove));
+                if (File.Exists(overlayTif))
+                    Gateways.Overlay.MoveFile(overlayTif, _configuration.ExceptionDirectory + Path.GetFileName(overlayTif));
 
                 throw ex;
             }
@@ -641,9 +641,9 @@ namespace GatewayAgent.Processors
                 Bitmap convertedImage = new Bitmap(original.Width, original.Height, PixelFormat.Format32bppArgb);
                 convertedImage.SetResolution(original.HorizontalResolution, original.VerticalResolution);
 
-                Graphics compatibleImage = Graphics.FromImage(convertedImage);
-                compatibleImage.DrawImageUnscaled(original, 0, 0);
-                compatibleImage.Dispose();
+                Graphics graphics = Graphics.FromImage(convertedImage);
+                graphics.DrawImageUnscaled(original, 0, 0);
+                graphics.Dispose();
 
                 return convertedImage;
             }
@@ -798,9 +798,9 @@ namespace GatewayAgent.Processors
                             
                             hcBinding.Elements.Add(new System.ServiceModel.Channels.TextMessageEncodingBindingElement());
                             hcBinding.Elements.Add(new System.ServiceModel.Channels.ReliableSessionBindingElement());
-                            System.ServiceModel.Channels.HttpsTransportBindingElement httpsBinding = new System.ServiceModel.Channels.HttpsTransportBindingElement();
-                            httpsBinding.AuthenticationScheme = System.Net.AuthenticationSchemes.Anonymous;
-                            hcBinding.Elements.Add(httpsBinding);
+                            System.ServiceModel.Channels.HttpsTransportBindingElement httpsTransport = new System.ServiceModel.Channels.HttpsTransportBindingElement();
+                            httpsTransport.AuthenticationScheme = System.Net.AuthenticationSchemes.Anonymous;
+                            hcBinding.Elements.Add(httpsTransport);
                             theFactory = new ChannelFactory<wfDispatcherChannel>(hcBinding, endPoint);
                         }
                         else if (_configuration.FXServer.StartsWith("net.tcp:", StringComparison.CurrentCultureIgnoreCase))
