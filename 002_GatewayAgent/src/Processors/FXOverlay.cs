@@ -143,7 +143,6 @@ namespace GatewayAgent.Processors
         {
             Bitmap resultImage = null;
             Bitmap finalImage = null;
-            Bitmap finalBIImage = null;
             //build content pages
             Bitmap[] contentPages = new Bitmap[pages.Length];
             string fileName = _configuration.TemporaryDirectory + "\\" + Guid.NewGuid().ToString().Remove(0, 20).Trim('-');
@@ -169,8 +168,7 @@ namespace GatewayAgent.Processors
                         graphics.DrawString(pages[i], font, Brushes.Black, Int32.Parse(_configuration.HorizontalMargin), Int32.Parse(_configuration.VerticalMargin));
                     }
 
-                    finalBIImage = ConvertToBitonal(finalImage);
-                    contentPages[i] = finalBIImage;
+                    contentPages[i] = ConvertToBitonal(finalImage);
 
                     ImageCodecInfo codecInfo = GetEncoderInfo("image/tiff");
                     System.Drawing.Imaging.Encoder encoder = System.Drawing.Imaging.Encoder.Compression;
@@ -178,10 +176,8 @@ namespace GatewayAgent.Processors
                     if (i == 0) //Save and flush the contents
                     {
                         EncoderParameters firstPageParams = new EncoderParameters(2);
-                        EncoderParameter encodingParam11 = new EncoderParameter(encoder, (long)EncoderValue.CompressionCCITT4);
-                        EncoderParameter encodingParam2 = new EncoderParameter(System.Drawing.Imaging.Encoder.SaveFlag, (long)EncoderValue.MultiFrame);
-                        firstPageParams.Param[0] = encodingParam11;
-                        firstPageParams.Param[1] = encodingParam2;
+                        firstPageParams.Param[0] = new EncoderParameter(encoder, (long)EncoderValue.CompressionCCITT4);
+                        firstPageParams.Param[1] = new EncoderParameter(System.Drawing.Imaging.Encoder.SaveFlag, (long)EncoderValue.MultiFrame);
                         resultImage = contentPages[i].Clone() as Bitmap;
                         resultImage.Save(string.Format("{0}.tif", fileName), codecInfo, firstPageParams);
                     }
@@ -285,10 +281,8 @@ namespace GatewayAgent.Processors
                     if (i == 0) //Save and flush the contents
                     {
                         EncoderParameters firstPageParams = new EncoderParameters(2);
-                        EncoderParameter encodingParam11 = new EncoderParameter(encoder, (long)EncoderValue.CompressionCCITT4);
-                        EncoderParameter encodingParam2 = new EncoderParameter(System.Drawing.Imaging.Encoder.SaveFlag, (long)EncoderValue.MultiFrame);
-                        firstPageParams.Param[0] = encodingParam11;
-                        firstPageParams.Param[1] = encodingParam2;
+                        firstPageParams.Param[0] = new EncoderParameter(encoder, (long)EncoderValue.CompressionCCITT4);
+                        firstPageParams.Param[1] = new EncoderParameter(System.Drawing.Imaging.Encoder.SaveFlag, (long)EncoderValue.MultiFrame);
                         finalImage = preImage.Clone() as Bitmap;
                         finalImage.Save(string.Format("{0}.tif", fileName), codecInfo, firstPageParams);
                     }
@@ -346,7 +340,7 @@ namespace GatewayAgent.Processors
 
             foreach (string s in codesString.Replace(escapeChar, charTrans).Replace(charClose, charOpen).Trim(trimStr.ToCharArray()).Split(new string[] { "^[" }, StringSplitOptions.RemoveEmptyEntries))
             {
-                string str = s.ToString().TrimEnd(new char[] { '^', ']' }).Trim();
+                string str = s.TrimEnd(new char[] { '^', ']' }).Trim();
                 if (!string.IsNullOrEmpty(str))
                 {
                     arrayList.Add(str);
@@ -435,7 +429,7 @@ namespace GatewayAgent.Processors
                             headerIndex++;
                             break;
                         case "E":
-                            bool newQOP = Convert.ToBoolean(code.Remove(0, 1).Trim());
+                            Convert.ToBoolean(code.Remove(0, 1).Trim());
                             break;
                         case "R":
                             sendAsRaw = true;
