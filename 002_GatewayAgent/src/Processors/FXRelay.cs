@@ -134,11 +134,11 @@ namespace GatewayAgent.Processors
 
                         foreach (FileInfo file in att.Directory.GetFiles(filename))
                         {
-                            string fi = _configuration.InboxDirectory + "\\";
-                            string fn0 = Guid.NewGuid().ToString() + "-" + file.Name;
+                            string inboxDir = _configuration.InboxDirectory + "\\";
+                            string copyName = Guid.NewGuid().ToString() + "-" + file.Name;
 
-                            file.CopyTo(fi + fn0);
-                            _ctlFileBuilder.AppendLine(string.Format("{0}:{1}", fn, fn0));
+                            file.CopyTo(inboxDir + copyName);
+                            _ctlFileBuilder.AppendLine(string.Format("{0}:{1}", fn, copyName));
 
                         }
                     }
