@@ -44,18 +44,18 @@ namespace GatewayAgent.Processors {
                     var newCtlFile = Gateways.FileGateway.MoveFile(controlFilePath, configuration.ExceptionDirectory + Path.GetFileName(controlFilePath));
 
                     for (int i = 0; i < objCtl.FileName.Count; i++) {
-                        string orgsrcAttachpath = string.Empty;
+                        string attachPath = string.Empty;
                         string srcAttachPath = objCtl.FileName[i].ToString();
 
                         if ((srcAttachPath.IndexOf(":\\") < 1) && !srcAttachPath.StartsWith(@"\\")) {
-                            orgsrcAttachpath = configuration.InboxDirectory + "\\" + srcAttachPath;
+                            attachPath = configuration.InboxDirectory + "\\" + srcAttachPath;
                         }
                         else {
-                            orgsrcAttachpath = srcAttachPath;
+                            attachPath = srcAttachPath;
                         }
 
                         // move attachment to exception folder. 
-                        Gateways.FileGateway.MoveFile(orgsrcAttachpath, configuration.ExceptionDirectory + "\\" + Path.GetFileName(orgsrcAttachpath));
+                        Gateways.FileGateway.MoveFile(attachPath, configuration.ExceptionDirectory + "\\" + Path.GetFileName(attachPath));
                     }
 
                     HandleException(ex, newCtlFile);
@@ -96,17 +96,17 @@ namespace GatewayAgent.Processors {
 
                 // move attachments
                 for (int i = 0; i < objCtl.FileName.Count; i++) {
-                    string orgsrcAttachpath = string.Empty;
+                    string attachPath = string.Empty;
                     string srcAttachPath = objCtl.FileName[i].ToString();
 
                     if ((srcAttachPath.IndexOf(":\\") < 1) && (srcAttachPath.IndexOf("\\") < 0)) {
-                        orgsrcAttachpath = configuration.InboxDirectory + "\\" + srcAttachPath;
+                        attachPath = configuration.InboxDirectory + "\\" + srcAttachPath;
                     }
                     else {
-                        orgsrcAttachpath = srcAttachPath;
+                        attachPath = srcAttachPath;
                     }
 
-                    workfile = Gateways.FileGateway.MoveFile(orgsrcAttachpath, workdir + "\\" + Path.GetFileName(orgsrcAttachpath));
+                    workfile = Gateways.FileGateway.MoveFile(attachPath, workdir + "\\" + Path.GetFileName(attachPath));
                 }
 
                 HandleException(new Exception("Unauthorized: Invalid user or password"), workfile);
@@ -121,23 +121,23 @@ namespace GatewayAgent.Processors {
 
                 // move attachments
                 for (int i = 0; i < objCtl.FileName.Count; i++) {
-                    string orgsrcAttachpath = string.Empty;
+                    string attachPath = string.Empty;
                     string srcAttachPath = objCtl.FileName[i].ToString();
 
                     if ((srcAttachPath.IndexOf(":\\") < 1) && (srcAttachPath.IndexOf("\\") < 0)) {
-                        orgsrcAttachpath = configuration.InboxDirectory + "\\" + srcAttachPath;
+                        attachPath = configuration.InboxDirectory + "\\" + srcAttachPath;
                     }
                     else {
-                        orgsrcAttachpath = srcAttachPath;
+                        attachPath = srcAttachPath;
                     }
 
                     try {
-                        workfile = Gateways.FileGateway.MoveFile(orgsrcAttachpath, strMoveDir + "\\" + Path.GetFileName(orgsrcAttachpath));
+                        workfile = Gateways.FileGateway.MoveFile(attachPath, strMoveDir + "\\" + Path.GetFileName(attachPath));
                     }
                     catch (Exception ex) {
-                        log.Error($@"Move attachment error[126]: {orgsrcAttachpath} {ex.Message}");
+                        log.Error($@"Move attachment error[126]: {attachPath} {ex.Message}");
                         Thread.Sleep(350);
-                        workfile = Gateways.FileGateway.MoveFile(orgsrcAttachpath, strMoveDir + "\\" + Path.GetFileName(orgsrcAttachpath));
+                        workfile = Gateways.FileGateway.MoveFile(attachPath, strMoveDir + "\\" + Path.GetFileName(attachPath));
                     }
                 }
 
@@ -157,7 +157,7 @@ namespace GatewayAgent.Processors {
             string[] filename = new string[0];
             object[] filebinary = new object[0];
             bool[] isMerge = new bool[0];
-            string[] specialInstruction = new string[0];
+            string[] docPaths = new string[0];
             string[] trkKeys = new string[0];
             string[] trkKeyNames = new string[0];
             bool[] isRaw = new bool[0];
@@ -257,8 +257,8 @@ namespace GatewayAgent.Processors {
             }
 
             if (objCtl.DocPath.Count > 0) {
-                specialInstruction = new string[objCtl.DocPath.Count];
-                objCtl.DocPath.CopyTo(specialInstruction);
+                docPaths = new string[objCtl.DocPath.Count];
+                objCtl.DocPath.CopyTo(docPaths);
             }
 
             if (objCtl.IsEmail.Count > 0) {
@@ -301,7 +301,7 @@ namespace GatewayAgent.Processors {
                         objCtl.BillingCode, objCtl.ScheduleDate, objCtl.Priority, false,
                         configuration.InclSenderNotification, configuration.InclSenderNotification, sendCover, trkKeyNames, trkKeys,
                         recName, recCompany, recAddress, isRaw, isEmail, notification, msf, mss,
-                        filename, specialInstruction, filebinary, isMerge);
+                        filename, docPaths, filebinary, isMerge);
 
                 log.Debug("msg sent: " + msgId);
             }
@@ -352,11 +352,11 @@ namespace GatewayAgent.Processors {
         }
 
         private static void AssignCtlObject(string[] ctlVal) {
-            string fldName = ctlVal[0].ToString();
+            string fldName = ctlVal[0];
 
             switch (fldName) {
                 case "userName":
-                    objCtl.UserName = ctlVal[1].ToString().Trim();
+                    objCtl.UserName = ctlVal[1].Trim();
                     break;
                 case "priority":
                     objCtl.Priority = Convert.ToInt32(ctlVal[1]);
@@ -365,28 +365,28 @@ namespace GatewayAgent.Processors {
                     if (ctlVal.Length > 2) {
                         string scheddt = string.Empty;
                         for (int i = 1; i < ctlVal.Length; i++) {
-                            scheddt += ctlVal[i].ToString() + ":";
+                            scheddt += ctlVal[i] + ":";
                         }
                         objCtl.ScheduleDate = scheddt.TrimEnd(':');
 
                         log.Debug("Schedule date value: " + objCtl.ScheduleDate);
                     }
                     else {
-                        objCtl.ScheduleDate = ctlVal[1].ToString().Trim();
+                        objCtl.ScheduleDate = ctlVal[1].Trim();
                     }
                     break;
                 case "subject":
                     if (ctlVal.Length > 2) {
                         string subj = string.Empty;
                         for (int i = 1; i < ctlVal.Length; i++) {
-                            subj += ctlVal[i].ToString() + ":";
+                            subj += ctlVal[i] + ":";
                         }
                         objCtl.Subject = subj.TrimEnd(':');
                     }
                     else {
 
                         try {
-                            objCtl.Subject = ctlVal[1].ToString().Trim();
+                            objCtl.Subject = ctlVal[1].Trim();
                         }
                         catch (Exception ex) {
                             log.ErrorFormat("Subject not found. Set to empty value. Err:{0}", ex.Message);
@@ -400,67 +400,67 @@ namespace GatewayAgent.Processors {
                     if (ctlVal.Length > 2) {
                         string notes = string.Empty;
                         for (int i = 1; i < ctlVal.Length; i++) {
-                            notes += ctlVal[i].ToString() + ":";
+                            notes += ctlVal[i] + ":";
                         }
                         objCtl.Notes = notes.TrimEnd(':');
                     }
                     else {
-                        objCtl.Notes = ctlVal[1].ToString().Trim();
+                        objCtl.Notes = ctlVal[1].Trim();
                     }
                     break;
                 case "trackingKey":
                     if (ctlVal.Length > 2) {
                         string trkkey = string.Empty;
                         for (int i = 1; i < ctlVal.Length; i++) {
-                            trkkey += ctlVal[i].ToString() + ":";
+                            trkkey += ctlVal[i] + ":";
                         }
                         objCtl.TrackingKeys.Add(trkkey.TrimEnd(':'));
                     }
                     else {
-                        objCtl.TrackingKeys.Add(ctlVal[1].ToString().Trim());
+                        objCtl.TrackingKeys.Add(ctlVal[1].Trim());
                     }
                     break;
                 case "senderName":
                     if (ctlVal.Length > 2) {
                         string sendername = string.Empty;
                         for (int i = 1; i < ctlVal.Length; i++) {
-                            sendername += ctlVal[i].ToString() + ":";
+                            sendername += ctlVal[i] + ":";
                         }
                         objCtl.SenderName = sendername.TrimEnd(':');
                     }
                     else {
-                        objCtl.SenderName = ctlVal[1].ToString().Trim();
+                        objCtl.SenderName = ctlVal[1].Trim();
                     }
                     break;
                 case "senderCompany":
                     if (ctlVal.Length > 2) {
                         string sendercomp = string.Empty;
                         for (int i = 1; i < ctlVal.Length; i++) {
-                            sendercomp += ctlVal[i].ToString() + ":";
+                            sendercomp += ctlVal[i] + ":";
                         }
                         objCtl.SenderCompany = sendercomp.TrimEnd(':');
                     }
                     else {
-                        objCtl.SenderCompany = ctlVal[1].ToString().Trim();
+                        objCtl.SenderCompany = ctlVal[1].Trim();
                     }
                     break;
                 case "senderAddress":
-                    objCtl.SenderAddress = ctlVal[1].ToString().Trim();
+                    objCtl.SenderAddress = ctlVal[1].Trim();
                     break;
                 case "billingCode":
                     if (ctlVal.Length > 2) {
                         string billCode = string.Empty;
                         for (int i = 1; i < ctlVal.Length; i++) {
-                            billCode += ctlVal[i].ToString() + ":";
+                            billCode += ctlVal[i] + ":";
                         }
                         objCtl.BillingCode = billCode.Trim(':');
                     }
                     else {
-                        objCtl.BillingCode = ctlVal[1].ToString().Trim();
+                        objCtl.BillingCode = ctlVal[1].Trim();
                     }
                     break;
                 case "coverPageName":
-                    objCtl.CoverPageName = ctlVal[1].ToString().Trim();
+                    objCtl.CoverPageName = ctlVal[1].Trim();
 
                     objCtl.FileName.Add(objCtl.CoverPageName);
                     objCtl.IsDocMerge.Add(true);
@@ -469,44 +469,44 @@ namespace GatewayAgent.Processors {
                     break;
                 case "nocover":
                     cpSet = true;
-                    objCtl.NoCover = Convert.ToBoolean(int.Parse(ctlVal[1].ToString()));
+                    objCtl.NoCover = Convert.ToBoolean(int.Parse(ctlVal[1]));
                     break;
                 case "recipientName":
                     if (ctlVal.Length > 2) {
                         string name = string.Empty;
                         for (int i = 1; i < ctlVal.Length; i++) {
-                            name += ctlVal[i].ToString() + ":";
+                            name += ctlVal[i] + ":";
                         }
                         objCtl.RecipientName.Add(name.TrimEnd(':'));
                     }
                     else {
-                        objCtl.RecipientName.Add(ctlVal[1].ToString().Trim());
+                        objCtl.RecipientName.Add(ctlVal[1].Trim());
                     }
                     break;
                 case "recipientCompany":
                     if (ctlVal.Length > 2) {
                         string comp = string.Empty;
                         for (int i = 1; i < ctlVal.Length; i++) {
-                            comp += ctlVal[i].ToString() + ":";
+                            comp += ctlVal[i] + ":";
                         }
                         objCtl.RecipientCompany.Add(comp.TrimEnd(':'));
                     }
                     else {
-                        objCtl.RecipientCompany.Add(ctlVal[1].ToString().Trim());
+                        objCtl.RecipientCompany.Add(ctlVal[1].Trim());
                     }
                     break;
                 case "recipientAddress":
-                    AssignAddresses(ctlVal[1].ToString().Trim());
+                    AssignAddresses(ctlVal[1].Trim());
                     break;
                 case "filename":
                     string fullpath = string.Empty;
                     if (ctlVal.Length > 2) {
-                        fullpath = ctlVal[1].ToString() + ":" + ctlVal[2].ToString();
+                        fullpath = ctlVal[1] + ":" + ctlVal[2];
                         objCtl.FileName.Add(fullpath.Trim());
                     }
                     else {
-                        objCtl.FileName.Add(ctlVal[1].ToString().Trim());
-                        fullpath = ctlVal[1].ToString().Trim();
+                        objCtl.FileName.Add(ctlVal[1].Trim());
+                        fullpath = ctlVal[1].Trim();
                     }
 
 
@@ -517,7 +517,7 @@ namespace GatewayAgent.Processors {
 
                     break;
                 case "notification":
-                    objCtl.Notification.Add(ctlVal[1].ToString().Trim());
+                    objCtl.Notification.Add(ctlVal[1].Trim());
                     objCtl.MSFNotification.Add(false);
                     objCtl.MSSNotification.Add(true);
                     break;
@@ -539,14 +539,14 @@ namespace GatewayAgent.Processors {
         }
 
         private static bool IsEmail(string addr) {
-            string ordered = "FMT=PDF";
-            string traditional = "FMT=TIF";
+            string pdfSuffix = "FMT=PDF";
+            string tifSuffix = "FMT=TIF";
 
             if (addr.ToUpper().EndsWith("FMT=PDF")) {
-                addr = addr.ToUpper().Substring(0, addr.Length - ordered.Length);
+                addr = addr.ToUpper().Substring(0, addr.Length - pdfSuffix.Length);
             }
             else if (addr.ToUpper().EndsWith("FMT=TIF")) {
-                addr = addr.ToUpper().Substring(0, addr.Length - traditional.Length);
+                addr = addr.ToUpper().Substring(0, addr.Length - tifSuffix.Length);
             }
 
             string strRegex = @"^([\w-\.]+)@((\[[0-9]{1,3}\.[0-9]{1,3}\.[0-9]{1,3}\.)|(([\w-]+\.)+))([a-zA-Z]{2,4}|[0-9]{1,3})(\]?)$";
@@ -716,11 +716,11 @@ namespace GatewayAgent.Processors {
                             httpscust.Elements.Add(new TextMessageEncodingBindingElement());
                             httpscust.Elements.Add(new ReliableSessionBindingElement());
 
-                            var httpsti = new HttpsTransportBindingElement();
-                            httpsti.AuthenticationScheme = System.Net.AuthenticationSchemes.Anonymous;
-                            httpsti.MaxReceivedMessageSize = 51200000;
+                            var httpsTransport = new HttpsTransportBindingElement();
+                            httpsTransport.AuthenticationScheme = System.Net.AuthenticationSchemes.Anonymous;
+                            httpsTransport.MaxReceivedMessageSize = 51200000;
 
-                            httpscust.Elements.Add(httpsti);
+                            httpscust.Elements.Add(httpsTransport);
 
                             theFactory = new ChannelFactory<wfDispatcherChannel>(httpscust, endPoint);
                         }
