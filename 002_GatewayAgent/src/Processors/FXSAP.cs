@@ -141,20 +141,20 @@ namespace GatewayAgent.Processors
                 for (int i = 0; i < objCtl.FileName.Count; i++)
                 {
 
-                    string fileName = string.Empty;
+                    string fileMovePath = string.Empty;
 
-                    string fileMovePath = objCtl.FileName[i].ToString();
+                    string fileName = objCtl.FileName[i].ToString();
 
-                    if (fileMovePath.IndexOf(":\\") < 1 && fileMovePath.IndexOf(@"\\") < 0) //if on C: or network, check single slash "\"
+                    if (fileName.IndexOf(":\\") < 1 && fileName.IndexOf(@"\\") < 0) //if on C: or network, check single slash "\"
                     {
-                        fileName = configuration.ImageDirectory + "\\" + fileMovePath;
+                        fileMovePath = configuration.ImageDirectory + "\\" + fileName;
                     }
                     else
                     {
-                        fileName = fileMovePath;
+                        fileMovePath = fileName;
                     }
 
-                    moveFile = GatewayAgent.Gateways.SAP.MoveFile(fileName, workDir + "\\" + System.IO.Path.GetFileName(fileName));
+                    moveFile = GatewayAgent.Gateways.SAP.MoveFile(fileMovePath, workDir + "\\" + System.IO.Path.GetFileName(fileMovePath));
                 }
 
                 System.Exception exc = new Exception("Message create success: " + messageSendStatus);
@@ -278,17 +278,17 @@ namespace GatewayAgent.Processors
 
         private static string StripFileMask(string filepath)
         {
-            string[] strFile = filepath.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
+            string[] fileParts = filepath.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
             string printMode = string.Empty;
 
 
 
-            if (strFile[1].ToString().ToUpper().Equals("VOID"))
+            if (fileParts[1].ToString().ToUpper().Equals("VOID"))
                 printMode = "PCL";
-            else if (strFile[1].ToString().ToUpper().Equals("ASCII"))
+            else if (fileParts[1].ToString().ToUpper().Equals("ASCII"))
                 printMode = "TXT";
             else
-                printMode = strFile[1].ToString();
+                printMode = fileParts[1].ToString();
 
             string fileLocation = string.Empty;
             fileLocation = Regex.Match(filepath, @"^(?<file>[^,]+)").Value;
@@ -395,8 +395,8 @@ namespace GatewayAgent.Processors
         {
             string status = string.Empty;
 
-            FXDIS.wfDispatcherASMX fxRelay = new FXDIS.wfDispatcherASMX();
-            long authorize = ValidateControlFileUser();
+            FXDIS.wfDispatcherASMX disp = new FXDIS.wfDispatcherASMX();
+            long userId = ValidateControlFileUser();
 
             string[] recipAddr = new string[] { };
             string[] recipCompany = new string[] { };
@@ -404,7 +404,7 @@ namespace GatewayAgent.Processors
             string[] attachmentNames = new string[] { };
             object[] attachments = new object[] { };
             bool[] isRaw = new bool[] { };
-            string[] strSBar = new string[] { objCtl.TrackingKey };
+            string[] trackingKeys = new string[] { objCtl.TrackingKey };
             bool[] isEmail = new bool[] { };
             string[] notification= new string[] { };
             bool[] msfNotifs = new bool[] { };
@@ -533,7 +533,7 @@ namespace GatewayAgent.Processors
             }
 
 
-            if (authorize < 3)
+            if (userId < 3)
             {
                 status = "UNAUTHORIZED";
             }
@@ -542,9 +542,9 @@ namespace GatewayAgent.Processors
                 if (objCtl.RecipientAddress.Count < 1)
                     throw new Exception("Invalid recipient address. Must contain more that one address.");
 
-                status = fxRelay.SendMessage(authorize.ToString(), objCtl.SenderName, objCtl.SenderCompany, objCtl.Subject,
+                status = disp.SendMessage(userId.ToString(), objCtl.SenderName, objCtl.SenderCompany, objCtl.Subject,
                     objCtl.Notes, objCtl.BillingCode, objCtl.ScheduleDate, objCtl.Priority, false, configuration.InclSenderNotification,
-                    configuration.InclSenderNotification, configuration.InclSenderCoverPage, new string[] { "Tracking Key" }, strSBar,
+                    configuration.InclSenderNotification, configuration.InclSenderCoverPage, new string[] { "Tracking Key" }, trackingKeys,
                     recipName, recipCompany, recipAddr, isRaw, isEmail, notification, msfNotifs, mssNotifs, attachmentNames, _docPaths, attachments, _isDocMerges);
 
             }
@@ -556,8 +556,8 @@ namespace GatewayAgent.Processors
 
         private static long ValidateControlFileUser()
         {
-            FXDIS.wfDispatcherASMX fxRelay = new FXDIS.wfDispatcherASMX();
-            long xStatus = -1;
+            FXDIS.wfDispatcherASMX disp = new FXDIS.wfDispatcherASMX();
+            long userId = -1;
 
             string uname = objCtl.UserName;
 
@@ -569,7 +569,7 @@ namespace GatewayAgent.Processors
                     {
                         uname = configuration.DefaultUsername;
 
-                        xStatus = fxRelay.AuthenticateGateway((long)FAXREST.FERPA_LOGIN_TYPE.TYPE_MSG_GATEWAY, uname);
+                        userId = disp.AuthenticateGateway((long)FAXREST.FERPA_LOGIN_TYPE.TYPE_MSG_GATEWAY, uname);
                     }
                 }
                 else
@@ -581,13 +581,13 @@ namespace GatewayAgent.Processors
                             uname = uname.Remove(0, configuration.UsernamePrefix.Length);
                     }
 
-                    xStatus = fxRelay.AuthenticateGateway((long)FAXREST.FERPA_LOGIN_TYPE.TYPE_MSG_GATEWAY, uname);
+                    userId = disp.AuthenticateGateway((long)FAXREST.FERPA_LOGIN_TYPE.TYPE_MSG_GATEWAY, uname);
 
-                    if (xStatus < 3 && configuration.AllowAnonymousUser)
+                    if (userId < 3 && configuration.AllowAnonymousUser)
                     {
                         uname = configuration.DefaultUsername;
 
-                        xStatus = fxRelay.AuthenticateGateway((long)FAXREST.FERPA_LOGIN_TYPE.TYPE_MSG_GATEWAY, uname);
+                        userId = disp.AuthenticateGateway((long)FAXREST.FERPA_LOGIN_TYPE.TYPE_MSG_GATEWAY, uname);
 
                         log.Info("allow anonymous authentication triggered.");
                     }
@@ -598,7 +598,7 @@ namespace GatewayAgent.Processors
                 log.Error("User validation error: " + exc.Message);
             }
 
-            return xStatus;
+            return userId;
         }
 
         private static void HandleException(Exception ex, string path)
