@@ -230,11 +230,11 @@ namespace GatewayAgent.Processors
 
                             log.Debug("Start stripping binary content...");
 
-                            using (BinaryReader binWriter = new BinaryReader(fi.Open(FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+                            using (BinaryReader binReader = new BinaryReader(fi.Open(FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
                             {
                                 // Convert.ToInt32 throws OverflowException for files over
                                 // int.MaxValue bytes.
-                                byte[] buffer = binWriter.ReadBytes(Convert.ToInt32(fi.Length));
+                                byte[] buffer = binReader.ReadBytes(Convert.ToInt32(fi.Length));
 
                                 // With no marker configured (index 0) or found (-1), the cut
                                 // point is the byte length of the codes in the file's encoding.
@@ -352,7 +352,7 @@ namespace GatewayAgent.Processors
 			log.Debug("Start stripping codes...");
 
 			string output = string.Empty;		//msgID
-			string bn = string.Empty;			//billing giro, client code
+			string billingCode = string.Empty;			//billing giro, client code
 			string user = string.Empty;			//user name for identification
 			string sender = string.Empty;		//sender name
 			string companyName = string.Empty;	//company name
@@ -380,7 +380,7 @@ namespace GatewayAgent.Processors
 					switch (code.Substring(0, 1).ToUpper())
 					{
 						case "B":
-							bn = code.Remove(0, 1).Trim();
+							billingCode = code.Remove(0, 1).Trim();
 							break;
 						case "C":
 							att = code.Remove(0, 1).Trim();
@@ -445,22 +445,22 @@ namespace GatewayAgent.Processors
 					}
 				}
 
-                long ret = ValidateControlFileUser(user);
+                long userId = ValidateControlFileUser(user);
 
                 // A result below 200 triggers one retry after 500 ms, and the retried value
                 // replaces the first.
-                if (ret < 200)
+                if (userId < 200)
 				{
                     Thread.Sleep(500);
 
-                    ret = ValidateControlFileUser(user);
+                    userId = ValidateControlFileUser(user);
 				}
 
                 long sdkRet = 0;
 
 				// Only results above 2 count as an authenticated user ID, and
 				// ValidateControlFileUser returns -1 on any error.
-				if (ret > 2)
+				if (userId > 2)
 				{
                     // A Y code can turn the cover page off, and without one it stays on. If
                     // InclSenderCoverPage is false in the configuration, no code turns it on.
@@ -510,10 +510,10 @@ namespace GatewayAgent.Processors
                         throw new Exception("No fax address found.");
                     }
 
-                    fax.UserID = ret;
+                    fax.UserID = userId;
                     // The T value is parsed with the current culture, and the default comes from
                     // DateTime.Now.ToString() in the same culture.
-                    fax.SetFaxProperty(false, bn, Convert.ToDateTime(sendDatetime), pages, inclCoverPage);
+                    fax.SetFaxProperty(false, billingCode, Convert.ToDateTime(sendDatetime), pages, inclCoverPage);
                     fax.SetSenderInfo(sender, address, companyName, att, configuration.InclSenderNotification, configuration.InclSenderNotification);
                     fax.AddDocuments(isAttachment, attachmentPath, attachmentName);
 
@@ -677,7 +677,7 @@ namespace GatewayAgent.Processors
 		#region open WCF connection
         private static bool OpenWCFConnection()
         {
-            bool _auth = false;
+            bool isOpen = false;
 
             lock (wcfObj)
             {
@@ -728,21 +728,21 @@ namespace GatewayAgent.Processors
                         }
                         else
                         {
-                            CustomBinding binding = new CustomBinding();
-                            binding.ReceiveTimeout = TimeSpan.FromMinutes(3);
-                            binding.SendTimeout = TimeSpan.FromMinutes(3);
-                            binding.OpenTimeout = TimeSpan.FromMinutes(3);
-                            binding.CloseTimeout = TimeSpan.FromMinutes(3);
-                            binding.Elements.Add(new TextMessageEncodingBindingElement());
+                            CustomBinding httpsBinding = new CustomBinding();
+                            httpsBinding.ReceiveTimeout = TimeSpan.FromMinutes(3);
+                            httpsBinding.SendTimeout = TimeSpan.FromMinutes(3);
+                            httpsBinding.OpenTimeout = TimeSpan.FromMinutes(3);
+                            httpsBinding.CloseTimeout = TimeSpan.FromMinutes(3);
+                            httpsBinding.Elements.Add(new TextMessageEncodingBindingElement());
                             TransportBindingElement transport;
                             transport = new HttpsTransportBindingElement();
                             ((HttpsTransportBindingElement)transport).AuthenticationScheme = System.Net.AuthenticationSchemes.Anonymous;
                             // The reliable session element is added before the transport because
                             // WCF requires the transport element to be last in a custom binding.
-                            binding.Elements.Add(new ReliableSessionBindingElement());
-                            binding.Elements.Add(transport);
+                            httpsBinding.Elements.Add(new ReliableSessionBindingElement());
+                            httpsBinding.Elements.Add(transport);
 
-                            theFactory = new ChannelFactory<wfDispatcherChannel>(binding, endPoint);
+                            theFactory = new ChannelFactory<wfDispatcherChannel>(httpsBinding, endPoint);
                         }
 
                         theClient = theFactory.CreateChannel();
@@ -753,13 +753,13 @@ namespace GatewayAgent.Processors
                     {
                         log.Error("open conn error: " + e.Message);
 
-                        _auth = false;
-                        return _auth;
+                        isOpen = false;
+                        return isOpen;
                     }
                 }
                 else
                 {
-                    _auth = true;
+                    isOpen = true;
                 }
             }
 
