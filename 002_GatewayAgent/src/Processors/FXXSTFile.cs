@@ -54,12 +54,12 @@ namespace GatewayAgent.Processors
         {
             try
             {
-                string temp = string.Empty;
+                string xstText = string.Empty;
                 using (StreamReader streamReader = new StreamReader(path))
                 {
-                    temp = streamReader.ReadToEnd(); //read all lines of the text file
+                    xstText = streamReader.ReadToEnd(); //read all lines of the text file
                 }
-                ExtractFile(temp);
+                ExtractFile(xstText);
             }
             catch (Exception ex)
             {
@@ -70,7 +70,7 @@ namespace GatewayAgent.Processors
                 throw ex;
             }
         }
-        private static void ExtractFile(string _Temp)
+        private static void ExtractFile(string xstText)
         {
             WelsaRix.SDK.SendFax send = new WelsaRix.SDK.SendFax();
             send.ServiceName = "Solberex FujiXerox XST";
@@ -85,7 +85,7 @@ namespace GatewayAgent.Processors
                 // plus CR, LF and tab, so a section ends at the first "end" before any bracket; a
                 // body holding a bracket or a non-ASCII character is not matched at all.
                 Regex rgx = new Regex("\\[[\\w_ ]+\\][\\x20-\\x5A\\x5C\\x5E-\\x7E\\n\\r\\t]+end");
-                foreach (Match match in rgx.Matches(_Temp))
+                foreach (Match match in rgx.Matches(xstText))
                 {
                     if (match.Value.StartsWith("[service xrx_svc_file]"))
                         strUser = GetFaxUser(match.Value);
@@ -133,14 +133,14 @@ namespace GatewayAgent.Processors
                             // Completed jobs are grouped into one folder per day, e.g.
                             // "<CompleteDirectory>\20240131" for that date, created before the
                             // moves.
-                            string strDate = _configuration.CompleteDirectory + "\\" + System.DateTime.Now.ToString("yyyyMMdd");
-                            XeroxXST.CreateWorkDirectory(strDate);
-                            string FileMoveStatus = XeroxXST.MoveFile(_xstFileInfo.FullName, strDate + "\\" + System.IO.Path.GetFileName(_xstFileInfo.FullName));
-                            XeroxXST.MoveFile(_configuration.InboxDirectory + "\\" + _xstFileInfo.Name.Split(new char[] { '.' })[0] + "." + _configuration.InputFileType, strDate + "\\" + _xstFileInfo.Name.Split(new char[] { '.' })[0] + "." + _configuration.InputFileType);
+                            string completeFolder = _configuration.CompleteDirectory + "\\" + System.DateTime.Now.ToString("yyyyMMdd");
+                            XeroxXST.CreateWorkDirectory(completeFolder);
+                            string movedPath = XeroxXST.MoveFile(_xstFileInfo.FullName, completeFolder + "\\" + System.IO.Path.GetFileName(_xstFileInfo.FullName));
+                            XeroxXST.MoveFile(_configuration.InboxDirectory + "\\" + _xstFileInfo.Name.Split(new char[] { '.' })[0] + "." + _configuration.InputFileType, completeFolder + "\\" + _xstFileInfo.Name.Split(new char[] { '.' })[0] + "." + _configuration.InputFileType);
                             // The success note reuses the exception XML format, so a completed job
                             // also gets an ".xml" file whose ErrorInfo reads "Message create
                             // success: ..." followed by the Send return value.
-                            HandleException(new Exception("Message create success: " + sendResult), FileMoveStatus);
+                            HandleException(new Exception("Message create success: " + sendResult), movedPath);
                         }
                         else
                         {
@@ -159,28 +159,28 @@ namespace GatewayAgent.Processors
             }
             catch (InvalidCredentialException icex)
             {
-                string FileExceptionMove = XeroxXST.MoveFile(_xstFileInfo.FullName, _configuration.UnauthorisedDirectory + Path.GetFileName(_xstFileInfo.FullName));
+                string movedPath = XeroxXST.MoveFile(_xstFileInfo.FullName, _configuration.UnauthorisedDirectory + Path.GetFileName(_xstFileInfo.FullName));
                 // Only the first attachment is moved to the unauthorised folder; any further
                 // attachments stay in the inbox.
                 XeroxXST.MoveFile(_configuration.InboxDirectory + "\\" + _Attachments[0], _configuration.UnauthorisedDirectory + _Attachments[0]);
-                HandleException(icex, FileExceptionMove);
+                HandleException(icex, movedPath);
             }
             catch (System.Runtime.InteropServices.COMException comex)
             {
                 log.Error("Extract File COM Err: " + comex.Message);
-                string FileExceptionMove = XeroxXST.MoveFile(_xstFileInfo.FullName, _configuration.ExceptionDirectory + Path.GetFileName(_xstFileInfo.FullName));
+                string movedPath = XeroxXST.MoveFile(_xstFileInfo.FullName, _configuration.ExceptionDirectory + Path.GetFileName(_xstFileInfo.FullName));
                 XeroxXST.MoveFile(_configuration.InboxDirectory + "\\" + _xstFileInfo.Name.Split(new char[] { '.' })[0] + "." + _configuration.InputFileType, _configuration.ExceptionDirectory + _xstFileInfo.Name.Split(new char[] { '.' })[0] + "." + _configuration.InputFileType);
-                HandleException(comex, FileExceptionMove);
+                HandleException(comex, movedPath);
             }
             catch (Exception ex)
             {
                 log.Error("Extract File Err: " + ex.Message);
-                string FileExceptionMove = XeroxXST.MoveFile(_xstFileInfo.FullName, _configuration.ExceptionDirectory + Path.GetFileName(_xstFileInfo.FullName));
+                string movedPath = XeroxXST.MoveFile(_xstFileInfo.FullName, _configuration.ExceptionDirectory + Path.GetFileName(_xstFileInfo.FullName));
                 XeroxXST.MoveFile(_configuration.InboxDirectory + "\\" + _xstFileInfo.Name.Split(new char[] { '.' })[0] + "." + _configuration.InputFileType, _configuration.ExceptionDirectory + _xstFileInfo.Name.Split(new char[] { '.' })[0] + "." + _configuration.InputFileType);
-                HandleException(ex, FileExceptionMove);
+                HandleException(ex, movedPath);
             }
         }
-        private static string[] GetFaxNumber(string _Temp)
+        private static string[] GetFaxNumber(string section)
         {
             string[] recipient = new string[0];
             try
@@ -188,18 +188,18 @@ namespace GatewayAgent.Processors
                 // Only single-digit entry keys such as entry_0 to entry_9 match, and within each
                 // entry only the first MetaDataValue made of digits, '-', '(' or ')' is taken.
                 Regex rgxKey = new Regex("entry_[0-9]\\{[\\x20-\\x5A\\x5C\\x5E-\\x7E\\n\\r\\t]+?\\}");
-                foreach (Match matchKey in rgxKey.Matches(_Temp))
+                foreach (Match matchKey in rgxKey.Matches(section))
                 {
                     Regex rgx = new Regex("string MetaDataValue = \"[\\d-\\(\\)]+\";", RegexOptions.Singleline);
                     foreach (Match match in rgx.Matches(matchKey.Value))
                     {
-                        Regex rgx2 = new Regex("[\\d-\\(\\)]+");
-                        foreach (Match match2 in rgx2.Matches(match.Value))
+                        Regex rgxValue = new Regex("[\\d-\\(\\)]+");
+                        foreach (Match matchValue in rgxValue.Matches(match.Value))
                         {
-                            if (match2.Value != "")
+                            if (matchValue.Value != "")
                             {
                                 Array.Resize(ref recipient, recipient.Length + 1);
-                                recipient[recipient.Length - 1] = match2.Value;
+                                recipient[recipient.Length - 1] = matchValue.Value;
                                 break;
                             }
                         }
@@ -221,27 +221,27 @@ namespace GatewayAgent.Processors
             return recipient;
 
         }
-        private static string[] GetFaxImages(string _Temp)
+        private static string[] GetFaxImages(string section)
         {
-            string[] _Attachments = new string[0];
+            string[] images = new string[0];
             try
             {
                 Regex rgxKey = new Regex("doc_[0-9]\\{[\\x20-\\x5A\\x5C\\x5E-\\x7E\\n\\r\\t]+?\\}");
-                foreach (Match matchKey in rgxKey.Matches(_Temp))
+                foreach (Match matchKey in rgxKey.Matches(section))
                 {
                     Regex rgx = new Regex("string DocumentObjectName = \"[\\w]+\";", RegexOptions.Singleline);
                     foreach (Match match in rgx.Matches(matchKey.Value))
                     {
-                        Regex rgx2 = new Regex("\"[\\w]+\"");
-                        foreach (Match match2 in rgx2.Matches(match.Value))
+                        Regex rgxValue = new Regex("\"[\\w]+\"");
+                        foreach (Match matchValue in rgxValue.Matches(match.Value))
                         {
-                            if (match2.Value != "")
+                            if (matchValue.Value != "")
                             {
-                                Array.Resize(ref _Attachments, _Attachments.Length + 1);
+                                Array.Resize(ref images, images.Length + 1);
                                 // Each document object name becomes an inbox file name with the
                                 // configured extension, e.g. "img001" with InputFileType "tif"
                                 // gives "img001.tif".
-                                _Attachments[_Attachments.Length - 1] = match2.Value.Replace("\"", "") + string.Format(".{0}", _configuration.InputFileType);
+                                images[images.Length - 1] = matchValue.Value.Replace("\"", "") + string.Format(".{0}", _configuration.InputFileType);
                                 break;
                             }
                         }
@@ -258,25 +258,25 @@ namespace GatewayAgent.Processors
                 log.Error("Get Img Err: " + ex.Message);
             }
 
-            return _Attachments;
+            return images;
         }
-        private static string GetFaxUser(string _Temp)
+        private static string GetFaxUser(string section)
         {
             string strUser = string.Empty;
             try
             {
                 Regex rgxKey = new Regex("file_[0-9]\\{[\\x20-\\x5A\\x5C\\x5E-\\x7E\\n\\r\\t]+\\}");
-                foreach (Match matchKey in rgxKey.Matches(_Temp))
+                foreach (Match matchKey in rgxKey.Matches(section))
                 {
                     Regex rgx = new Regex("string UserNetworkFilingLoginName = \"[\\\\\\w\\d\\._-]+\";", RegexOptions.Singleline);
                     foreach (Match match in rgx.Matches(matchKey.Value))
                     {
-                        Regex rgx2 = new Regex("\"[\\\\\\w\\d\\._-]+\"");
-                        foreach (Match match2 in rgx2.Matches(match.Value))
+                        Regex rgxValue = new Regex("\"[\\\\\\w\\d\\._-]+\"");
+                        foreach (Match matchValue in rgxValue.Matches(match.Value))
                         {
-                            if (match2.Value != "")
+                            if (matchValue.Value != "")
                             {
-                                strUser = match2.Value.Replace("\"", "");
+                                strUser = matchValue.Value.Replace("\"", "");
                                 break;
                             }
                         }
