@@ -85,14 +85,14 @@ namespace GatewayAgent.Processors
             
             try
             {
-                string _Temp = string.Empty;
+                string controlText = string.Empty;
 
                 using (StreamReader sr = new StreamReader(path))
                 {
-                    _Temp = sr.ReadToEnd();
+                    controlText = sr.ReadToEnd();
                 }
                 
-                ExtractFile(_Temp);
+                ExtractFile(controlText);
             }
             catch (Exception ex)
             {
@@ -108,7 +108,7 @@ namespace GatewayAgent.Processors
         /// JobTemplateDescription line is the subject, and each MetaDataValue line adds one fax
         /// recipient.
         /// </summary>
-        private static void ExtractFile(string _Temp)
+        private static void ExtractFile(string controlText)
         {
             // A lazy match takes the shortest quoted run, so in "string X = "a" "b"" only "a" is
             // captured, quotes included until trimmed.
@@ -116,7 +116,7 @@ namespace GatewayAgent.Processors
 
             try
             {
-                using (StringReader sr = new StringReader(_Temp))
+                using (StringReader sr = new StringReader(controlText))
                 {
                     // Peek returns -1 at end of text, and a line starting with a NUL character
                     // also stops the loop.
@@ -170,42 +170,42 @@ namespace GatewayAgent.Processors
         /// </summary>
         private static void AttachmentLookup()
         {
-            string _Temp = configuration.InboxDirectory + "\\xmsdesc.dat";
-            string _a = string.Empty;
-            string _b = string.Empty;
+            string descFilePath = configuration.InboxDirectory + "\\xmsdesc.dat";
+            string datFile = string.Empty;
+            string documentFile = string.Empty;
 
-            using (StreamReader sr = new StreamReader(_Temp))
+            using (StreamReader sr = new StreamReader(descFilePath))
             {
                     if (sr.Peek() > 0)
                     {
-                        _a = sr.ReadLine();
+                        datFile = sr.ReadLine();
                     }
             }
 
-            if (!string.IsNullOrEmpty(_a))
+            if (!string.IsNullOrEmpty(datFile))
             {
                 // For a first line of "abc", the second file read is InboxDirectory\abc.dat.
-                _a = configuration.InboxDirectory + "\\" + _a + ".dat";
-                using (StreamReader sr1 = new StreamReader(_a))
+                datFile = configuration.InboxDirectory + "\\" + datFile + ".dat";
+                using (StreamReader sr1 = new StreamReader(datFile))
                 {
                     if (sr1.Peek() > 0)
                     {
-                        _b = sr1.ReadLine();
+                        documentFile = sr1.ReadLine();
                     }
                 }
-                // After this _b holds at least the inbox path, so the empty check below only fails
+                // After this documentFile holds at least the inbox path, so the empty check below only fails
                 // when xmsdesc.dat gave no first line.
-                _b = configuration.InboxDirectory + "\\" + _b;
+                documentFile = configuration.InboxDirectory + "\\" + documentFile;
             }
 
-            if (!string.IsNullOrEmpty(_b))
+            if (!string.IsNullOrEmpty(documentFile))
             {
                 // One entry is added to each attachment list so they stay index-aligned for
                 // SendFax.
                 objCtl.IsDocMerge.Add(false);
                 objCtl.DocPath.Add(string.Empty);
-                objCtl.FileName.Add(new FileInfo(_b).Name);
-                objCtl.DataBinary.Add(ConvertFileToByte(_b));
+                objCtl.FileName.Add(new FileInfo(documentFile).Name);
+                objCtl.DataBinary.Add(ConvertFileToByte(documentFile));
             }
             
             long _result = 0;
@@ -219,19 +219,19 @@ namespace GatewayAgent.Processors
 
                 XeroxFile.CreateWorkDirectory(completeFolder);
 
-                string exPath = XeroxFile.MoveFile(xrxFileInfo.FullName, completeFolder + "\\" + Path.GetFileName(xrxFileInfo.FullName));                                  // move control file
+                string movedPath = XeroxFile.MoveFile(xrxFileInfo.FullName, completeFolder + "\\" + Path.GetFileName(xrxFileInfo.FullName));                                  // move control file
 
                 XeroxFile.MoveFile(configuration.InboxDirectory + "\\" + xrxFileInfo.Name.Split('.')[0] + "." + configuration.InputFileType, completeFolder + "\\" + xrxFileInfo.Name.Split('.')[0] + "." + configuration.InputFileType);    // move attachment
 
                 // The success note reuses the exception writer, so a completed job also gets an
                 // XML file beside its control file.
-                HandleException(new Exception("Message create Success. " + _msgId.ToString()), exPath);
+                HandleException(new Exception("Message create Success. " + _msgId.ToString()), movedPath);
                 
                 // The two pointer files move after the status note, so a failure in these moves
                 // comes after the note is already written.
-                XeroxFile.MoveFile(_a, completeFolder + "\\" + Path.GetFileName(_a));
+                XeroxFile.MoveFile(datFile, completeFolder + "\\" + Path.GetFileName(datFile));
 
-                XeroxFile.MoveFile(_b, completeFolder + "\\" + Path.GetFileName(_b));
+                XeroxFile.MoveFile(documentFile, completeFolder + "\\" + Path.GetFileName(documentFile));
             }
         }
 
@@ -466,7 +466,7 @@ namespace GatewayAgent.Processors
                         {
                             byte[] source = attachments[j] as byte[];
 
-                            int num = source.Length;
+                            int bytesLeft = source.Length;
 
                             // Chunks are 16 KB; a 40,000-byte file goes up as 16,384, 16,384 and
                             // 7,232 bytes.
@@ -474,11 +474,11 @@ namespace GatewayAgent.Processors
 
                             int index = 0;
 
-                            theClient.UploadAttBegin(num);
+                            theClient.UploadAttBegin(bytesLeft);
 
                             while (true)
                             {
-                                int count = Math.Min(buffer.Length, num);
+                                int count = Math.Min(buffer.Length, bytesLeft);
 
                                 // An empty file still gets a begin and end call with no chunks
                                 // between them.
@@ -490,7 +490,7 @@ namespace GatewayAgent.Processors
 
                                 index += count;
 
-                                num -= count;
+                                bytesLeft -= count;
                             }
 
                             theClient.UploadAttEnd();
