@@ -124,8 +124,7 @@ namespace GatewayAgent.Processors
                     moveFile = GatewayAgent.Gateways.SAP.MoveFile(fileMovePath, unauthDir + "\\" + System.IO.Path.GetFileName(fileMovePath));
                 }
 
-                System.Exception exc = new Exception("Authentication Error: Invalid user or password");
-                HandleException(exc, moveFile);
+                HandleException(new Exception("Authentication Error: Invalid user or password"), moveFile);
             }
             else
             {
@@ -157,21 +156,20 @@ namespace GatewayAgent.Processors
                     moveFile = GatewayAgent.Gateways.SAP.MoveFile(fileMovePath, workDir + "\\" + System.IO.Path.GetFileName(fileMovePath));
                 }
 
-                System.Exception exc = new Exception("Message create success: " + messageSendStatus);
-                HandleException(exc, moveFile);
+                HandleException(new Exception("Message create success: " + messageSendStatus), moveFile);
             }
         }
 
         private static void AssignSAPObject(string[] sapVal)
         {
-            string key = sapVal[0].ToString().ToUpper().Trim();
+            string key = sapVal[0].ToUpper().Trim();
 
             switch (key)
             {
                 case "REQ-ID":
                     try
                     {
-                        objCtl.TrackingKey = sapVal[1].ToString().Trim();
+                        objCtl.TrackingKey = sapVal[1].Trim();
                     }
                     catch (Exception exc)
                     {   
@@ -187,7 +185,7 @@ namespace GatewayAgent.Processors
 
                     try
                     {
-                        objCtl.UserName = sapVal[1].ToString().Trim();
+                        objCtl.UserName = sapVal[1].Trim();
                     }
                     catch(Exception exc)
                     {
@@ -198,7 +196,7 @@ namespace GatewayAgent.Processors
                 case "USERKEY":
                     try
                     { 
-                        objCtl.Subject = sapVal[1].ToString().Trim(); 
+                        objCtl.Subject = sapVal[1].Trim(); 
                     }
                     catch (Exception exc)
                     {  
@@ -212,7 +210,7 @@ namespace GatewayAgent.Processors
                 case "SENDTIME":
                     break;
                 case "ADDRESS":
-                    AssignAddress(sapVal[1].ToString().Trim());
+                    AssignAddress(sapVal[1].Trim());
                     break;
                 case "FILELIST":
 
@@ -220,7 +218,7 @@ namespace GatewayAgent.Processors
 
                     if(sapVal.Length>2)
                     {
-                        file = sapVal[1].ToString() + ":" + sapVal[2].ToString();//to capture the file mask
+                        file = sapVal[1] + ":" + sapVal[2];//to capture the file mask
                         file = StripFileMask(file);
 
                         if (!IsFileAllowed(System.IO.Path.GetExtension(file)))
@@ -232,7 +230,7 @@ namespace GatewayAgent.Processors
                         objCtl.FileName.Add(file);
                     }
                     else{
-                        file = System.IO.Path.GetFileName(StripFileMask(sapVal[1].Trim().ToString()));
+                        file = System.IO.Path.GetFileName(StripFileMask(sapVal[1].Trim()));
                         if (!IsFileAllowed(System.IO.Path.GetExtension(file)))
                             break;
 
@@ -283,12 +281,12 @@ namespace GatewayAgent.Processors
 
 
 
-            if (fileParts[1].ToString().ToUpper().Equals("VOID"))
+            if (fileParts[1].ToUpper().Equals("VOID"))
                 printMode = "PCL";
-            else if (fileParts[1].ToString().ToUpper().Equals("ASCII"))
+            else if (fileParts[1].ToUpper().Equals("ASCII"))
                 printMode = "TXT";
             else
-                printMode = fileParts[1].ToString();
+                printMode = fileParts[1];
 
             string fileLocation = string.Empty;
             fileLocation = Regex.Match(filepath, @"^(?<file>[^,]+)").Value;
@@ -331,8 +329,7 @@ namespace GatewayAgent.Processors
                 }
                 else
                 {
-                    Exception exc = new Exception("Invalid file. Does not exist: " + filename);
-                    throw exc;
+                    throw new Exception("Invalid file. Does not exist: " + filename);
                 }
 
                 return data;

@@ -631,7 +631,7 @@ namespace GatewayAgent.Processors
             foreach (string strTmp in tmpCodes)
             {
                 // Drops the trailing "^" left by the closing delimiter and any stray ']'.
-                string tmpString = strTmp.ToString().TrimEnd('^', ']').Trim();
+                string tmpString = strTmp.TrimEnd('^', ']').Trim();
 
                 if (!string.IsNullOrEmpty(tmpString))
                 {
@@ -734,9 +734,8 @@ namespace GatewayAgent.Processors
                             httpsBinding.OpenTimeout = TimeSpan.FromMinutes(3);
                             httpsBinding.CloseTimeout = TimeSpan.FromMinutes(3);
                             httpsBinding.Elements.Add(new TextMessageEncodingBindingElement());
-                            TransportBindingElement transport;
-                            transport = new HttpsTransportBindingElement();
-                            ((HttpsTransportBindingElement)transport).AuthenticationScheme = System.Net.AuthenticationSchemes.Anonymous;
+                            HttpsTransportBindingElement transport = new HttpsTransportBindingElement();
+                            transport.AuthenticationScheme = System.Net.AuthenticationSchemes.Anonymous;
                             // The reliable session element is added before the transport because
                             // WCF requires the transport element to be last in a custom binding.
                             httpsBinding.Elements.Add(new ReliableSessionBindingElement());

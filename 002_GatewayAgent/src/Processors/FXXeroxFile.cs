@@ -225,7 +225,7 @@ namespace GatewayAgent.Processors
 
                 // The success note reuses the exception writer, so a completed job also gets an
                 // XML file beside its control file.
-                HandleException(new Exception("Message create Success. " + _msgId.ToString()), movedPath);
+                HandleException(new Exception("Message create Success. " + _msgId), movedPath);
                 
                 // The two pointer files move after the status note, so a failure in these moves
                 // comes after the note is already written.
