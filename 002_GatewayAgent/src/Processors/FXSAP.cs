@@ -124,8 +124,7 @@ namespace GatewayAgent.Processors
                     moveFile = GatewayAgent.Gateways.SAP.MoveFile(fileMovePath, unauthDir + "\\" + System.IO.Path.GetFileName(fileMovePath));
                 }
 
-                System.Exception exc = new Exception("Authentication Error: Invalid user or password");
-                HandleException(exc, moveFile);
+                HandleException(new Exception("Authentication Error: Invalid user or password"), moveFile);
             }
             else
             {
@@ -141,37 +140,36 @@ namespace GatewayAgent.Processors
                 for (int i = 0; i < objCtl.FileName.Count; i++)
                 {
 
-                    string fileName = string.Empty;
+                    string fileMovePath = string.Empty;
 
-                    string fileMovePath = objCtl.FileName[i].ToString();
+                    string fileName = objCtl.FileName[i].ToString();
 
-                    if (fileMovePath.IndexOf(":\\") < 1 && fileMovePath.IndexOf(@"\\") < 0) //if on C: or network, check single slash "\"
+                    if (fileName.IndexOf(":\\") < 1 && fileName.IndexOf(@"\\") < 0) //if on C: or network, check single slash "\"
                     {
-                        fileName = configuration.ImageDirectory + "\\" + fileMovePath;
+                        fileMovePath = configuration.ImageDirectory + "\\" + fileName;
                     }
                     else
                     {
-                        fileName = fileMovePath;
+                        fileMovePath = fileName;
                     }
 
-                    moveFile = GatewayAgent.Gateways.SAP.MoveFile(fileName, workDir + "\\" + System.IO.Path.GetFileName(fileName));
+                    moveFile = GatewayAgent.Gateways.SAP.MoveFile(fileMovePath, workDir + "\\" + System.IO.Path.GetFileName(fileMovePath));
                 }
 
-                System.Exception exc = new Exception("Message create success: " + messageSendStatus);
-                HandleException(exc, moveFile);
+                HandleException(new Exception("Message create success: " + messageSendStatus), moveFile);
             }
         }
 
         private static void AssignSAPObject(string[] sapVal)
         {
-            string key = sapVal[0].ToString().ToUpper().Trim();
+            string key = sapVal[0].ToUpper().Trim();
 
             switch (key)
             {
                 case "REQ-ID":
                     try
                     {
-                        objCtl.TrackingKey = sapVal[1].ToString().Trim();
+                        objCtl.TrackingKey = sapVal[1].Trim();
                     }
                     catch (Exception exc)
                     {   
@@ -187,7 +185,7 @@ namespace GatewayAgent.Processors
 
                     try
                     {
-                        objCtl.UserName = sapVal[1].ToString().Trim();
+                        objCtl.UserName = sapVal[1].Trim();
                     }
                     catch(Exception exc)
                     {
@@ -198,7 +196,7 @@ namespace GatewayAgent.Processors
                 case "USERKEY":
                     try
                     { 
-                        objCtl.Subject = sapVal[1].ToString().Trim(); 
+                        objCtl.Subject = sapVal[1].Trim(); 
                     }
                     catch (Exception exc)
                     {  
@@ -212,7 +210,7 @@ namespace GatewayAgent.Processors
                 case "SENDTIME":
                     break;
                 case "ADDRESS":
-                    AssignAddress(sapVal[1].ToString().Trim());
+                    AssignAddress(sapVal[1].Trim());
                     break;
                 case "FILELIST":
 
@@ -220,7 +218,7 @@ namespace GatewayAgent.Processors
 
                     if(sapVal.Length>2)
                     {
-                        file = sapVal[1].ToString() + ":" + sapVal[2].ToString();//to capture the file mask
+                        file = sapVal[1] + ":" + sapVal[2];//to capture the file mask
                         file = StripFileMask(file);
 
                         if (!IsFileAllowed(System.IO.Path.GetExtension(file)))
@@ -232,7 +230,7 @@ namespace GatewayAgent.Processors
                         objCtl.FileName.Add(file);
                     }
                     else{
-                        file = System.IO.Path.GetFileName(StripFileMask(sapVal[1].Trim().ToString()));
+                        file = System.IO.Path.GetFileName(StripFileMask(sapVal[1].Trim()));
                         if (!IsFileAllowed(System.IO.Path.GetExtension(file)))
                             break;
 
@@ -278,17 +276,17 @@ namespace GatewayAgent.Processors
 
         private static string StripFileMask(string filepath)
         {
-            string[] strFile = filepath.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
+            string[] fileParts = filepath.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
             string printMode = string.Empty;
 
 
 
-            if (strFile[1].ToString().ToUpper().Equals("VOID"))
+            if (fileParts[1].ToUpper().Equals("VOID"))
                 printMode = "PCL";
-            else if (strFile[1].ToString().ToUpper().Equals("ASCII"))
+            else if (fileParts[1].ToUpper().Equals("ASCII"))
                 printMode = "TXT";
             else
-                printMode = strFile[1].ToString();
+                printMode = fileParts[1];
 
             string fileLocation = string.Empty;
             fileLocation = Regex.Match(filepath, @"^(?<file>[^,]+)").Value;
@@ -331,8 +329,7 @@ namespace GatewayAgent.Processors
                 }
                 else
                 {
-                    Exception exc = new Exception("Invalid file. Does not exist: " + filename);
-                    throw exc;
+                    throw new Exception("Invalid file. Does not exist: " + filename);
                 }
 
                 return data;
@@ -395,8 +392,8 @@ namespace GatewayAgent.Processors
         {
             string status = string.Empty;
 
-            FXDIS.wfDispatcherASMX fxRelay = new FXDIS.wfDispatcherASMX();
-            long authorize = ValidateControlFileUser();
+            FXDIS.wfDispatcherASMX disp = new FXDIS.wfDispatcherASMX();
+            long userId = ValidateControlFileUser();
 
             string[] recipAddr = new string[] { };
             string[] recipCompany = new string[] { };
@@ -404,7 +401,7 @@ namespace GatewayAgent.Processors
             string[] attachmentNames = new string[] { };
             object[] attachments = new object[] { };
             bool[] isRaw = new bool[] { };
-            string[] strSBar = new string[] { objCtl.TrackingKey };
+            string[] trackingKeys = new string[] { objCtl.TrackingKey };
             bool[] isEmail = new bool[] { };
             string[] notification= new string[] { };
             bool[] msfNotifs = new bool[] { };
@@ -533,7 +530,7 @@ namespace GatewayAgent.Processors
             }
 
 
-            if (authorize < 3)
+            if (userId < 3)
             {
                 status = "UNAUTHORIZED";
             }
@@ -542,9 +539,9 @@ namespace GatewayAgent.Processors
                 if (objCtl.RecipientAddress.Count < 1)
                     throw new Exception("Invalid recipient address. Must contain more that one address.");
 
-                status = fxRelay.SendMessage(authorize.ToString(), objCtl.SenderName, objCtl.SenderCompany, objCtl.Subject,
+                status = disp.SendMessage(userId.ToString(), objCtl.SenderName, objCtl.SenderCompany, objCtl.Subject,
                     objCtl.Notes, objCtl.BillingCode, objCtl.ScheduleDate, objCtl.Priority, false, configuration.InclSenderNotification,
-                    configuration.InclSenderNotification, configuration.InclSenderCoverPage, new string[] { "Tracking Key" }, strSBar,
+                    configuration.InclSenderNotification, configuration.InclSenderCoverPage, new string[] { "Tracking Key" }, trackingKeys,
                     recipName, recipCompany, recipAddr, isRaw, isEmail, notification, msfNotifs, mssNotifs, attachmentNames, _docPaths, attachments, _isDocMerges);
 
             }
@@ -556,8 +553,8 @@ namespace GatewayAgent.Processors
 
         private static long ValidateControlFileUser()
         {
-            FXDIS.wfDispatcherASMX fxRelay = new FXDIS.wfDispatcherASMX();
-            long xStatus = -1;
+            FXDIS.wfDispatcherASMX disp = new FXDIS.wfDispatcherASMX();
+            long userId = -1;
 
             string uname = objCtl.UserName;
 
@@ -569,7 +566,7 @@ namespace GatewayAgent.Processors
                     {
                         uname = configuration.DefaultUsername;
 
-                        xStatus = fxRelay.AuthenticateGateway((long)FAXREST.FERPA_LOGIN_TYPE.TYPE_MSG_GATEWAY, uname);
+                        userId = disp.AuthenticateGateway((long)FAXREST.FERPA_LOGIN_TYPE.TYPE_MSG_GATEWAY, uname);
                     }
                 }
                 else
@@ -581,13 +578,13 @@ namespace GatewayAgent.Processors
                             uname = uname.Remove(0, configuration.UsernamePrefix.Length);
                     }
 
-                    xStatus = fxRelay.AuthenticateGateway((long)FAXREST.FERPA_LOGIN_TYPE.TYPE_MSG_GATEWAY, uname);
+                    userId = disp.AuthenticateGateway((long)FAXREST.FERPA_LOGIN_TYPE.TYPE_MSG_GATEWAY, uname);
 
-                    if (xStatus < 3 && configuration.AllowAnonymousUser)
+                    if (userId < 3 && configuration.AllowAnonymousUser)
                     {
                         uname = configuration.DefaultUsername;
 
-                        xStatus = fxRelay.AuthenticateGateway((long)FAXREST.FERPA_LOGIN_TYPE.TYPE_MSG_GATEWAY, uname);
+                        userId = disp.AuthenticateGateway((long)FAXREST.FERPA_LOGIN_TYPE.TYPE_MSG_GATEWAY, uname);
 
                         log.Info("allow anonymous authentication triggered.");
                     }
@@ -598,7 +595,7 @@ namespace GatewayAgent.Processors
                 log.Error("User validation error: " + exc.Message);
             }
 
-            return xStatus;
+            return userId;
         }
 
         private static void HandleException(Exception ex, string path)
