@@ -602,7 +602,7 @@ namespace RenderAgent
                     }
                     // This keeps the job-level output type. Each recipient forces G4 while its
                     // documents are rendered, and the value is restored before the join.
-                    TIFEncodingModes tmp = this._outputFileType;
+                    TIFEncodingModes jobOutputFileType = this._outputFileType;
                     log.DebugFormat("[RENDERING]Total recipients: {0}", job.Recipients.Count.ToString());
                     for (int i = 0; i < job.Recipients.Count; i++)
                     {
@@ -648,10 +648,10 @@ namespace RenderAgent
                             log.DebugFormat("[RENDERING]Rendering xsact {0}: {1}", i, recp.ID);
 
                             //create input streams for super merge
-                            string shooter = string.Empty;
-                            for (int xsactIndex = 0; xsactIndex < inputFiles.Count; xsactIndex++)
+                            string firstInputPath = string.Empty;
+                            for (int fileIndex = 0; fileIndex < inputFiles.Count; fileIndex++)
                             {
-                                RenderInputFile file = inputFiles[xsactIndex];
+                                RenderInputFile file = inputFiles[fileIndex];
 
                                 ExtPathParser inputStorage = new ExtPathParser(file.InputPath);
 
@@ -673,10 +673,10 @@ namespace RenderAgent
                                     }
 
                                     string inputPath = FilePath.GetUNCPath(inputStorage.FilePath);
-                                    if (xsactIndex == 0)
+                                    if (fileIndex == 0)
                                     {
                                         //gets the first file input
-                                        shooter = inputPath;
+                                        firstInputPath = inputPath;
                                     }
 
                                     // The rendered TIFF sits beside its source. An encrypted
@@ -693,7 +693,7 @@ namespace RenderAgent
                                     // If a TIFF already exists at outputPath, it is reused and
                                     // nothing is rendered. Its frame count is taken as the page
                                     // count.
-                                    inputStreams[xsactIndex] = GetInputStream(inputStorage, inputPath, outputPath, null, tempChannelDir, out docPageCount);
+                                    inputStreams[fileIndex] = GetInputStream(inputStorage, inputPath, outputPath, null, tempChannelDir, out docPageCount);
                                     totalPages = totalPages + docPageCount;
 
                                     log.DebugFormat("[RENDERING]Remove first page: {0}", file.Remove1stPage.ToString());
@@ -711,19 +711,19 @@ namespace RenderAgent
                                             List<int> list_pages = new List<int>();
                                             list_pages.Add(0);
                                             Stream strm = img.RemovePage(list_pages, EncoderValue.CompressionRle);
-                                            inputStreams[xsactIndex] = strm;
+                                            inputStreams[fileIndex] = strm;
                                         }
                                     }
 
                                     StringBuilder s = new StringBuilder();
-                                    s.AppendFormat("[RENDERING]Doc rendered[{0}]: ", xsactIndex.ToString());
+                                    s.AppendFormat("[RENDERING]Doc rendered[{0}]: ", fileIndex.ToString());
                                     s.AppendFormat("input: {0}", inputPath);
                                     s.AppendFormat("output: {0}", outputPath);
                                     s.AppendFormat("docPageCount: {0}", docPageCount.ToString());
                                     log.Debug(s.ToString());
                                 } else
                                 {
-                                    throw new Exception(string.Format("Invalid input storage: {0}[{1}]", recp.ID.ToString(), xsactIndex.ToString()));
+                                    throw new Exception(string.Format("Invalid input storage: {0}[{1}]", recp.ID.ToString(), fileIndex.ToString()));
                                 }
                             }
 
@@ -758,10 +758,10 @@ namespace RenderAgent
 
                             using (FileManager fmInst = new FileManager(outputStorage.LoginName, outputStorage.LoginDomain, outputStorage.LoginPwd))
                             {
-                                // shooter is the first input's path. The bytes go out unchanged
+                                // firstInputPath is the first input's path. The bytes go out unchanged
                                 // only when TIFF manipulation is off, there is exactly one input,
                                 // and that input is already a .tif.
-                                if (!_manipulateTiff && inputFiles.Count == 1 && Path.GetExtension(shooter).ToLower().Equals(".tif"))
+                                if (!_manipulateTiff && inputFiles.Count == 1 && Path.GetExtension(firstInputPath).ToLower().Equals(".tif"))
                                 {
                                     log.Debug("[RENDERING]Bypass tif");
                                     if (!fmInst.DropFile(outputFile, (inputStreams[0] as MemoryStream).ToArray()))
@@ -781,7 +781,7 @@ namespace RenderAgent
                                     tiff.Resolution = this.faxReso;
 
                                     //reverts back
-                                    this._outputFileType = tmp;
+                                    this._outputFileType = jobOutputFileType;
 
                                     //join the files
                                     string tmpOutputFile = string.Format("{0}{1}", tempChannelDir, outputStorage.IsEncrypted ? Path.GetFileName(outputFile.Remove(outputFile.Length - ".enc".Length)) : Path.GetFileName(outputFile));
@@ -852,14 +852,14 @@ namespace RenderAgent
                         {
                             // The recipient's temporary directory is removed whether rendering
                             // succeeded or failed. If deletion fails, only a warning is logged.
-                            DirectoryInfo txInst = new DirectoryInfo(tempChannelDir);
-                            if (txInst.Exists)
+                            DirectoryInfo tempChannelDirInfo = new DirectoryInfo(tempChannelDir);
+                            if (tempChannelDirInfo.Exists)
                             {
                                 log.DebugFormat("[RENDERING]Deleting files in temp dir: {0}", tempChannelDir);
                                 try
                                 {
-                                    txInst.Delete(true);
-                                    Console.WriteLine("Temp file deleted: {0}", txInst.FullName);
+                                    tempChannelDirInfo.Delete(true);
+                                    Console.WriteLine("Temp file deleted: {0}", tempChannelDirInfo.FullName);
                                 }
                                 catch (Exception ex)
                                 {
@@ -1066,25 +1066,25 @@ namespace RenderAgent
                             //if not html/txt, perform extract from other file type
                             Helper helper = new Helper();
 
-                            FileMetaInfo im = new FileMetaInfo();
+                            FileMetaInfo coverPageInfo = new FileMetaInfo();
                             List<KeyValuePair<string, string>> replaceToken = new List<KeyValuePair<string, string>>();
                             replaceToken.Add(new KeyValuePair<string, string>(pageCountToken, pageCount.ToString()));
 
                             bool success = false;
                             byte[] bytesToWrite = null;
-                            if (fm.GetFileInfo(coverpageUNCPath, ref im))
+                            if (fm.GetFileInfo(coverpageUNCPath, ref coverPageInfo))
                             {
                                 if (ext.Equals(".PDF"))
                                 {
-                                    bytesToWrite = helper.PDFCoverPage(im.FileBytes, replaceToken, ref success);
+                                    bytesToWrite = helper.PDFCoverPage(coverPageInfo.FileBytes, replaceToken, ref success);
                                 } else if (ext.Equals(".DOCX"))
                                 {
-                                    bytesToWrite = helper.DOCXCoverPage(im.FileBytes, replaceToken, ref success);
+                                    bytesToWrite = helper.DOCXCoverPage(coverPageInfo.FileBytes, replaceToken, ref success);
                                 } else
                                 {
                                     // Other formats are written back unchanged, so their token
                                     // stays in place.
-                                    bytesToWrite = im.FileBytes;
+                                    bytesToWrite = coverPageInfo.FileBytes;
                                     log.Debug("[PARSE_CP]Extension not supported for parsing!");
                                 }
 
@@ -1101,10 +1101,10 @@ namespace RenderAgent
                             }
                         }
 
-                        int x = 0;
+                        int coverPageCount = 0;
                         // This always re-renders to the file's output path, replacing any TIFF
                         // already there, so the token value shows up in the image.
-                        fileStream = this.RenderDoc(tempDir, mergeStorage, coverpageUNCPath, file.OutputPath, null, out x);
+                        fileStream = this.RenderDoc(tempDir, mergeStorage, coverpageUNCPath, file.OutputPath, null, out coverPageCount);
                     }
                 }
                 else
@@ -1882,20 +1882,20 @@ namespace RenderAgent
             request.ContentType = "application/x-www-form-urlencoded";
             HttpWebResponse response = (HttpWebResponse)request.GetResponse();
 
-            string header1 = response.GetResponseHeader("fax87-config");
-            string header2 = response.GetResponseHeader("fax87-config-id");
+            string configHeader = response.GetResponseHeader("fax87-config");
+            string configIdHeader = response.GetResponseHeader("fax87-config-id");
 
             // Only the header values "1" and "true" count.
-            if (header1 == "1" || header1 == "true")
+            if (configHeader == "1" || configHeader == "true")
             {
                 isFax87UploadJob = true;
-                userID = header2;
+                userID = configIdHeader;
             }
 
             response.Dispose();
 
             // userID receives the config-id header whether or not the config header matched.
-            userID = header2;
+            userID = configIdHeader;
             return isFax87UploadJob;
         }
     }
