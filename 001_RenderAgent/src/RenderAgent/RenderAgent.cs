@@ -481,7 +481,7 @@ namespace RenderAgent
             // Uploaded documents use Temp\Documents\. Messages use Temp\ followed by the current
             // date (yyyyMMdd) and the message ID. The whole directory is deleted when the job
             // ends.
-            string tempDir = string.Format("{0}Temp\\{1}\\", basePath, string.Format("{0}", renderUploadDocument ? "Documents" : string.Format("{0}\\{1}", DateTime.Now.ToString("yyyyMMdd"), messageID.ToString())));
+            string tempDir = string.Format("{0}Temp\\{1}\\", basePath, renderUploadDocument ? "Documents" : string.Format("{0}\\{1}", DateTime.Now.ToString("yyyyMMdd"), messageID.ToString()));
 
             log.DebugFormat("[RENDERING]Temp directory: {0}", tempDir);
 
@@ -710,8 +710,7 @@ namespace RenderAgent
                                             // Only remove the 1st page
                                             List<int> list_pages = new List<int>();
                                             list_pages.Add(0);
-                                            Stream strm = img.RemovePage(list_pages, EncoderValue.CompressionRle);
-                                            inputStreams[fileIndex] = strm;
+                                            inputStreams[fileIndex] = img.RemovePage(list_pages, EncoderValue.CompressionRle);
                                         }
                                     }
 
@@ -945,7 +944,7 @@ namespace RenderAgent
             }
             catch (Exception ex)
             {
-                log.Error(string.Format("[RENDERING_ERROR|604]Update final status"), ex);
+                log.Error("[RENDERING_ERROR|604]Update final status", ex);
             }
 
             log.DebugFormat("[RENDERING]Rendering ends @ {0}", jobID);
@@ -1007,8 +1006,7 @@ namespace RenderAgent
 
         private PickAndDropJob CallRetrieveRenderJobASMX()
         {
-            wfRenderingASMX obj = new wfRenderingASMX();
-            return obj.RetrieveRenderJobQ();
+            return new wfRenderingASMX().RetrieveRenderJobQ();
         }
 
         private Stream ParseCoverPage(string pageCountToken, string recpID, RenderInputFile file, int pageCount, string tempDir, int index)
@@ -1873,9 +1871,7 @@ namespace RenderAgent
             bool isFax87UploadJob = false;
             userID = string.Empty;
 
-            wfRenderingASMX obj = new wfRenderingASMX();
-
-            Uri URL = new Uri(obj.Url);
+            Uri URL = new Uri(new wfRenderingASMX().Url);
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create(URL.AbsoluteUri.Replace(URL.AbsolutePath, "") + "/_debug/fax87DownloadLink.aspx?id=" + msgID);
             request.Method = "POST";
             request.ContentLength = 0;
