@@ -25,7 +25,7 @@ namespace BRIRONIX.Secure
                     aes.IV = iv;
                     using (ICryptoTransform decryptor = aes.CreateDecryptor())
                     {
-                        return Encoding.UTF8.GetString(decryptor.TransformFinalBlock(data, 16, data.Length - 16));
+                        return Encoding.UTF8.GetString(decryptor.TransformFinalBlock(data, iv.Length, data.Length - iv.Length));
                     }
                 }
             }
