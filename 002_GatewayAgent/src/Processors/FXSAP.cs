@@ -680,12 +680,12 @@ namespace GatewayAgent.Processors
                                 }
                             };
 
-                            HttpsTransportBindingElement stbe = new HttpsTransportBindingElement()
+                            HttpsTransportBindingElement httpsTransport = new HttpsTransportBindingElement()
                             {
                                 AuthenticationScheme = System.Net.AuthenticationSchemes.Anonymous
                             };
 
-                            cb.Elements.Add(stbe);
+                            cb.Elements.Add(httpsTransport);
 
                             // Create a channel factory, then use it to create a channel proxy
                             theFactory =

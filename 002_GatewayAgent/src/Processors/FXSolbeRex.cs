@@ -734,12 +734,12 @@ namespace GatewayAgent.Processors
                             httpsBinding.OpenTimeout = TimeSpan.FromMinutes(3);
                             httpsBinding.CloseTimeout = TimeSpan.FromMinutes(3);
                             httpsBinding.Elements.Add(new TextMessageEncodingBindingElement());
-                            HttpsTransportBindingElement transport = new HttpsTransportBindingElement();
-                            transport.AuthenticationScheme = System.Net.AuthenticationSchemes.Anonymous;
+                            HttpsTransportBindingElement httpsTransport = new HttpsTransportBindingElement();
+                            httpsTransport.AuthenticationScheme = System.Net.AuthenticationSchemes.Anonymous;
                             // The reliable session element is added before the transport because
                             // WCF requires the transport element to be last in a custom binding.
                             httpsBinding.Elements.Add(new ReliableSessionBindingElement());
-                            httpsBinding.Elements.Add(transport);
+                            httpsBinding.Elements.Add(httpsTransport);
 
                             theFactory = new ChannelFactory<wfDispatcherChannel>(httpsBinding, endPoint);
                         }

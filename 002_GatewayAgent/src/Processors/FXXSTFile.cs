@@ -412,9 +412,9 @@ namespace GatewayAgent.Processors
                             myBinding.Elements.Add(new TextMessageEncodingBindingElement());
                             myBinding.Elements.Add(new ReliableSessionBindingElement());
 
-                            HttpsTransportBindingElement tbe = new HttpsTransportBindingElement();
-                            tbe.AuthenticationScheme = System.Net.AuthenticationSchemes.Anonymous;
-                            myBinding.Elements.Add(tbe);
+                            HttpsTransportBindingElement httpsTransport = new HttpsTransportBindingElement();
+                            httpsTransport.AuthenticationScheme = System.Net.AuthenticationSchemes.Anonymous;
+                            myBinding.Elements.Add(httpsTransport);
                             theFactory = new ChannelFactory<wfDispatcherChannel>(myBinding, endPoint);
                         }
 
